@@ -64,6 +64,16 @@ namespace KelvinFights
             if (ModLog.Full) ModLog.Trace($"Give bag: {Hidden.Count} of the game's places hidden for Kelvin (nothing he can fight with)");
         }
 
+        /// <summary>Shows or hides the weapon places on the given bag. They
+        /// are built the first time they are shown on a bag; hiding them also
+        /// shows again the game's places hidden for Kelvin.</summary>
+        internal static void Show(GrabBagController bag, bool on)
+        {
+            // Built once per bag: a bag of a later game or another player's gets its own places.
+            if (on && bag != null && (_builtFor == null || _builtFor.Pointer != bag.Pointer)) Build(bag);
+            SetShown(on);
+        }
+
         private static void SetShown(bool on)
         {
             int made = 0;

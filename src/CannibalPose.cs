@@ -69,7 +69,7 @@ internal static class CannibalPose
             string text; using (Stream stream = typeof(CannibalPose).Assembly.GetManifestResourceStream(resource)) using (StreamReader reader = new(stream)) text = reader.ReadToEnd();
             CannibalRig rig = CannibalRig.Parse(text);
             root = new GameObject(objectName);
-            Object.DontDestroyOnLoad(root);
+            UnityEngine.Object.DontDestroyOnLoad(root);
             root.hideFlags = HideFlags.HideAndDontSave;
             root.AddComponent<Animator>();
             Dictionary<string, Transform> bonesByPath = [];
@@ -97,7 +97,7 @@ internal static class CannibalPose
         catch (System.Exception error)
         {
             Plugin.Logger.LogError($"{objectName} not built, the moves that use it are off: {error}");
-            if (root != null) Object.Destroy(root);
+            if (root != null) UnityEngine.Object.Destroy(root);
             return null;
         }
     }

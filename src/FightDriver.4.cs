@@ -195,7 +195,7 @@ public partial class FightDriver : MonoBehaviour
     private static float Aggression(VailActor kelvin) =>
         Plugin.Aggression.Value
         * LiveLevels.Share(
-            LiveBody.LevelOf(kelvin, LiveLayer.Aggression),
+            LiveBody.LevelOf(kelvin, (int)LiveLayer.Aggression),
             Plugin.LiveNotepadSoftShare.Value,
             Plugin.LiveNotepadStrongShare.Value
         );
@@ -414,7 +414,7 @@ public partial class FightDriver : MonoBehaviour
     {
         // A recorded boost takes precedence over the plain full health.
         float maxHealth = Boosted.TryGetValue(kelvin.Pointer, out var boosted)
-            ? boosted.Full * boosted.Boost
+            ? boosted.Saved * boosted.Boost
             : FullHealth.TryGetValue(kelvin.Pointer, out float full)
                 ? full
                 : 0f;
@@ -510,7 +510,7 @@ public partial class FightDriver : MonoBehaviour
         }
         f.PendingMove = null;
         f.FaceOffset = f.FaceTurn = 0f;
-        if (!MovePlayer.Play(kelvin, strike.Parts, 0f, target, strike, damage, mirror: mirror))
+        if (!MovePlayer.Play(kelvin, strike.Parts, 0f, target, strike, damage, mirrored: mirror))
         {
             return;
         }
@@ -657,7 +657,7 @@ public partial class FightDriver : MonoBehaviour
             Kind = ClipKind.Cannibal,
             When = StrikeWhen.Defend,
         };
-        if (!MovePlayer.Play(kelvin, [], 0f, null, strike, 0f, stayPut: true, noDrop: true))
+        if (!MovePlayer.Play(kelvin, [], 0f, null, strike, 0f, reaction: true, down: true))
         {
             f.Lying = -1;
             return;
@@ -777,7 +777,7 @@ public partial class FightDriver : MonoBehaviour
             Kind = ClipKind.Cannibal,
             When = StrikeWhen.Defend,
         };
-        if (!MovePlayer.Play(kelvin, [], 0f, null, strike, 0f, stayPut: true))
+        if (!MovePlayer.Play(kelvin, [], 0f, null, strike, 0f, reaction: true))
         {
             return false;
         }

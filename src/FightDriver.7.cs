@@ -156,14 +156,14 @@ namespace KelvinFights
             if (!MovePlayer.Playable(s)) return false;
             // The reach test applies only to strikes from standing stances with a reach and a
             // known shape; a negative first-blow time counts as 0.
-            if (s.ReachAt(_fitTier) != null && s.From == Posture.UpStances && Plugin.Shapes != null &&
+            if (s.ReachAt(_fitTier) != null && s.From == DamageSource.Animation && Plugin.Shapes != null &&
                 Plugin.Shapes.Of.TryGetValue(s.Move, out var shape) &&
                 !StrikeReach.Lands(s.MinAt(_fitTier), s.MaxAt(_fitTier),
                     StrikeReach.AtBlow(_fitDistance, _fitClosing, Math.Max(0f, shape.FirstBlowSeconds))))
                 return false;
             var heights = s.HeightsAt(_fitTier);
             // Without hit zones, a stance height or a standing strike, the part test passes.
-            if (_fitZones == null || _fitStand <= 0f || s.From != Posture.UpStances || heights.Length == 0) return true;
+            if (_fitZones == null || _fitStand <= 0f || s.From != DamageSource.Animation || heights.Length == 0) return true;
             for (int i = 0; i < heights.Length; i++)
             {
                 // Strikes with more heights than parts reuse their last part for the extra
@@ -171,7 +171,7 @@ namespace KelvinFights
                 float margin = PartFit.LegMove(s.Parts[Math.Min(i, s.Parts.Length - 1)]) ? Plugin.PartFitLegMeters.Value : Plugin.PartFitArmMeters.Value;
                 // Height is a share of standing height above the feet: feet at 0, share 0.5, stand
                 // 1.8 gives 0.9 m.
-                if (PartFit.PartOf(_fitFeet + heights[i] * _fitStand, _fitZones, margin, out _) == PartHealth.None) return false;
+                if (PartFit.PartOf(_fitFeet + heights[i] * _fitStand, _fitZones, margin, out _) == StrikeTarget.Auto) return false;
             }
             return true;
         };
@@ -284,10 +284,10 @@ namespace KelvinFights
         private static readonly Dictionary<nint, float> Radii = new Dictionary<nint, float>();
         private static readonly Il2CppStructArray<RaycastHit> GroundHits = new Il2CppStructArray<RaycastHit>(8);
         private static readonly Dictionary<nint, float> FullHealth = new Dictionary<nint, float>();
-        private static readonly Dictionary<nint, (float, float)> Boosted = new Dictionary<nint, (float, float)>();
+        private static readonly Dictionary<nint, (float Saved, float Boost)> Boosted = new Dictionary<nint, (float, float)>();
         private static readonly Dictionary<nint, float> HitCap = new Dictionary<nint, float>();
         private static readonly Dictionary<nint, bool> PushApartBefore = new Dictionary<nint, bool>();
-        private static readonly Dictionary<nint, (float, float, float)> SavedAtSave = new Dictionary<nint, (float, float, float)>();
+        private static readonly Dictionary<nint, (float Saved, float Boost, float Health)> SavedAtSave = new Dictionary<nint, (float, float, float)>();
 
         private sealed class Knock
         {

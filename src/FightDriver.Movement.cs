@@ -493,6 +493,6 @@ public partial class FightDriver : MonoBehaviour
         }
     }
 
-    internal static float GroundUnder(Vector3 at, VailActor kelvin, VailActor enemy)
+    internal static float GroundUnder(Vector3 at, VailActor kelvin, VailActor enemy = null)
         => GroundHit(at, kelvin, enemy, out var hit, out _) ? hit.y : at.y;
 }

@@ -72,12 +72,12 @@ public partial class FightDriver : MonoBehaviour
     /// has been seen.
     private static float AttackSeconds(VailActor enemy, float now)
         => AttackSince.TryGetValue(enemy.Pointer, out var since)
-            ? now - since.at : -1f;
+            ? now - since.Since : -1f;
 
     /// The windup of the enemy's current attack action, 0 when none has been seen.
     private static float LastBlowAfter(VailActor enemy)
         => AttackSince.TryGetValue(enemy.Pointer, out var since)
-            ? KelvinFights.Logic.Blows.Windup(Plugin.EnemyLastBlows, since.name, 0f) : 0f;
+            ? KelvinFights.Logic.Blows.Windup(Plugin.EnemyLastBlows, since.Group, 0f) : 0f;
 
     /// What switched a blow on, when the enemy's state at that transition can
     /// be named. Logged once per enemy kind and state.
@@ -425,7 +425,7 @@ public partial class FightDriver : MonoBehaviour
     {
         string state = StateName(enemy);
         bool byState = state != null && Plugin.StunnedStates.Contains(state);
-        Group group = enemy.GetActiveGroup();
+        Sons.Ai.Vail.Group group = enemy.GetActiveGroup();
         // The hit clip is consulted only while the active group's name starts with "Got Hit"; a
         // missing group or name reads as empty and never matches.
         string byClip = (group?._name ?? "").StartsWith("Got Hit", StringComparison.OrdinalIgnoreCase)

@@ -43,7 +43,7 @@ public class GuestView : MonoBehaviour
 
     private static bool Active => Plugin.Enabled.Value && Plugin.ShowMovesToGuests.Value;
 
-    internal static void Strike(VailActor kelvin, string style, MoveTable.Strike strike, VailActor target, bool mirrored = false)
+    internal static void Strike(VailActor kelvin, string style, MoveTable.Strike strike, VailActor target = null, bool mirrored = false)
     {
         if (!Hosting() || strike == null) return;
         ulong id = SendId(kelvin);

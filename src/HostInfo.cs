@@ -16,6 +16,12 @@ internal static class HostInfo
     /// </summary>
     private static string _written;
 
+    /// <summary>
+    /// The lobby key the host's advert stands under; a guest's own version stands under the same
+    /// key in its member data.
+    /// </summary>
+    internal const string Key = Logic.HostAdvert.Key;
+
     internal static void Advertise()
     {
         try

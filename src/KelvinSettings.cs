@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BelneTro.SotfCommon;
 using BepInEx.Configuration;
 using Sons.Ai.Vail;
 using KelvinFights.Logic;

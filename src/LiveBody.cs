@@ -384,7 +384,7 @@ internal static class LiveBody
         }
 
         // A high blow throws his chest and head back, a low one his belly bows (`Reactions`).
-        float tilt = Reactions.Tilt(low ? BlowKind.Low : BlowKind.SideGuard, 1f);
+        float tilt = Reactions.Tilt(low ? BlowKind.Low : BlowKind.Horizontal, 1f);
         if (On(l, LiveLayer.Flinch, Plugin.LiveFlinch))
         {
             float s = Strength(l, LiveLayer.Flinch, Plugin.LiveFlinchIntensity.Value);

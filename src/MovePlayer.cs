@@ -525,6 +525,20 @@ namespace KelvinFights {
             return false;
         }
 
+        /// <summary>
+        /// Where his look may go, from what he plays: nothing playing leaves it free, a defence
+        /// gives the blocking look, a move at a target the striking look. Reactions, lying down
+        /// and moves with no target (demos, a guest's gestures) pose him whole, with no look.
+        /// </summary>
+        internal static LookState LookOf(VailActor kelvin) {
+            foreach (var p in Now)
+                if (p.Kelvin != null && p.Kelvin.Pointer == kelvin.Pointer)
+                    return p.Reaction || p.Down ? LookState.Off
+                        : Defending(kelvin) ? LookState.Blocking
+                        : p.Target != null ? LookState.Striking : LookState.Off;
+            return LookState.Free;
+        }
+
         static (Transform, Transform, Transform) Chain(Playing p, float t) {
             string limb;
             // Clip moves name their limb in the strike, with the right hand as default. Bank moves
@@ -873,7 +887,7 @@ namespace KelvinFights {
             return GettingUp(enemy, group);
         }
 
-        internal static bool GettingUp(VailActor enemy, Group group = null) {
+        internal static bool GettingUp(VailActor enemy, Sons.Ai.Vail.Group group = null) {
             if (enemy == null) return false;
             if (group is null) group = enemy.GetActiveGroup();
             var name = (group?._name ?? "").Trim();
@@ -1200,6 +1214,15 @@ namespace KelvinFights {
                 if (p.EvadeT > 0f && p.Target != null && p.Target.Pointer == enemy.Pointer && p.Clock < p.EvadeT) p.BlowAt = Time.time;
         }
 
+        /// <summary>
+        /// The enemy's blade is off: every defence against it stops waiting for the blow, so its
+        /// clock runs at the game's pace again, and the blow counts as passed.
+        /// </summary>
+        internal static void EndHolds(VailActor enemy) {
+            foreach (var p in Now)
+                if (p.EvadeT > 0f && p.Target != null && p.Target.Pointer == enemy.Pointer) { p.BlowAt = -1f; p.BlowPassed = true; }
+        }
+
         internal static bool DefencePassed(VailActor kelvin) {
             foreach (var p in Now)
                 if (p.Kelvin != null && p.Kelvin.Pointer == kelvin.Pointer)
@@ -1373,6 +1396,18 @@ namespace KelvinFights {
             foreach (var p in Now)
                 if (p.Kelvin != null && p.Kelvin.Pointer == kelvin.Pointer && (p.Reaction || p.Down)) return true;
             return false;
+        }
+
+        /// <summary>
+        /// The name of the move he plays now, or null when none plays: each caller says nothing
+        /// in its own words. PlayingName is the same with "none".
+        /// </summary>
+        internal static string NowName(VailActor kelvin) {
+            foreach (var p in Now)
+                if (p.Kelvin != null && p.Kelvin.Pointer == kelvin.Pointer)
+                    return p.Strike?.Name ?? (p.Moves == null || p.Moves.Count <= 0
+                        ? p.CannibalClip?.name ?? p.Clip?.name ?? "?" : p.Moves[0].Id);
+            return null;
         }
 
         internal static string PlayingName(VailActor kelvin) {
@@ -1774,6 +1809,32 @@ namespace KelvinFights {
             Out[p.MeleeKey] = p;
         }
 
+        /// <summary>
+        /// Closes the blow's hitbox, the reverse of its opening in Blows and SetStrikeDamage:
+        /// switched off, put back on its home parent at its home pose, the weapon's own damage
+        /// restored and its Out entry dropped. Safe to call when no hitbox is open.
+        /// </summary>
+        static void EndHit(Playing p) {
+            p.HitOffAt = -1f;
+            if (p.Melee != null) p.Melee._damage = p.MeleeDamage;
+            if (p.MeleeKey != 0) Out.Remove(p.MeleeKey);
+            p.Melee = null;
+            p.MeleeKey = 0;
+            if (p.Hitbox == null) return;
+            if (p.Kelvin != null) p.Kelvin.SetMeleeWeaponEnabled(p.HitboxId, false, 0);
+            p.Hitbox.SetParent(p.HitboxParent, false);
+            p.Hitbox.localPosition = p.HitboxLocalPosition;
+            p.Hitbox.localRotation = p.HitboxLocalRotation;
+            p.Hitbox = null;
+            if (ModLog.Full && p.Kelvin != null && p.Target != null)
+                ModLog.Trace($"{ActionLog.Who(p.Kelvin)}'s blow {p.NextHit} of {p.Strike?.Name ?? "a move"} " + (p.Landed
+                    ? $"landed on {ActionLog.Who(p.Target)}{(p.Impact != null ? ": " + p.Impact : "")}"
+                    : p.Touched ? $"reached {ActionLog.Who(p.Target)} but touched nothing of it" : $"fell short of {ActionLog.Who(p.Target)} (reach {p.Reach:0.00} m)")
+                    + (p.Strayed ? "; another body in its way was spared" : ""));
+            // The impact text belongs to this blow only.
+            p.Impact = null;
+        }
+
         static bool BareImpact(MeleeImpactData data, out Playing blow) {
             foreach (var p in Out.Values)
                 if (p.ImpactData == data.Pointer && !Situations.MayDismember(p.Strike?.From)) { blow = p; return true; }
@@ -1868,6 +1929,41 @@ namespace KelvinFights {
         [HarmonyPatch(typeof(Sons.Gameplay.MeleeWeapon), "OnTriggerEnter")]
         internal static class OnlyItsEnemy {
             private static readonly HashSet<string> Seen = new HashSet<string>();
+
+            /// <summary>
+            /// A hitbox a playing move opened lets the game's trigger through only onto the move's
+            /// target, once per blow, and marks the blow landed. Players go through only with
+            /// FriendlyFire on; his own and any other body are refused; the world is left to the
+            /// game. __0 is the collider entered, taken by position.
+            /// </summary>
+            static bool Prefix(Sons.Gameplay.MeleeWeapon __instance, Collider __0) {
+                if (Out.Count == 0 || __0 == null || !Out.TryGetValue(__instance.Pointer, out var p) || p.Target == null || p.Kelvin == null) return true;
+                var owner = FightDriver.BodyOwner(__0);
+                if (owner == p.Target.GetInstanceID()) {
+                    // Its other colliders are refused once the blow has landed, so one blow
+                    // hurts once.
+                    if (p.Landed) return false;
+                    p.Landed = true;
+                    if (!Situations.MayDismember(p.Strike?.From)) BareHitAt[p.Target.Pointer] = Time.time;
+                    MoveSounds.Impact(p.Target, p.Kelvin);
+                    GuestView.Impact(p.Kelvin, p.Target);
+                    return true;
+                }
+                if (owner == p.Kelvin.GetInstanceID()) return false;
+                var what = IsPlayer(__0) ? Touched.Player : owner != 0 ? Touched.Enemy : Touched.Object;
+                var lets = Situations.LetsImpact(what, Plugin.FriendlyFire.Value);
+                // Said once per blow for a player, once per body name for others.
+                if (what == Touched.Player && !p.PlayerSaid) {
+                    p.PlayerSaid = true;
+                    ModLog.Trace($"{ActionLog.Who(p.Kelvin)}'s blow {(lets ? "hits" : "passes through")} {PlayerName(__0)} (FriendlyFire {(lets ? "on" : "off")})");
+                }
+                if (what == Touched.Enemy) {
+                    p.Strayed = true;
+                    if (Seen.Add(__0.transform.root.name))
+                        ModLog.Trace($"{ActionLog.Who(p.Kelvin)}'s blow passes through '{__0.transform.root.name}', not the enemy it was aimed at (logged once per body)");
+                }
+                return lets;
+            }
         }
     }
 }

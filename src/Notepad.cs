@@ -80,7 +80,7 @@ internal static class Notepad
             if (subOrderType < 0 || subOrderType >= Styles.All.Length)
                 return;
             Confirm(__instance._actor, subOrderType);
-            Kelvins.ShowDemo(__instance._actor, Styles.All[subOrderType], manual: false);
+            Kelvins.ShowDemo(__instance._actor, Styles.All[subOrderType], withGesture: false);
         }
     }
 }

@@ -6,7 +6,6 @@ using Sons.Gameplay.GrabBag;
 
 namespace KelvinFights;
 
-[BepInPlugin("galteno.sotf.kelvinfights", "KelvinFights", "3.16.0")]
 public partial class Plugin : BasePlugin
 {
     /// <summary>

@@ -89,7 +89,7 @@ namespace KelvinFights.Logic
 
         // The same in every reading: local positions and rotations, then the position and turn at
         // the middle of each bone, so `Prepare` never has to place a bone again to compare.
-        public static readonly (string from, string to, string axis)[] Straight =
+        public static readonly (string bone, string child, string dir)[] Straight =
         {
             ("LeftUpperArm", "LeftLowerArm", "side"), ("LeftLowerArm", "LeftHand", "side"),
             ("RightUpperArm", "RightLowerArm", "side"), ("RightLowerArm", "RightHand", "side"),

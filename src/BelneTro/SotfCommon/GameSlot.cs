@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using BepInEx.Logging;
 using HarmonyLib;
 using Sons.Save;
 
