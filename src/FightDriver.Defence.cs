@@ -54,7 +54,7 @@ namespace KelvinFights
                 if (GuardsAttack(kelvin, enemy, now)) continue;
                 var style = FightStyle(kelvin, f);
                 // A blow that fell at or after the planned time is gone; the next one is planned anew.
-                if ((f.PlanDefence == null || NextBlowOf(enemy, f.PlanAt)) && !PlanAnswer(kelvin, f, style, enemy, since, group, now)) continue;
+                if ((f.PlanDefence == null || NextBlowOf(enemy, f.PlanAt)) && !MakePlan(kelvin, f, style, enemy, since, group, now)) continue;
 
                 var evade = MovePlayer.EvadeTime(f.PlanDefence, MovePlayer.Duration(f.PlanDefence));
                 // Once the enemy's own swing can be read, it times the answer instead of EnemyWindups.
@@ -76,7 +76,7 @@ namespace KelvinFights
 
                 // The game's hit reaction keeps him from answering for HitDefendAfterSeconds after a blow;
                 // any other hold (down) keeps him from it altogether.
-                if (now - f.HitAt < Plugin.HitDefendAfterSeconds.Value || (f.Held && !f.HitHeld)) continue;
+                if ((f.HitAt > 0f && now - f.HitAt < Plugin.HitDefendAfterSeconds.Value) || (f.Held && !f.HitHeld)) continue;
                 // A move of his own plays on, unless it is a defence whose blow has passed.
                 if (MovePlayer.IsPlaying(kelvin, false) && !MovePlayer.DefencePassed(kelvin)) continue;
                 if (now < f.NextDefendAt) continue;
@@ -85,7 +85,7 @@ namespace KelvinFights
                 if (f.PlanOnSwing && !GesturePilot.CanMeet(evade, until, Plugin.DefendLeadSeconds.Value,
                         MovePlayer.Duration(f.PlanDefence) - evade, 0f, Plugin.Warp)) continue;
                 // A lost roll waits out DefendEverySeconds like a defence, so it is not drawn again every frame.
-                if (UnityEngine.Random.value >= Situations.DefendChance(Plugin.PerfectDodges.Value, Plugin.DefendChance.Value * DefenceLevel(kelvin)))
+                if (!Exchange.Succeeds(Situations.DefendChance(Plugin.PerfectDodges.Value, Plugin.DefendChance.Value * DefenceLevel(kelvin)), UnityEngine.Random.value))
                 {
                     f.NextDefendAt = now + Plugin.DefendEverySeconds.Value;
                     continue;
@@ -107,7 +107,7 @@ namespace KelvinFights
         /// nor is anything while his guard is spent. Timed first by the attack's EnemyWindups. False when his
         /// style has no defence for it.
         /// </summary>
-        static bool PlanAnswer(VailActor kelvin, Fighter f, string style, VailActor enemy, float since, string group, float now)
+        static bool MakePlan(VailActor kelvin, Fighter f, string style, VailActor enemy, float since, string group, float now)
         {
             GuardNow(f, now);
             var kind = Blows.Of(EnemyClip(enemy));
@@ -126,21 +126,29 @@ namespace KelvinFights
                 _ => Plugin.Strikes.PickDefence(style, f.LastUsed, MovePlayer.Playable, StrikeEffect.Block),
             };
             if (defence == null) return false;
-            var windup = Blows.Windup(Plugin.EnemyWindups, group, Blows.Windup(Plugin.EnemyWindups, "Other", 0f));
             f.PlanFrom = enemy.Pointer;
             f.PlanDefence = defence;
             f.PlanAnswer = answer;
             f.PlanKind = kind;
             f.PlanLimb = LimbNow(enemy);
             f.PlanOnSwing = false;
-            // A blow of this attack already fallen starts the wait for its next one.
-            f.PlanAt = Blows.PlanStart(since, LastBlowAt.TryGetValue(enemy.Pointer, out var last) ? last : since,
-                windup, MovePlayer.EvadeTime(defence, MovePlayer.Duration(defence)));
+            f.PlanAt = PlannedAt(enemy, since, group, defence);
             f.PlanEnemyPos = enemy.transform.position;
             f.PlanEnemyAt = now;
             f.PlanClosing = 0f;
             if (ModLog.Full) ModLog.Trace($"{ActionLog.Who(kelvin)} reads {ActionLog.Who(enemy)}'s {group} ({kind} blow{(heavy ? ", too heavy to parry" : "")}): {answer} with {defence.Name}, from {f.PlanAt - now:0.00} s");
             return true;
+        }
+
+        /// <summary>
+        /// When a defence must start to meet the attack's next blow by EnemyWindups: its windup after the
+        /// attack's start, or after its last blow when one has fallen, less the defence's time to its evasive pose.
+        /// </summary>
+        static float PlannedAt(VailActor enemy, float since, string group, MoveTable.Strike defence)
+        {
+            var windup = Blows.Windup(Plugin.EnemyWindups, group, Blows.Windup(Plugin.EnemyWindups, "Other", 0f));
+            return Blows.PlanStart(since, LastBlowAt.TryGetValue(enemy.Pointer, out var last) ? last : since,
+                windup, MovePlayer.EvadeTime(defence, MovePlayer.Duration(defence)));
         }
 
         /// <summary>Whether a guard he raised for the enemy's attack now watched still holds.</summary>
@@ -214,6 +222,23 @@ namespace KelvinFights
             }
         }
 
+        /// <summary>
+        /// Whether his counter on the enemy goes now: an opening on it marked less than OpeningSeconds ago,
+        /// and nothing left to wait for (his defence still playing, its blade on, more of its combo to come).
+        /// An opening that has passed is dropped.
+        /// </summary>
+        static bool CounterDue(Fighter f, VailActor enemy, float now)
+        {
+            if (!f.CounterPending || enemy == null || f.OpeningFrom != enemy.Pointer) return false;
+            if (!Exchange.InOpening(now, f.OpeningAt, Plugin.OpeningSeconds.Value))
+            {
+                f.CounterPending = false;
+                if (ModLog.Full && f.Kelvin != null) ModLog.Trace($"{ActionLog.Who(f.Kelvin)}'s opening on {ActionLog.Who(enemy)} passes without a counter (OpeningSeconds {Plugin.OpeningSeconds.Value:0.0})");
+                return false;
+            }
+            return f.Kelvin != null && !Exchange.CounterWaits(MovePlayer.Defending(f.Kelvin), BlowOn(enemy, now), AttackSeconds(enemy, now), LastBlowAfter(enemy));
+        }
+
         // ===== Blows that reach him =====
 
         /// <summary>
@@ -247,7 +272,7 @@ namespace KelvinFights
             if (!Fighters.TryGetValue(kelvin.Pointer, out var f) || f.Enemy == null || !EngagedNow.Contains(kelvin.Pointer)) return;
             var enemy = f.Enemy;
             // Only an attack still watched, with more of its blows to come, leaves something to step back from.
-            if (!Attacks.ContainsKey(enemy.Pointer) || (!MoreBlowsComing(enemy) && AttackSeconds(enemy, now) >= LastBlowAfter(enemy))) return;
+            if (!Attacks.TryGetValue(enemy.Pointer, out var attack) || (!MoreBlowsComing(enemy) && AttackSeconds(enemy, now) >= LastBlowAfter(enemy))) return;
             var back = PickCovering(kelvin, enemy, FightStyle(kelvin, f), f, StepBackWay);
             if (back == null) return;
             f.PlanFrom = enemy.Pointer;
@@ -256,8 +281,8 @@ namespace KelvinFights
             f.PlanKind = Blows.Of(EnemyClip(enemy));
             f.PlanLimb = LimbNow(enemy);
             f.PlanOnSwing = false;
-            // Due at once; OnEnemyAttack holds it until the hit reaction lets him go, or times it on the swing.
-            f.PlanAt = now;
+            // Timed for the combo's next blow; OnEnemyAttack holds it until the hit reaction lets him go.
+            f.PlanAt = PlannedAt(enemy, attack.Hit, attack.Group, back);
             f.PlanEnemyPos = enemy.transform.position;
             f.PlanEnemyAt = now;
             f.PlanClosing = 0f;

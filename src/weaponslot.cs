@@ -1287,8 +1287,46 @@ internal static class WeaponSlot
         }
     }
 
+    /// <summary>
+    /// While giving to Kelvin, the pages he can be given weapons from are added to the game's own:
+    /// on them what he cannot fight with is greyed out and its places hidden, and the weapon places
+    /// are shown with WeaponPlaces on.
+    /// </summary>
     [HarmonyPatch(typeof(GiveItemsController), "GetValidGrabBagCategories")]
     static class BagPages
     {
+        static void Postfix(GiveItemsController __instance, Il2CppSystem.Collections.Generic.List<GrabBagCategory> __result)
+        {
+            if (!_givingToKelvin || __result == null || !Plugin.Enabled.Value || Plugin.HiddenForGuest)
+            {
+                return;
+            }
+
+            _bag = __instance._grabBagController;
+            // The game's own pages are taken before any is added: only items off them are greyed
+            // out.
+            var own = new HashSet<GrabBagCategory>();
+
+            for (int i = 0; i < __result.Count; i++)
+            {
+                own.Add(__result[i]);
+            }
+
+            _pages = Pages().ToList();
+
+            foreach (GrabBagCategory page in _pages)
+            {
+                if (!own.Contains(page))
+                {
+                    __result.Add(page);
+                }
+            }
+
+            GreyIds(own);
+            // Shown before the game's places are hidden, because hiding the weapon places shows
+            // those again.
+            BagPlaces.Show(_bag, Plugin.WeaponPlaces.Value);
+            BagPlaces.Hide(_hide);
+        }
     }
 }

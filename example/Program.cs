@@ -1,0 +1,171 @@
+// The host's part, and no more: loads KelvinFights as BepInEx does (paths under a folder, the .cfg in its config
+// folder, a console log, new Plugin(), Load()), then plays the stand-in game: its world, its frame loop, and a
+// player's actions read from a script file.
+//
+//   dotnet run --project example -- <folder> <script>
+//
+// Script commands, one a line (# starts a comment); names of actors are the ones "spawn" gives or prints:
+//   spawn player|kelvin|cannibal|creepy X Z [name]   put the player or an actor into the world
+//   set Section.Key value                            change a setting, as the user does in the .cfg
+//   additem Item [count]                             put an item into the player's inventory
+//   notepad [kelvin]                                 open Kelvin's notepad (prints its pages)
+//   pick PAGE LINE [kelvin]                          pick a line of the notepad
+//   bag [kelvin]                                     open the give bag for Kelvin (prints its pages)
+//   give Item [kelvin]                               give Kelvin the item through the bag
+//   takeback Item [kelvin]                           ask Kelvin for the item back
+//   save SLOT / load SLOT                            save the world to / load it from a slot
+//   run SECONDS                                      let the game run
+//   print                                            what a person would see: actors, health, moves, items
+using System.Globalization;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Unity.IL2CPP;
+using KelvinFights;
+using Sons.Ai.Vail;
+using Sons.Gui;
+using Sons.Inventory;
+using Sons.Items.Core;
+using Sons.Save;
+using UnityEngine;
+
+namespace Example;
+
+/// <summary>Runs the stand-in game with KelvinFights loaded, from a script.</summary>
+public static class Program
+{
+    /// <summary>The engine's frame time.</summary>
+    const float FrameSeconds = 1f / 60f;
+
+    static readonly Dictionary<string, VailActor> Actors = new(StringComparer.OrdinalIgnoreCase);
+    static string _folder;
+
+    public static int Main(string[] args)
+    {
+        if (args.Length < 2)
+        {
+            Console.Error.WriteLine("usage: Example <folder> <script>");
+            return 2;
+        }
+        _folder = Path.GetFullPath(args[0]);
+        BasePlugin plugin = LoadPlugin(_folder);
+        StartGame();
+        foreach (string raw in File.ReadAllLines(args[1]))
+        {
+            string line = raw.Split('#')[0].Trim();
+            if (line.Length == 0) continue;
+            Console.WriteLine("> " + line);
+            try { Do(plugin, line.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
+            catch (Exception e) { Console.WriteLine($"! {e.Message}"); }
+        }
+        foreach (Exception e in EngineLoop.Errors) Console.WriteLine($"! engine: {e}");
+        return EngineLoop.Errors.Count == 0 ? 0 : 1;
+    }
+
+    /// <summary>BepInEx's part: its folders under <paramref name="folder"/>, then every [BepInPlugin] type of the
+    /// plug-in's assembly created and loaded.</summary>
+    public static BasePlugin LoadPlugin(string folder)
+    {
+        Paths.SetRoot(Path.Combine(folder, "BepInEx"));
+        Directory.CreateDirectory(Paths.ConfigPath);
+        Type type = typeof(KelvinFights.Plugin).Assembly.GetTypes()
+            .Single(t => t.GetCustomAttribute<BepInPlugin>() != null && typeof(BasePlugin).IsAssignableFrom(t));
+        var plugin = (BasePlugin)Activator.CreateInstance(type);
+        plugin.Load();
+        return plugin;
+    }
+
+    /// <summary>The game's part before a world: its item database, HUD, NPC items and give bag.</summary>
+    public static void StartGame()
+    {
+        var game = new GameObject("Game");
+        game.AddComponent<ItemDatabaseManager>();
+        game.AddComponent<HudGui>();
+        game.AddComponent<NpcItemManager>();
+        game.AddComponent<GiveItemsController>();
+    }
+
+    static void Do(BasePlugin plugin, string[] w)
+    {
+        switch (w[0].ToLowerInvariant())
+        {
+            case "spawn": Spawn(w); break;
+            case "set":
+                int dot = w[1].IndexOf('.');
+                var entry = plugin.Config[w[1][..dot], w[1][(dot + 1)..]];
+                entry.SetSerializedValue(string.Join(" ", w.Skip(2)));
+                Console.WriteLine($"  {w[1]} = {entry.GetSerializedValue()}");
+                break;
+            case "additem":
+                LocalPlayerInventory().AddItem(Item(w[1]).Id, w.Length > 2 ? int.Parse(w[2]) : 1, true, false, null);
+                break;
+            case "notepad": Robby(w, 1).OpenTactipad(); break;
+            case "pick": Robby(w, 3).PickOnTactipad(int.Parse(w[1]), int.Parse(w[2])); break;
+            case "bag": Trigger(w, 1).BeginInteraction(); break;
+            case "give":
+                ItemData item = Item(w[1]);
+                Trigger(w, 2).BeginInteraction();
+                GiveItemsController._instance._grabBagController.Give(LocalPlayerInventory().GetInstance(item.Id));
+                GiveItemsController._instance._grabBagController.Close();
+                break;
+            case "takeback": Trigger(w, 2).RequestItemBack(Item(w[1]).Id); break;
+            case "save": SaveGameManager.Save(SlotDir(w[1]), "slot " + w[1], false); break;
+            case "load": SaveGameManager.Load(SlotDir(w[1]), SaveGameType.SinglePlayer); break;
+            case "run":
+                int frames = (int)Math.Round(float.Parse(w[1], CultureInfo.InvariantCulture) / FrameSeconds);
+                for (int i = 0; i < frames; i++) EngineLoop.Step(FrameSeconds);
+                break;
+            case "print": Print(); break;
+            default: throw new ArgumentException($"unknown command '{w[0]}'");
+        }
+    }
+
+    static void Spawn(string[] w)
+    {
+        var at = new Vector3(float.Parse(w[2], CultureInfo.InvariantCulture), 0f, float.Parse(w[3], CultureInfo.InvariantCulture));
+        string kind = w[1].ToLowerInvariant();
+        if (kind == "player")
+        {
+            VailWorld.SpawnPlayer(at);
+            return;
+        }
+        VailActorTypeId type = kind == "kelvin" ? VailActorTypeId.Robby : Enum.Parse<VailActorTypeId>(w[1], true);
+        string name = w.Length > 4 ? w[4] : (kind == "kelvin" ? "Kelvin" : w[1]) + (Actors.Count + 1);
+        VailActor actor = VailWorld.Spawn(type, at, name);
+        // The give interaction sits on Kelvin, as in the game.
+        if (type == VailActorTypeId.Robby) actor.gameObject.AddComponent<ReceiveItemsInteractionTrigger>();
+        Actors[name] = actor;
+        Console.WriteLine($"  {name} ({type}) at {at.x:0.#} {at.z:0.#}");
+    }
+
+    static VailActor Kelvin(string[] w, int at) =>
+        w.Length > at ? Actors[w[at]] : Actors.Values.First(a => a.TypeId == VailActorTypeId.Robby);
+
+    static Robby Robby(string[] w, int at) => Kelvin(w, at).GetComponent<Robby>();
+
+    static ReceiveItemsInteractionTrigger Trigger(string[] w, int at) => Kelvin(w, at).GetComponent<ReceiveItemsInteractionTrigger>();
+
+    static PlayerInventory LocalPlayerInventory() => TheForest.Utils.LocalPlayer.Inventory;
+
+    static ItemData Item(string name) =>
+        ItemDatabaseManager.Items.ToArray().First(i => i.Name.Replace(" ", "").Equals(name, StringComparison.OrdinalIgnoreCase));
+
+    static string SlotDir(string slot) => Path.Combine(_folder, "saves", slot);
+
+    /// <summary>What a person would see: each actor's place, health, what he plays and holds.</summary>
+    static void Print()
+    {
+        Console.WriteLine($"  time {Time.time:0.0} s");
+        foreach (var (name, actor) in Actors)
+        {
+            Vector3 p = actor.transform.position;
+            string state = actor.IsDead() ? "dead" : actor.IsDying() ? "dying" : "alive";
+            string line = $"  {name}: at {p.x:0.0} {p.z:0.0}, health {actor.GetHealth():0.#} ({state}), doing '{actor.GetActiveGroup()?._name}'";
+            if (actor.TypeId == VailActorTypeId.Robby)
+            {
+                int held = WeaponSlot.HeldItem(actor);
+                line += $", style {Kelvins.StyleOf(actor)}, move {MovePlayer.PlayingName(actor)}, holds {(held > 0 ? ItemDatabaseManager.ItemById(held)?.Name : "nothing")}";
+            }
+            Console.WriteLine(line);
+        }
+    }
+}
