@@ -74,9 +74,12 @@ public static class Program
         return plugin;
     }
 
-    /// <summary>The game's part before a world: its item database, HUD, NPC items and give bag.</summary>
+    /// <summary>The game's part before a world: the ground, its item database, HUD, NPC items and give bag.</summary>
     public static void StartGame()
     {
+        var ground = new GameObject("Terrain").AddComponent<BoxCollider>();
+        ground.size = new Vector3(400f, 1f, 400f);
+        ground.center = new Vector3(0f, -0.5f, 0f);
         var game = new GameObject("Game");
         game.AddComponent<ItemDatabaseManager>();
         game.AddComponent<HudGui>();

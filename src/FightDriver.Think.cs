@@ -315,12 +315,14 @@ public partial class FightDriver : MonoBehaviour
     /// </summary>
     static void Answers(VailActor kelvin, string style, Fighter f, VailActor enemy, Situation sit, float now)
     {
-        // A strike of his already under way is not cut for another.
-        bool striking = f.Doing != null && Attacking(f);
+        // A strike of his already under way is not cut for another, nor an answer that nothing
+        // cuts short (a hurt back-off, a counter) before its end.
+        bool busy = f.Doing != null
+            && (Attacking(f) || CannibalChoice.InterruptFrom(f.Doing, now - f.DoingSince) > Tier.VeryHigh);
         if (f.Revenge)
         {
             f.Revenge = false;
-            if (!striking)
+            if (!busy)
             {
                 EndDoing(f, now, true);
                 Start(kelvin, style, f, enemy, CannibalChoice.Revenge, sit, now);
@@ -328,9 +330,9 @@ public partial class FightDriver : MonoBehaviour
             }
         }
 
-        // His counter goes once the opening is due (CounterDue), not while he strikes nor into
+        // His counter goes once the opening is due (CounterDue), not while he is busy nor into
         // the enemy's own block or dodge; it keeps until the opening passes.
-        if (!striking && CounterDue(f, enemy, now) && !EnemyGuarding(enemy))
+        if (!busy && CounterDue(f, enemy, now) && !EnemyGuarding(enemy))
         {
             f.CounterPending = false;
             bool free = !f.CoolUntil.TryGetValue(CannibalChoice.Counter.Group.Name, out float cool) || now >= cool;
@@ -342,7 +344,7 @@ public partial class FightDriver : MonoBehaviour
             }
         }
 
-        if (Plugin.PunishStunned.Value && !striking && Stunned(enemy, false, out string why))
+        if (Plugin.PunishStunned.Value && !busy && Stunned(enemy, false, out string why))
         {
             EndDoing(f, now, true);
             if (ModLog.Full) ModLog.Trace($"{ActionLog.Who(kelvin)} punishes {ActionLog.Who(enemy)}, stunned ({why}, aimed at {AimedName(enemy)})");

@@ -83,4 +83,32 @@ internal static class Notepad
             Kelvins.ShowDemo(__instance._actor, Styles.All[subOrderType], withGesture: false);
         }
     }
+
+    /// <summary>
+    /// An order carried out on the host, the host's own or a guest's: a fight pick (already the
+    /// style's index) is stored, the hand-back returns his weapon to whoever asked, and any other
+    /// order pauses his fight. Under HostOnly a guest's fight pick and hand-back are refused.
+    /// </summary>
+    [HarmonyPatch(typeof(Robby), nameof(Robby.ServerReceiveOrder))]
+    private static class HostTakesOrder
+    {
+        private static void Postfix(Robby __instance, Robby.OrderType orderType, int subOrderType, UnityEngine.Transform asker, bool fromGuest)
+        {
+            VailActor kelvin = __instance._actor;
+            if (kelvin == null || !Plugin.Enabled.Value)
+                return;
+            bool mine = orderType == (Robby.OrderType)FightOrder || orderType == (Robby.OrderType)HandBackOrder;
+            if (mine && fromGuest && Plugin.HostOnly)
+            {
+                Plugin.Logger.LogInfo($"Multiplayer: a guest's order {(int)orderType} for {kelvin.name} refused (WhoCanChange = HostOnly)");
+                return;
+            }
+            if (orderType == (Robby.OrderType)HandBackOrder)
+                WeaponSlot.HandBack(kelvin, asker);
+            else if (orderType != (Robby.OrderType)FightOrder)
+                FightDriver.OrderGiven(kelvin);
+            else if (subOrderType >= 0 && subOrderType < Styles.All.Length)
+                Kelvins.SetStyle(kelvin, Styles.All[subOrderType]);
+        }
+    }
 }

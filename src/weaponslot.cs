@@ -1303,6 +1303,10 @@ internal static class WeaponSlot
             }
 
             _bag = __instance._grabBagController;
+            // The weapon places come first: made before the pages are chosen, so a page holding
+            // only them is chosen too, and shown or hidden before the game's places are hidden,
+            // since hiding them shows the game's hidden places again.
+            BagPlaces.Show(_bag, Plugin.WeaponPlaces.Value);
             // The game's own pages are taken before any is added: only items off them are greyed
             // out.
             var own = new HashSet<GrabBagCategory>();
@@ -1323,9 +1327,6 @@ internal static class WeaponSlot
             }
 
             GreyIds(own);
-            // Shown before the game's places are hidden, because hiding the weapon places shows
-            // those again.
-            BagPlaces.Show(_bag, Plugin.WeaponPlaces.Value);
             BagPlaces.Hide(_hide);
         }
     }

@@ -8,9 +8,8 @@
 //                                                   sets LocalPlayer.Transform and LocalPlayer.Inventory.
 //   VailWorld.Spawn(VailActorTypeId type, Vector3 at, string name = null)
 //                                                -> the actor: a GameObject with an Animator (its states' hit and guard
-//                                                   windows on it), the human skeleton (VailWorld.Skeleton: "Hips",
-//                                                   "Hips/Spine/Spine1/Spine2/RightShoulder/RightArm/RightForeArm/RightHand"
-//                                                   …, mapped on the Animator), a body capsule, a melee hitbox
+//                                                   windows on it), the skeleton (Skeleton.Build: Kelvin's or a
+//                                                   cannibal's, mapped on the Animator), a body capsule, a melee hitbox
 //                                                   "RightHand" on the right hand (trigger SphereCollider + MeleeWeapon,
 //                                                   off), a network entity, the VailActor with its kind, id and health,
 //                                                   and for Robby the Robby component, attached at once (Robby.Attached).
@@ -29,33 +28,6 @@ namespace Sons.Ai.Vail
     {
         /// <summary>The layer the player's body is on.</summary>
         public const int PlayerLayer = 8;
-
-        /// <summary>The human skeleton every actor gets: path under the actor (parent first), offset from the parent, and the human bone it is.</summary>
-        public static readonly (string Path, Vector3 Local, HumanBodyBones Human)[] Skeleton =
-        {
-            ("Hips", new Vector3(0f, 1f, 0f), HumanBodyBones.Hips),
-            ("Hips/Spine", new Vector3(0f, 0.1f, 0f), HumanBodyBones.Spine),
-            ("Hips/Spine/Spine1", new Vector3(0f, 0.15f, 0f), HumanBodyBones.Chest),
-            ("Hips/Spine/Spine1/Spine2", new Vector3(0f, 0.15f, 0f), HumanBodyBones.UpperChest),
-            ("Hips/Spine/Spine1/Spine2/Neck", new Vector3(0f, 0.15f, 0f), HumanBodyBones.Neck),
-            ("Hips/Spine/Spine1/Spine2/Neck/Head", new Vector3(0f, 0.1f, 0f), HumanBodyBones.Head),
-            ("Hips/Spine/Spine1/Spine2/LeftShoulder", new Vector3(-0.08f, 0.1f, 0f), HumanBodyBones.LeftShoulder),
-            ("Hips/Spine/Spine1/Spine2/LeftShoulder/LeftArm", new Vector3(-0.12f, 0f, 0f), HumanBodyBones.LeftUpperArm),
-            ("Hips/Spine/Spine1/Spine2/LeftShoulder/LeftArm/LeftForeArm", new Vector3(-0.05f, -0.1f, 0.28f), HumanBodyBones.LeftLowerArm),
-            ("Hips/Spine/Spine1/Spine2/LeftShoulder/LeftArm/LeftForeArm/LeftHand", new Vector3(0f, 0f, 0.25f), HumanBodyBones.LeftHand),
-            ("Hips/Spine/Spine1/Spine2/RightShoulder", new Vector3(0.08f, 0.1f, 0f), HumanBodyBones.RightShoulder),
-            ("Hips/Spine/Spine1/Spine2/RightShoulder/RightArm", new Vector3(0.12f, 0f, 0f), HumanBodyBones.RightUpperArm),
-            ("Hips/Spine/Spine1/Spine2/RightShoulder/RightArm/RightForeArm", new Vector3(0.05f, -0.1f, 0.28f), HumanBodyBones.RightLowerArm),
-            ("Hips/Spine/Spine1/Spine2/RightShoulder/RightArm/RightForeArm/RightHand", new Vector3(0f, 0f, 0.25f), HumanBodyBones.RightHand),
-            ("Hips/LeftUpLeg", new Vector3(-0.1f, -0.05f, 0f), HumanBodyBones.LeftUpperLeg),
-            ("Hips/LeftUpLeg/LeftLeg", new Vector3(0f, -0.45f, 0f), HumanBodyBones.LeftLowerLeg),
-            ("Hips/LeftUpLeg/LeftLeg/LeftFoot", new Vector3(0f, -0.45f, 0f), HumanBodyBones.LeftFoot),
-            ("Hips/LeftUpLeg/LeftLeg/LeftFoot/LeftToeBase", new Vector3(0f, -0.05f, 0.15f), HumanBodyBones.LeftToes),
-            ("Hips/RightUpLeg", new Vector3(0.1f, -0.05f, 0f), HumanBodyBones.RightUpperLeg),
-            ("Hips/RightUpLeg/RightLeg", new Vector3(0f, -0.45f, 0f), HumanBodyBones.RightLowerLeg),
-            ("Hips/RightUpLeg/RightLeg/RightFoot", new Vector3(0f, -0.45f, 0f), HumanBodyBones.RightFoot),
-            ("Hips/RightUpLeg/RightLeg/RightFoot/RightToeBase", new Vector3(0f, -0.05f, 0.15f), HumanBodyBones.RightToes),
-        };
 
         /// <summary>The hitbox id of the right hand.</summary>
         public const string RightHandHitbox = "RightHand";
@@ -83,17 +55,10 @@ namespace Sons.Ai.Vail
             var root = new GameObject(name ?? (type == VailActorTypeId.Robby ? "Kelvin" : type.ToString()));
             root.transform.position = at;
             Animator animator = root.AddComponent<Animator>();
-            foreach (var (path, local, human) in Skeleton)
-            {
-                int slash = path.LastIndexOf('/');
-                var bone = new GameObject(path.Substring(slash + 1)).transform;
-                bone.SetParent(slash < 0 ? root.transform : root.transform.Find(path.Substring(0, slash)), false);
-                bone.localPosition = local;
-                animator.SetBone(human, bone);
-            }
+            Skeleton.Build(root.transform, type == VailActorTypeId.Robby);
             Body(root);
             bool kelvin = type == VailActorTypeId.Robby;
-            GameObject hitbox = Hitbox(root.transform.Find(Skeleton[13].Path), kelvin ? 0.2f : 0.45f, kelvin ? 0f : 0.4f, DamageOf(type));
+            GameObject hitbox = Hitbox(Skeleton.RightHand(root.transform, kelvin), kelvin ? 0.2f : 0.45f, kelvin ? 0f : 0.4f, DamageOf(type));
             root.AddComponent<BoltEntity>().Attach((ulong)id);
 
             VailActor actor = root.AddComponent<VailActor>();
@@ -108,7 +73,7 @@ namespace Sons.Ai.Vail
             return actor;
         }
 
-        /// <summary>A bone of an actor's skeleton by its path (as in <see cref="Skeleton"/>), or null.</summary>
+        /// <summary>A bone of an actor's skeleton by its path under the actor, or null.</summary>
         public static Transform Bone(VailActor actor, string path) => actor != null ? actor.transform.Find(path) : null;
 
         /// <summary>A standing body's collider: a capsule from the feet to the head.</summary>
