@@ -6,16 +6,25 @@
 //
 // Script commands, one a line (# starts a comment); names of actors are the ones "spawn" gives or prints:
 //   spawn player|kelvin|cannibal|creepy X Z [name]   put the player or an actor into the world
-//   set Section.Key value                            change a setting, as the user does in the .cfg
+//   set Section.Key value                            change a setting, as the user does in the .cfg ("set Kelvin 1.Key v")
 //   additem Item [count]                             put an item into the player's inventory
 //   notepad [kelvin]                                 open Kelvin's notepad (prints its pages)
 //   pick PAGE LINE [kelvin]                          pick a line of the notepad
+//   guestorder ORDER SUB [kelvin]                    a guest's notepad order reaches Kelvin on the host (fight: 64 STYLE)
 //   bag [kelvin]                                     open the give bag for Kelvin (prints its pages)
 //   give Item [kelvin]                               give Kelvin the item through the bag
 //   takeback Item [kelvin]                           ask Kelvin for the item back
+//   kill NAME                                        the actor's health runs out (he dies after his dying time)
 //   save SLOT / load SLOT                            save the world to / load it from a slot
 //   run SECONDS                                      let the game run
 //   print                                            what a person would see: actors, health, moves, items
+//   host LOBBY STEAMID                               (before spawning) be the multiplayer host: log on to Steam as
+//                                                    STEAMID and open lobby LOBBY
+//   join LOBBY STEAMID                               (before spawning) be a guest: log on as STEAMID and join lobby
+//                                                    LOBBY once its host has opened it (waits up to 60 s)
+// In a lobby, "run" keeps its frames to the clock, as the game does, so a host and a guest started at the same time
+// (two folders, one Steam folder: KF_STEAM_DIR) meet. A guest spawns the same actors in the same order as its host,
+// which gives them the same network ids.
 using System.Globalization;
 using System.Reflection;
 using BepInEx;
@@ -57,6 +66,8 @@ public static class Program
             try { Do(plugin, line.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
             catch (Exception e) { Console.WriteLine($"! {e.Message}"); }
         }
+        // Like quitting the game: out of the lobby, which closes once its last member has left.
+        Steamworks.SteamStandIn.LeaveLobby();
         foreach (Exception e in EngineLoop.Errors) Console.WriteLine($"! engine: {e}");
         return EngineLoop.Errors.Count == 0 ? 0 : 1;
     }
@@ -85,7 +96,25 @@ public static class Program
         game.AddComponent<HudGui>();
         game.AddComponent<NpcItemManager>();
         game.AddComponent<GiveItemsController>();
+        // Its sound system with the game's sound events: the ones the plug-in's sound settings name, and others.
+        foreach (string sound in GameSounds) FMODUnity.FMOD_StudioSystem.RegisterEvent(sound);
+        game.AddComponent<FMODUnity.FMOD_StudioSystem>();
     }
+
+    /// <summary>The game's sound events (FMOD paths) the stand-in sound system knows.</summary>
+    static readonly string[] GameSounds =
+    {
+        "event:/SotF Events/Mutant SFX/mutantWhooshes/whoosh_medium",
+        "event:/SotF Events/Mutant SFX/mutantWhooshes/whoosh_fast",
+        "event:/combat/weapons/club/limb_hits_flesh",
+        "event:/combat/weapons/club/arm_hits_flesh",
+        "event:/combat/weapons/rock/rock_hits_flesh",
+        "event:/combat/weapons/knife/knife_swing",
+        "event:/combat/block/block_flesh",
+        "event:/SotF Events/Mutant SFX/mutant_grunt",
+        "event:/player/footsteps/dirt",
+        "event:/ui/notepad/page_turn",
+    };
 
     static void Do(BasePlugin plugin, string[] w)
     {
@@ -93,16 +122,24 @@ public static class Program
         {
             case "spawn": Spawn(w); break;
             case "set":
-                int dot = w[1].IndexOf('.');
-                var entry = plugin.Config[w[1][..dot], w[1][(dot + 1)..]];
-                entry.SetSerializedValue(string.Join(" ", w.Skip(2)));
-                Console.WriteLine($"  {w[1]} = {entry.GetSerializedValue()}");
+                // A section's name may hold spaces ("Kelvin 1"): the setting's name runs to the first word with a dot.
+                int last = Array.FindIndex(w, 1, word => word.Contains('.'));
+                string setting = string.Join(" ", w[1..(last + 1)]);
+                int dot = setting.IndexOf('.');
+                var entry = plugin.Config[setting[..dot], setting[(dot + 1)..]];
+                entry.SetSerializedValue(string.Join(" ", w.Skip(last + 1)));
+                Console.WriteLine($"  {setting} = {entry.GetSerializedValue()}");
                 break;
             case "additem":
                 LocalPlayerInventory().AddItem(Item(w[1]).Id, w.Length > 2 ? int.Parse(w[2]) : 1, true, false, null);
                 break;
             case "notepad": Robby(w, 1).OpenTactipad(); break;
             case "pick": Robby(w, 3).PickOnTactipad(int.Parse(w[1]), int.Parse(w[2])); break;
+            case "guestorder":
+                // What a guest's order carries when it reaches the host: the order, its sub-order (a fight pick's
+                // style index), and the guest who asked.
+                Robby(w, 3).ServerReceiveOrder((Robby.OrderType)int.Parse(w[1]), int.Parse(w[2]), new GameObject("Guest").transform, true);
+                break;
             case "bag": Trigger(w, 1).BeginInteraction(); break;
             case "give":
                 ItemData item = Item(w[1]);
@@ -111,15 +148,55 @@ public static class Program
                 GiveItemsController._instance._grabBagController.Close();
                 break;
             case "takeback": Trigger(w, 2).RequestItemBack(Item(w[1]).Id); break;
+            case "kill":
+                // His health runs out: he falls, and dies once the game's dying time is over.
+                var stats = Actors[w[1]]._statsManager._statsManager.Stats;
+                for (int i = 0; i < stats.Count; i++) stats[i].TryCast<Sons.StatSystem.HealthStat>()?.SetCurrentValue(0f);
+                break;
             case "save": SaveGameManager.Save(SlotDir(w[1]), "slot " + w[1], false); break;
             case "load": SaveGameManager.Load(SlotDir(w[1]), SaveGameType.SinglePlayer); break;
             case "run":
                 int frames = (int)Math.Round(float.Parse(w[1], CultureInfo.InvariantCulture) / FrameSeconds);
-                for (int i = 0; i < frames; i++) EngineLoop.Step(FrameSeconds);
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                for (int i = 0; i < frames; i++)
+                {
+                    EngineLoop.Step(FrameSeconds);
+                    // In a lobby the other process plays at the same time: no frame runs ahead of the clock.
+                    if (Steamworks.SteamStandIn.Lobby != 0) SleepUntil(clock, (i + 1) * FrameSeconds);
+                }
                 break;
             case "print": Print(); break;
+            case "host":
+                BoltNetwork.isServer = BoltNetwork.isRunning = true;
+                Steamworks.SteamStandIn.LogOn(ulong.Parse(w[2]));
+                Steamworks.SteamStandIn.CreateLobby(ulong.Parse(w[1]));
+                Console.WriteLine($"  hosting lobby {w[1]} as {w[2]}");
+                break;
+            case "join": Join(ulong.Parse(w[1]), ulong.Parse(w[2])); break;
             default: throw new ArgumentException($"unknown command '{w[0]}'");
         }
+    }
+
+    /// <summary>A guest's start: logged on to Steam as <paramref name="me"/>, a Bolt client, in the lobby once its host has opened it.</summary>
+    static void Join(ulong lobby, ulong me)
+    {
+        BoltNetwork.isClient = BoltNetwork.isRunning = true;
+        Steamworks.SteamStandIn.LogOn(me);
+        // The host is started at the same time and may not have opened the lobby yet.
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!Steamworks.SteamStandIn.JoinLobby(lobby))
+        {
+            if (clock.Elapsed.TotalSeconds > 60) throw new TimeoutException($"lobby {lobby} was not opened within 60 s");
+            Thread.Sleep(50);
+        }
+        Console.WriteLine($"  joined lobby {lobby} as {me}, after {clock.Elapsed.TotalSeconds:0.0} s");
+    }
+
+    /// <summary>Waits until <paramref name="clock"/> has run <paramref name="seconds"/>.</summary>
+    static void SleepUntil(System.Diagnostics.Stopwatch clock, float seconds)
+    {
+        int ahead = (int)(seconds * 1000f - clock.ElapsedMilliseconds);
+        if (ahead > 0) Thread.Sleep(ahead);
     }
 
     static void Spawn(string[] w)
@@ -167,6 +244,9 @@ public static class Program
             {
                 int held = WeaponSlot.HeldItem(actor);
                 line += $", style {Kelvins.StyleOf(actor)}, move {MovePlayer.PlayingName(actor)}, holds {(held > 0 ? ItemDatabaseManager.ItemById(held)?.Name : "nothing")}";
+                // Where the held weapon's model sits on him.
+                Transform hand = WeaponSlot.HeldModel(actor)?.transform.parent;
+                if (hand != null) line += $" in {hand.name}";
             }
             Console.WriteLine(line);
         }

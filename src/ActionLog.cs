@@ -34,8 +34,8 @@ namespace KelvinFights
         private static class ActionStarted
         {
             /// <summary>
-            /// __3 is PerformAction's third argument, taken by position; true marks the next step
-            /// of a sequence.
+            /// __3 is PerformAction's fourth argument (index 3), taken by position; true marks the
+            /// next step of a sequence.
             /// </summary>
             private static void Postfix(VailActor __instance, Group group, bool __3)
             {

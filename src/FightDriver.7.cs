@@ -254,8 +254,6 @@ namespace KelvinFights
                     // The swing's own start and reach numbers end with it.
                     SwingStarts.Remove(__instance.Pointer);
                     ReadSwings.Remove(__instance.Pointer);
-                    // With no attack tracked anywhere, there is no miss or follow-up to resolve.
-                    if (Attacks.Count == 0) return;
                     MissedBlow(__instance);
                     // In a swing with more blows, the attack is put back with its first start
                     // time, so SameAttack still matches the guards made for it.

@@ -94,8 +94,11 @@ namespace KelvinFights
                         $"answers {{0}}'s {group} ({f.PlanAnswer}, {f.PlanKind} blow{(f.PlanOnSwing ? ", timed on its swing" : ", timed by EnemyWindups")})", f.PlanDefence))
                     continue;
                 f.NextDefendAt = now + Plugin.DefendEverySeconds.Value;
-                // The defence's clock is warped so that its evasive pose meets the blow when it comes.
+                // The defence's clock is warped so that its evasive pose meets the blow when it comes, and the
+                // guard it raised (the last one) is up from that pose, not from its unwarped one.
                 MovePlayer.BlowComes(kelvin, enemy, f.PlanAt + evade);
+                Guards[^1].BlowAt = f.PlanAt + evade;
+                Guards[^1].EvadeAt = Guards[^1].BlowAt - Plugin.DefendLeadSeconds.Value;
                 answered = true;
             }
             return answered;
@@ -224,8 +227,8 @@ namespace KelvinFights
 
         /// <summary>
         /// Whether his counter on the enemy goes now: an opening on it marked less than OpeningSeconds ago,
-        /// and nothing left to wait for (his defence still playing, its blade on, more of its combo to come).
-        /// An opening that has passed is dropped.
+        /// and nothing left to wait for (his defence still playing before its blow has passed, its blade on, more
+        /// of its combo to come). An opening that has passed is dropped.
         /// </summary>
         static bool CounterDue(Fighter f, VailActor enemy, float now)
         {
@@ -236,7 +239,8 @@ namespace KelvinFights
                 if (ModLog.Full && f.Kelvin != null) ModLog.Trace($"{ActionLog.Who(f.Kelvin)}'s opening on {ActionLog.Who(enemy)} passes without a counter (OpeningSeconds {Plugin.OpeningSeconds.Value:0.0})");
                 return false;
             }
-            return f.Kelvin != null && !Exchange.CounterWaits(MovePlayer.Defending(f.Kelvin), BlowOn(enemy, now), AttackSeconds(enemy, now), LastBlowAfter(enemy));
+            return f.Kelvin != null && !Exchange.CounterWaits(MovePlayer.Defending(f.Kelvin) && !MovePlayer.DefencePassed(f.Kelvin),
+                BlowOn(enemy, now), AttackSeconds(enemy, now), LastBlowAfter(enemy));
         }
 
         // ===== Blows that reach him =====

@@ -287,7 +287,7 @@ public class GuestView : MonoBehaviour
             // The checks run in this order so the guest is added to NoAnswerLogged only when a
             // warning is really written. With GuestCheckSeconds at 2, the warning comes after 10 s
             // without an answer.
-            if (Answered.Contains(id) || !HelloSentAt.TryGetValue(id, out float told) || Time.time - told < 5 * Plugin.GuestCheckSeconds.Value || !NoAnswerLogged.Add(id)) continue;
+            if (Answered.Contains(id) || !HelloSentAt.TryGetValue(id, out float told) || Time.time - told < HelloAnswerChecks * Plugin.GuestCheckSeconds.Value || !NoAnswerLogged.Add(id)) continue;
             string p2p = SteamNetworking.GetP2PSessionState(guest, out P2PSessionState_t session)
                 ? $"active {session.m_bConnectionActive}, connecting {session.m_bConnecting}, error {session.m_eP2PSessionError}, relay {session.m_bUsingRelay}, queued {session.m_nPacketsQueuedForSend} packet(s)"
                 : "no session";

@@ -36,13 +36,13 @@ internal static class HostInfo
             }
             // A host with the mod switched off is advertised as host-only, the same as one with
             // HostOnly set.
-            var data = Logic.HostAdvert.Format("3.16.0", Plugin.HostOnly || !Plugin.Enabled.Value);
+            var data = Logic.HostAdvert.Format(Plugin.Version, Plugin.HostOnly || !Plugin.Enabled.Value);
             // The lobby id is part of the key, so a new lobby gets the data again even when the
             // text is unchanged.
             var wrote = $"{lobby.LobbyId.m_SteamID} {data}";
             if (wrote == _written)
                 return;
-            var ok = SteamMatchmaking.SetLobbyData(lobby.LobbyId, "galteno.kelvinfights", data);
+            var ok = SteamMatchmaking.SetLobbyData(lobby.LobbyId, Key, data);
             if (ok)
                 _written = wrote;
             var line = $"Multiplayer: guests told '{data}' through the lobby {lobby.LobbyId.m_SteamID} ({(ok ? "done" : "refused by Steam")})";
@@ -67,7 +67,7 @@ internal static class HostInfo
         {
             var lobby = CoopLobbyManager.GetActiveInstance();
             return lobby != null
-                ? Logic.HostAdvert.Parse(SteamMatchmaking.GetLobbyData(lobby.LobbyId, "galteno.kelvinfights"))
+                ? Logic.HostAdvert.Parse(SteamMatchmaking.GetLobbyData(lobby.LobbyId, Key))
                 : null;
         }
         catch (Exception e)

@@ -35,6 +35,14 @@ namespace KelvinFights
             if (!ModLog.Full || _failed || kelvin == null || bones == null || bones.Length == 0
                 || !FightDriver.Engaged(kelvin))
             {
+                // His first frame out of the fight puts its last second on disk, which the
+                // flush below would leave in the buffer until the next fight.
+                if (_out != null && !_failed && kelvin != null && !FightDriver.Engaged(kelvin))
+                {
+                    try { _out.Flush(); }
+                    catch (Exception e) { Failed(e); }
+                }
+
                 return;
             }
 
@@ -85,11 +93,17 @@ namespace KelvinFights
             }
             catch (Exception e)
             {
-                _failed = true;
-                ModLog.Once("pose recorder",
-                    $"the pose record ({FileName}) could not be written ({e.Message}): " +
-                    "no fight preview for this session (logged once)", BepInEx.Logging.LogLevel.Warning);
+                Failed(e);
             }
+        }
+
+        /// <summary>A failed write: the recording stops for the session, logged once.</summary>
+        private static void Failed(Exception e)
+        {
+            _failed = true;
+            ModLog.Once("pose recorder",
+                $"the pose record ({FileName}) could not be written ({e.Message}): " +
+                "no fight preview for this session (logged once)", BepInEx.Logging.LogLevel.Warning);
         }
 
         private static void Open()

@@ -99,6 +99,8 @@ namespace Sons.Ai.Vail
         internal int _attackCount;
         /// <summary>The melee-attack signal it last answered (blocked).</summary>
         internal IntPtr _answeredSignal;
+        /// <summary>When it may block again.</summary>
+        internal float _nextBlockAt;
         /// <summary>Which of the running attack's blow windows are on and done.</summary>
         internal int _bladeWindow = -1;
         internal bool _bladeOn;
@@ -169,7 +171,8 @@ namespace Sons.Ai.Vail
                     return;
                 }
             }
-            Think(Time.time);
+            // On a guest the actor is the host's: its AI runs there, not here.
+            if (!BoltNetwork.isClient) Think(Time.time);
         }
 
         /// <summary>After the animation pass: the mover moves it by this frame's root motion and its path.</summary>

@@ -106,6 +106,8 @@ namespace Sons.Ai.Vail
     {
         /// <summary>How long a hostile waits after an attack before the next one, in seconds.</summary>
         internal const float AttackCooldown = 1.2f;
+        /// <summary>How long a hostile waits after a block before it blocks again, in seconds (the game's Block Anticipate cools down 3 to 8 s).</summary>
+        internal const float BlockCooldown = 5f;
 
         /// <summary>Its name, as the game logs it.</summary>
         public string _name;
@@ -238,11 +240,20 @@ namespace Sons.Ai.Vail
             }
         }
 
-        /// <summary>The action ends: a blade still on turns off, and after an attack the next one waits.</summary>
+        /// <summary>The action ends: a reaction's state is left, a blade still on turns off, and after an attack or a block the next one waits.</summary>
         internal void End(VailActor actor)
         {
+            if (_kind == GroupKind.Block) actor._nextBlockAt = Time.time + BlockCooldown;
+            // A reaction's state exits with it, as the game's do: the animator goes back to standing.
+            Group idle = actor._stateSet?.Find(GroupKind.Idle);
+            if ((_kind == GroupKind.HitReaction || _kind == GroupKind.ShotReaction || _kind == GroupKind.Down) && idle != null && actor._animator != null)
+                actor._animator.Play(idle._stateName, actor.ClipOf(idle), 0, 0.1f);
             if (_kind != GroupKind.Attack) return;
-            if (actor._bladeOn) actor.SetMeleeWeaponEnabled(_weaponId, false, StateHash);
+            if (actor._bladeOn)
+            {
+                actor.SetMeleeWeaponEnabled(_weaponId, false, StateHash);
+                Throw(actor, false);
+            }
             actor._bladeOn = false;
             actor._bladeWindow = -1;
             actor._nextAttackAt = Time.time + AttackCooldown;
@@ -262,6 +273,7 @@ namespace Sons.Ai.Vail
             {
                 actor.SetMeleeWeaponEnabled(_weaponId, false, StateHash);
                 actor._bladeOn = false;
+                Throw(actor, false);
             }
             actor._bladeWindow = window;
             if (window < 0) return;
@@ -272,8 +284,25 @@ namespace Sons.Ai.Vail
                 weapon._powerAttack = _heavy;
                 weapon._comboEnder = blows > 1 && window == blows - 1;
             }
+            Throw(actor, true);
             actor.SetMeleeWeaponEnabled(_weaponId, true, StateHash);
             actor._bladeOn = true;
+        }
+
+        /// <summary>
+        /// The blow's swing: the blade is carried from the hanging hand to where the fist is with the arm thrown straight
+        /// ahead at shoulder height, so it reaches as far as the attack is made from, as the game's swing clips carry
+        /// it; and back when the blade turns off. (The animator keeps the bones in their pose.)
+        /// </summary>
+        void Throw(VailActor actor, bool thrown)
+        {
+            var weapon = actor.MeleeWeaponOf(_weaponId);
+            Transform hand = weapon != null ? weapon.transform.parent : null;
+            Transform arm = hand != null && hand.parent != null ? hand.parent.parent : null;
+            if (arm == null) return;
+            Vector3 fist = arm.position + actor.transform.forward * Vector3.Distance(arm.position, hand.position);
+            Vector3 reach = hand.InverseTransformDirection(fist - hand.position);
+            weapon.transform.localPosition += thrown ? reach : -reach;
         }
 
         /// <summary>Points the actor's run away from the one it flees.</summary>
@@ -372,7 +401,7 @@ namespace Sons.Ai.Vail
                     return actor.IsHostile && target != null && Flat(at, target.position) <= AttackReach
                         && Time.time >= actor._nextAttackAt && eachGroup._combo == comboTurn ? 2f : 0f;
                 case GroupKind.Block:
-                    return actor.IsHostile && VailActorManager.SignalNear(actor, BlockMeters) != null ? 3f : 0f;
+                    return actor.IsHostile && Time.time >= actor._nextBlockAt && VailActorManager.SignalNear(actor, BlockMeters) != null ? 3f : 0f;
                 default:
                     return 0f;
             }

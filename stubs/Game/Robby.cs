@@ -30,9 +30,11 @@ namespace Sons.Ai.Vail
         public Transform _orderAsker;
         public bool _orderFromGuest;
 
-        /// <summary>The game's order numbers. The plug-in adds its own by number (64 fight, 65 hand back, 66), so no value is named here.</summary>
+        /// <summary>The game's order numbers: one plain order of the game's own; the plug-in adds its own by number (64 fight, 65 hand back, 66).</summary>
         public enum OrderType
         {
+            /// <summary>Follow the player.</summary>
+            FollowMe = 1,
         }
 
         /// <summary>His network entity is attached (he came into the world): his actor is found.</summary>
@@ -42,12 +44,13 @@ namespace Sons.Ai.Vail
             _actor = GetComponent<VailActor>();
         }
 
-        /// <summary>Builds his notepad anew: every page emptied; the game's own orders are added by number where it has any.</summary>
+        /// <summary>Builds his notepad anew: every page emptied, then the game's own order on the first page.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void BuildTactipadUI()
         {
             if (_tactiPad == null) _tactiPad = gameObject.AddComponent<TactiPad>();
             _tactiPad.Clear();
+            _tactiPad.AddMenuItem(RootPage, (int)OrderType.FollowMe, "Follow me", -1);
         }
 
         /// <summary>He puts down what he carries, at his feet.</summary>
@@ -77,7 +80,8 @@ namespace Sons.Ai.Vail
         /// </summary>
         public void PickOnTactipad(int page, int order)
         {
-            if (_tactiPad == null || _tactiPad.Select(page, order) >= 0) return;
+            // A line that opens a page, or one the page does not have, gives no order.
+            if (_tactiPad == null || _tactiPad.Select(page, order) >= 0 || _tactiPad.GetSelection(page) != order) return;
             if (page == RootPage) ClientSendOrders((OrderType)order, 0);
             else ClientSendOrders((OrderType)page, order);
         }

@@ -108,7 +108,8 @@ namespace Sons.Save
         }
 
         /// <summary>Loads the save in the folder <paramref name="dir"/>: the player, and but for a
-        /// guest's own character the world: the game's id, each actor's health, and the items
+        /// guest's own character the world: the game's id, each actor's health (alive again when
+        /// saved alive), and the items
         /// given to actors (the item stores are made anew, then told through OnPostLoad).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Load(string dir, SaveGameType saveGameType)
@@ -156,6 +157,12 @@ namespace Sons.Save
                     if (byId.TryGetValue(actors[i].UniqueId, out ActorSave saved))
                     {
                         SetHealth(actors[i], saved.Health);
+
+                        // One who died since is alive again when the save holds him alive.
+                        if (saved.Health > 0f)
+                        {
+                            actors[i].SetDead(false);
+                        }
                     }
                 }
 

@@ -62,12 +62,16 @@ namespace Steamworks
             return true;
         }
 
-        /// <summary>Leaves the lobby: this user is no longer one of its members.</summary>
+        /// <summary>Leaves the lobby: this user is no longer one of its members; the last one to leave closes it.</summary>
         public static void LeaveLobby()
         {
             if (Lobby != 0)
             {
                 File.Delete(MemberFile(Lobby, Me));
+                if (Members(Lobby).Count == 0)
+                {
+                    Directory.Delete(LobbyDir(Lobby), true);
+                }
             }
             Lobby = 0;
         }

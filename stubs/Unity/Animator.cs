@@ -2,7 +2,8 @@
 // The game's art (controllers, clips) can't be had, so the Animator is a plain state holder: the game stand-in says
 // what each layer plays (Play), which behaviours a state carries (AddBehaviour), how the body moves under it
 // (SetRootMotion) and where the human bones are (SetBone); the frame loop advances the states' normalized time.
-// Clips are blank: sampling one leaves the pose as it is.
+// Clips are blank: sampling one leaves the pose as it is. As Unity's does, the animator writes its human bones every
+// frame before LateUpdate; with the game's clips not here, what it writes is the pose the bones were given to it in.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -136,6 +137,7 @@ namespace UnityEngine
         readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
         readonly Dictionary<(int layer, int state), List<StateMachineBehaviour>> _behaviours = new Dictionary<(int, int), List<StateMachineBehaviour>>();
         readonly Dictionary<HumanBodyBones, Transform> _bones = new Dictionary<HumanBodyBones, Transform>();
+        readonly Dictionary<HumanBodyBones, (Vector3 Position, Quaternion Rotation)> _rest = new Dictionary<HumanBodyBones, (Vector3, Quaternion)>();
         Vector3 _rootVelocity;
         float _rootYawSpeed;
 
@@ -231,8 +233,13 @@ namespace UnityEngine
         /// <summary>The Transform of a human bone, as the world builder set it (null if unset).</summary>
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) => _bones.TryGetValue(humanBoneId, out var t) ? t : null;
 
-        /// <summary>Stand-in only: tells the animator which Transform a human bone is.</summary>
-        public void SetBone(HumanBodyBones humanBoneId, Transform bone) => _bones[humanBoneId] = bone;
+        /// <summary>Stand-in only: tells the animator which Transform a human bone is; its local pose now is the pose
+        /// the animator writes on it each frame.</summary>
+        public void SetBone(HumanBodyBones humanBoneId, Transform bone)
+        {
+            _bones[humanBoneId] = bone;
+            _rest[humanBoneId] = (bone.localPosition, bone.localRotation);
+        }
 
         /// <summary>Stand-in only: the hash a state named <paramref name="state"/> on layer <paramref name="layer"/>
         /// has as fullPathHash ("Base Layer.state" on layer 0, "Layer N.state" above).</summary>
@@ -303,6 +310,15 @@ namespace UnityEngine
             }
             deltaPosition = transform.rotation * (_rootVelocity * dt);
             deltaRotation = Quaternion.AngleAxis(_rootYawSpeed * dt, Vector3.up);
+            // The frame's pose, as a humanoid animator writes it: every human bone's rotation and the hips' place, so
+            // what scripts set on them last LateUpdate does not carry over.
+            foreach (var (bone, rest) in _rest)
+            {
+                Transform t = _bones[bone];
+                if (t == null) continue;
+                t.localRotation = rest.Rotation;
+                if (bone == HumanBodyBones.Hips) t.localPosition = rest.Position;
+            }
         }
 
         static void Step(State state, float dt)

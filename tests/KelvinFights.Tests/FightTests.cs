@@ -1,0 +1,84 @@
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace KelvinFights.Tests;
+
+/// <summary>The fight step (issue 6) and his blows (issue 7), through the example as the game runs the plug-in.</summary>
+public class FightTests
+{
+    /// <summary>
+    /// A Kelvin given boxing on his notepad, with full logging. The no-slide lock is off: it holds his
+    /// walk-in back short of his strike distance (a body-layer matter), which would leave the path to chance.
+    /// </summary>
+    static readonly string[] Boxer =
+    {
+        "set Debug.FullLogging true", "set Advanced.NoSlide false",
+        "spawn kelvin 0 0", "notepad", "pick 0 64", "pick 64 2",
+    };
+
+    /// <summary>The health the last "print" shows for an actor.</summary>
+    static float HealthOf(string output, string name) => float.Parse(
+        Regex.Matches(output, "  " + name + @": at [^,]*, health ([\d.]+)").Last().Groups[1].Value, CultureInfo.InvariantCulture);
+
+    [Fact]
+    public void StyledKelvinEngagesStrikesAndLowersHealth()
+    {
+        string output = ExampleRun.Run(ExampleRun.NewFolder(), Boxer.Concat(new[] { "spawn cannibal 3 0", "run 20", "print" }).ToArray());
+
+        Assert.Matches(@"Kelvin1 \(id 1\) fights Cannibal#\d+ at 3\.0 m \(boxing\)", output);
+        Assert.Matches(@"Kelvin1 \(id 1\) strikes Cannibal#\d+ at", output);
+        Assert.Matches(@"\[hit\] cannibal2 takes [\d.]+ from Kelvin1 \(Melee\)", output);
+        Assert.True(HealthOf(output, "cannibal2") < 80f, output);
+    }
+
+    [Fact]
+    public void StyleNoneOrDisabledLeavesHimOutOfTheFight()
+    {
+        // No style picked (none), and boxing picked with the plug-in switched off afterwards.
+        string none = ExampleRun.Run(ExampleRun.NewFolder(),
+            "set Debug.FullLogging true", "spawn kelvin 0 0", "spawn cannibal 3 0", "run 10", "print");
+        string off = ExampleRun.Run(ExampleRun.NewFolder(),
+            Boxer.Concat(new[] { "set General.Enabled false", "spawn cannibal 3 0", "run 10", "print" }).ToArray());
+
+        foreach (string output in new[] { none, off })
+        {
+            Assert.Contains("  cannibal2: at", output);
+            Assert.DoesNotMatch(@"Kelvin1 \(id 1\) fights ", output);
+            Assert.DoesNotContain("from Kelvin1", output);
+            Assert.Equal(80f, HealthOf(output, "cannibal2"));
+        }
+    }
+
+    [Fact]
+    public void BlowLandsOnItsTargetAndSparesThePlayerInTheSwing()
+    {
+        // The player stands where the cannibal stands, so a blow that reaches it reaches him too:
+        // with FriendlyFire on he is hit, which shows he is in the swing; with it off he is spared.
+        string Run(string friendlyFire) => ExampleRun.Run(ExampleRun.NewFolder(), Boxer.Concat(new[]
+            { "set Fight.FriendlyFire " + friendlyFire, "spawn cannibal 1.5 0", "spawn player 1.5 0", "run 20", "print" }).ToArray());
+        string off = Run("false");
+        string on = Run("true");
+
+        Assert.Matches(@"\[hit\] cannibal2 takes [\d.]+ from Kelvin1 \(Melee\)", off);
+        Assert.True(HealthOf(off, "cannibal2") < 80f, off);
+        Assert.Contains("[sound] event:/combat/weapons/club/limb_hits_flesh at", off);
+        Assert.DoesNotContain("you are hit by Kelvin1", off);
+        Assert.Contains("passes through you (the host or solo player) (FriendlyFire off)", off);
+        Assert.Contains("[player] you are hit by Kelvin1", on);
+    }
+
+    [Fact]
+    public void HeldGunFiresAtTheEnemy()
+    {
+        string output = ExampleRun.Run(ExampleRun.NewFolder(),
+            "set Debug.FullLogging true", "set Advanced.NoSlide false", "spawn player -5 0", "spawn kelvin 0 0",
+            "additem Pistol", "give Pistol", "spawn cannibal 8 0", "run 15", "print");
+
+        Assert.Contains("holds Pistol", output);
+        Assert.Matches(@"Kelvin1 \(id 1\) fires item 5 at Cannibal#\d+", output);
+        Assert.Matches(@"\[hit\] cannibal2 takes [\d.]+ from Kelvin1 \(Projectile\)", output);
+        Assert.True(HealthOf(output, "cannibal2") < 80f, output);
+    }
+}
