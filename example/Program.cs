@@ -85,9 +85,10 @@ public static class Program
         return plugin;
     }
 
-    /// <summary>The game's part before a world: the ground, its item database, HUD, NPC items and give bag.</summary>
+    /// <summary>The game's part before a world: the ground, its item database, HUD, NPC items, give bag and animation clips.</summary>
     public static void StartGame()
     {
+        GameClips.Load();
         var ground = new GameObject("Terrain").AddComponent<BoxCollider>();
         ground.size = new Vector3(400f, 1f, 400f);
         ground.center = new Vector3(0f, -0.5f, 0f);

@@ -263,7 +263,8 @@ public partial class FightDriver : MonoBehaviour
             return true;
         }
         Hold(kelvin, f);
-        if (now < f.ReadyAt || MovePlayer.IsPlaying(kelvin, false)
+        // A ground strike waits out his pause after a missed blow, as his standing ones do (a leap does not).
+        if (now < f.ReadyAt || MovePlayer.IsPlaying(kelvin, false) || (strike.When != StrikeWhen.Down && now < f.WaitUntil)
             || Facing(kelvin, enemy) > Plugin.FaceToleranceDegrees.Value * 2) return true;
         Strike(kelvin, style, f, enemy, strike, distance, now);
         return true;
@@ -315,10 +316,12 @@ public partial class FightDriver : MonoBehaviour
     /// </summary>
     static void Answers(VailActor kelvin, string style, Fighter f, VailActor enemy, Situation sit, float now)
     {
-        // A strike of his already under way is not cut for another, nor an answer that nothing
-        // cuts short (a hurt back-off, a counter) before its end.
+        // A blow of his already under way is not cut for another, nor an answer that nothing
+        // cuts short (a hurt back-off, a counter) before its end. An attack that has not struck
+        // yet (walking in, or held back while he baits) gives way to them.
         bool busy = f.Doing != null
-            && (Attacking(f) || CannibalChoice.InterruptFrom(f.Doing, now - f.DoingSince) > Tier.VeryHigh);
+            && ((f.Struck && MovePlayer.IsPlaying(kelvin, true))
+                || (f.Doing.Group.Tier == Tier.VeryHigh && CannibalChoice.InterruptFrom(f.Doing, now - f.DoingSince) > Tier.VeryHigh));
         if (f.Revenge)
         {
             f.Revenge = false;

@@ -1266,9 +1266,10 @@ namespace KelvinFights {
                 // returns them, or this lookup throws. Index 0 is the rig itself, mapped to the
                 // copy root.
                 var parent = index[bone.parent.Pointer];
-                // Legs marks Hips, every UpLeg and everything under them. Those bones keep the
-                // animator's pose when a player clip plays.
-                m.Legs[b] = bone.name == "Hips" || bone.name.EndsWith("UpLeg") || m.Legs[parent];
+                // Legs marks Hips, every UpLeg and everything under the UpLegs (the spine hangs
+                // under the hips too, and is not a leg). Those bones keep the animator's pose when
+                // a player clip plays.
+                m.Legs[b] = bone.name == "Hips" || bone.name.EndsWith("UpLeg") || (m.Legs[parent] && all[parent].name != "Hips");
                 // In the copy rig the right hand is moved from under the forearm twist to the
                 // twist's parent, the layout that player clips drive. Hand and Twist keep the live
                 // indices so ApplyClip and GripAll can convert between the two layouts.
@@ -1831,6 +1832,8 @@ namespace KelvinFights {
                     ? $"landed on {ActionLog.Who(p.Target)}{(p.Impact != null ? ": " + p.Impact : "")}"
                     : p.Touched ? $"reached {ActionLog.Who(p.Target)} but touched nothing of it" : $"fell short of {ActionLog.Who(p.Target)} (reach {p.Reach:0.00} m)")
                     + (p.Strayed ? "; another body in its way was spared" : ""));
+            // A blow that closed without landing is a miss: he pauses before his next one.
+            if (!p.Landed && p.Kelvin != null && p.Target != null) FightDriver.Missed(p.Kelvin, p.Strike?.Name);
             // The impact text belongs to this blow only.
             p.Impact = null;
         }

@@ -91,7 +91,8 @@ namespace Sons.Gameplay
                     System.Console.WriteLine($"[player] you are hit by {_owner.name} ({_damage:0.#} damage)");
                 return;
             }
-            if (hit == _owner || hit.IsDead() || !_hitThisSwing.Add(hit.Pointer)) return;
+            // Hostiles' blows pass through one another, as the game's cannibals do.
+            if (hit == _owner || (_owner.IsHostile && hit.IsHostile) || hit.IsDead() || !_hitThisSwing.Add(hit.Pointer)) return;
 
             MeleeImpactData data = GetNewImpactData();
             NpcArmourPiece armour = other.GetComponent<NpcArmourPiece>();

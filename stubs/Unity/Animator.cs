@@ -37,6 +37,13 @@ namespace UnityEngine
         /// <summary>Length in seconds (settable here, since there are no curves to measure).</summary>
         public float length { get; set; } = 1f;
 
+        /// <summary>Its root's average velocity in the body's own space, metres per second (settable here: the root
+        /// motion the game's curves would give).</summary>
+        public Vector3 averageSpeed { get; set; }
+
+        /// <summary>Its root's average turn about the up axis, degrees per second (settable here, as averageSpeed).</summary>
+        public float averageAngularSpeed { get; set; }
+
         /// <summary>Poses <paramref name="go"/> as the clip is at <paramref name="time"/>: a blank clip has no
         /// curves, so every bone keeps the pose it has.</summary>
         public void SampleAnimation(GameObject go, float time)
@@ -308,8 +315,12 @@ namespace UnityEngine
                     layer.Next = null;
                 }
             }
-            deltaPosition = transform.rotation * (_rootVelocity * dt);
-            deltaRotation = Quaternion.AngleAxis(_rootYawSpeed * dt, Vector3.up);
+            // Graphs playing clips into this animator take the root motion over from its states, as much as their
+            // outputs weigh.
+            Playables.PlayableGraph.RootMotionInto(this, out Vector3 graphVelocity, out float graphYaw, out float graphWeight);
+            float own = Mathf.Clamp01(1f - graphWeight);
+            deltaPosition = transform.rotation * ((_rootVelocity * own + graphVelocity) * dt);
+            deltaRotation = Quaternion.AngleAxis((_rootYawSpeed * own + graphYaw) * dt, Vector3.up);
             // The frame's pose, as a humanoid animator writes it: every human bone's rotation and the hips' place, so
             // what scripts set on them last LateUpdate does not carry over.
             foreach (var (bone, rest) in _rest)

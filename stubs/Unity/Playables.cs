@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Playables and UnityEngine.Animations' playable graph types: plain holders. A graph
 // holds its outputs and clip playables with their time, speed and weight; the clips are blank, so what the graph
-// plays leaves the pose as it is.
+// plays leaves the pose as it is, but a playing graph hands its target animator its clips' root motion.
 using System;
 using System.Collections.Generic;
 
@@ -22,8 +22,38 @@ namespace UnityEngine.Playables
 
         PlayableGraph(Data data) { _data = data; }
 
+        /// <summary>The graphs made and not destroyed.</summary>
+        static readonly List<Data> s_graphs = new List<Data>();
+
         /// <summary>A new, stopped graph.</summary>
-        public static PlayableGraph Create(string name) => new PlayableGraph(new Data { Name = name });
+        public static PlayableGraph Create(string name)
+        {
+            var data = new Data { Name = name };
+            s_graphs.Add(data);
+            return new PlayableGraph(data);
+        }
+
+        /// <summary>Stand-in only: the root motion the playing graphs give <paramref name="target"/>: each output's clip's
+        /// average velocity (body space, m/s) and turn (degrees/s), times its playable's speed and the output's weight;
+        /// and the outputs' summed weight.</summary>
+        internal static void RootMotionInto(Animator target, out Vector3 velocity, out float yaw, out float weight)
+        {
+            velocity = Vector3.zero;
+            yaw = weight = 0f;
+            foreach (Data graph in s_graphs)
+            {
+                if (!graph.Playing) continue;
+                foreach (PlayableOutput.Data output in graph.Outputs)
+                {
+                    PlayableHandle.Data source = output.Source._data;
+                    if (output.Target != target || source == null || source.Destroyed || source.Clip == null) continue;
+                    float share = output.Weight * (float)source.Speed;
+                    velocity += source.Clip.averageSpeed * share;
+                    yaw += source.Clip.averageAngularSpeed * share;
+                    weight += output.Weight;
+                }
+            }
+        }
 
         /// <summary>Starts playing the graph.</summary>
         public void Play()
@@ -37,6 +67,7 @@ namespace UnityEngine.Playables
             Data d = Live();
             d.Destroyed = true;
             d.Playing = false;
+            s_graphs.Remove(d);
             foreach (var p in d.Playables) p.Destroyed = true;
             foreach (var o in d.Outputs) o.Destroyed = true;
         }
