@@ -387,6 +387,16 @@ namespace KelvinFights
             }
         }
 
+        /// <summary>The no-slide lock held him back by <paramref name="shift"/>: the speed baseline moves along, so
+        /// the hold is not read as him walking slower than his steps carry him.</summary>
+        internal static void Held(VailActor kelvin, Vector3 shift)
+        {
+            if (kelvin != null && On.TryGetValue(kelvin.Pointer, out Stepping s))
+            {
+                s.LastPosition += shift;
+            }
+        }
+
         /// <summary>Drop everything held for this actor.</summary>
         internal static void Forget(VailActor kelvin)
         {

@@ -327,9 +327,10 @@ namespace KelvinFights
 					// stands.
 					root = root + clawed;
 					kelvin.SetPositionAndRotation(root, kelvin.transform.rotation, false);
-					// Told of the move so neither counts it as his own.
+					// Told of the move so none of them counts it as his own (his cannibal steps read their speed from it).
 					OwnSteps.Shifted(kelvin, clawed);
 					MovePlayer.Shifted(kelvin, clawed);
+					CannibalSteps.Held(kelvin, clawed);
 
 					lNow = lNow + clawed;
 					rNow = rNow + clawed;

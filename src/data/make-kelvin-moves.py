@@ -196,9 +196,28 @@ def mirror_pose(p):
 def ease(t): return t * t * (3 - 2 * t)
 
 
+def foot_at(plan, x, t):
+    """Where a foot is over the ground (rig metres from where the move starts, x to his right, z ahead) and how
+    high its ankle is: planted where its last step set it down, or in a step (t0, t1, x, z, lift) under way,
+    lifted in an arc. It starts under his hip at `x`."""
+    at = (x, 0.0)
+    for t0, t1, tx, tz, lift in plan:
+        if t < t0:
+            break
+        if t < t1:
+            u = (t - t0) / (t1 - t0)
+            w = ease(u)
+            return at[0] + (tx - at[0]) * w, 0.08 + lift * math.sin(math.pi * u), at[1] + (tz - at[1]) * w
+        at = (tx, tz)
+    return at[0], 0.08, at[1]
+
+
 class Move:
-    def __init__(self, id, kind, bone, keys, impacts, travel=None):
+    def __init__(self, id, kind, bone, keys, impacts, travel=None, feet=None):
         self.id, self.kind, self.bone, self.keys, self.impacts, self.travel = id, kind, bone, keys, impacts, travel
+        # The feet's steps over the ground, by side ("Right"/"Left"): a foot with a plan stands where it was set
+        # down while the body travels over it, so a planted foot never slides under the travel.
+        self.feet = feet or {}
 
     @property
     def length(self): return self.keys[-1][0]
@@ -206,6 +225,9 @@ class Move:
     def frames(self): return int(round(self.length * FPS)) + 1
 
     def pose_at(self, t):
+        return self.legs_at(self.keyed_at(t), t)
+
+    def keyed_at(self, t):
         keys = self.keys
         for (t0, p0), (t1, p1) in zip(keys, keys[1:]):
             if t <= t1 + 1e-9:
@@ -213,6 +235,19 @@ class Move:
                 rot = {n: q_slerp(p0["rot"].get(n, IDENTITY), p1["rot"].get(n, IDENTITY), w) for n in NAMES}
                 return {"rot": rot, "hips": p0["hips"] + (p1["hips"] - p0["hips"]) * w}
         return {"rot": {n: keys[-1][1]["rot"].get(n, IDENTITY) for n in NAMES}, "hips": keys[-1][1]["hips"]}
+
+    def legs_at(self, p, t):
+        """The legs of a planned foot reach where it stands over the ground, less the body's travel so far."""
+        if not self.feet:
+            return p
+        pos = positions(p["rot"], p["hips"])
+        tx, tz = self.travel_at(t) if self.travel else (0.0, 0.0)
+        for side, plan in self.feet.items():
+            x, y, z = foot_at(plan, 0.10 if side == "Right" else -0.10, t)
+            up, low = two_bone(pos[side + "UpLeg"], (x - tx * STAND, y, z - tz * STAND), THIGH, SHIN, Z)
+            p["rot"][side + "UpLeg"] = from_to(DOWN, up)
+            p["rot"][side + "Leg"] = from_to(DOWN, low)
+        return p
 
     def travel_at(self, t):
         keys = self.travel
@@ -225,7 +260,9 @@ class Move:
     def mirrored(self, id):
         bone = self.bone and ("Left" + self.bone[5:] if self.bone.startswith("Right") else "Right" + self.bone[4:])
         travel = self.travel and [(t, -x, z) for t, x, z in self.travel]
-        return Move(id, self.kind, bone, [(t, mirror_pose(p)) for t, p in self.keys], self.impacts, travel)
+        feet = {("Left" if side == "Right" else "Right"): [(t0, t1, -x, z, lift) for t0, t1, x, z, lift in plan]
+                for side, plan in self.feet.items()}
+        return Move(id, self.kind, bone, [(t, mirror_pose(p)) for t, p in self.keys], self.impacts, travel, feet)
 
 
 # ---- the moves ----
@@ -241,7 +278,13 @@ def punch(id, dur, hit, to, hook=False, yaw=-30, pitch=12, hips=1.0, step=0.0, k
                   RF=((0.12, 0.08, -0.10), Z), LF=((-0.10, 0.08, 0.15), Z))
     keys = [(0.0, REST), (hit * 0.5, chamber), (hit, impact), (hit + (dur - hit) * 0.45, GUARD), (dur, REST)]
     travel = [(0.0, 0, 0), (hit, 0, step), (dur, 0, step)] if step else None
-    return Move(id, kind, "RightHand", keys, [hit], travel)
+    # The left foot steps ahead into the blow and the right one follows as far as the body went; both come
+    # back under him after it.
+    go, back = step * STAND, hit + (dur - hit) * 0.45
+    left = [(0.0, hit * 0.5, -0.10, go + 0.15, 0.05), (back, (back + dur) / 2, -0.10, go, 0.04)]
+    right = ([(hit * 0.5, hit, 0.12, go - 0.10, 0.05)] if go > 0.12 else []) + \
+        ([((back + dur) / 2, dur, 0.10, go, 0.04)] if go > 0.0 else [])
+    return Move(id, kind, "RightHand", keys, [hit], travel, {"Left": left, "Right": right})
 
 
 def kick(id, dur, hit, to, lean=-12, pitch=-8, yaw=0, step=0.0):
@@ -252,7 +295,9 @@ def kick(id, dur, hit, to, lean=-12, pitch=-8, yaw=0, step=0.0):
                   RF=(to, (0, 1, 1)), point=("Right",))
     keys = [(0.0, REST), (hit * 0.55, chamber), (hit, impact), (hit + (dur - hit) * 0.45, chamber), (dur, REST)]
     travel = [(0.0, 0, 0), (hit, 0, step), (dur, 0, step)] if step else None
-    return Move(id, "kick", "RightFoot", keys, [hit], travel)
+    # The standing foot stays where it is until the kick is back, then steps after the body.
+    feet = {"Left": [(hit + (dur - hit) * 0.45, dur, -0.10, step * STAND, 0.04)]} if step else None
+    return Move(id, "kick", "RightFoot", keys, [hit], travel, feet)
 
 
 def knee(id, dur, hit, up=1.0, step=0.0):
@@ -263,7 +308,8 @@ def knee(id, dur, hit, up=1.0, step=0.0):
     keys = [(0.0, REST), (hit * 0.5, body(pitch=4, R=clinch[0], L=clinch[1])), (hit, impact),
             (hit + (dur - hit) * 0.45, body(pitch=4, R=clinch[0], L=clinch[1])), (dur, REST)]
     travel = [(0.0, 0, 0), (hit, 0, step), (dur, 0, step)] if step else None
-    return Move(id, "knee", "RightLeg", keys, [hit], travel)
+    feet = {"Left": [(hit + (dur - hit) * 0.45, dur, -0.10, step * STAND, 0.04)]} if step else None
+    return Move(id, "knee", "RightLeg", keys, [hit], travel, feet)
 
 
 def loop(id, pose, low, dur=1.0):
@@ -272,14 +318,16 @@ def loop(id, pose, low, dur=1.0):
 
 
 def step(id, dx, dz, dur=0.5):
-    """A guard step: the leading foot lifts and sets down while the body travels (dx, dz) hips."""
+    """A guard step: while the body travels (dx, dz) hips, the leading foot steps the whole way in the first
+    half, the other one follows in the second, each standing where it was set down meanwhile."""
     lead = "Right" if dx > 0 else "Left"
+    trail = "Left" if lead == "Right" else "Right"
     x = 0.10 if lead == "Right" else -0.10
-    lift = ((x + dx * 0.2, 0.20, dz * 0.25 + 0.05), Z)
-    mid = body(pitch=5, R=GUARD_R, L=GUARD_L, hips=0.98, RF=lift if lead == "Right" else None,
-               LF=lift if lead == "Left" else None)
+    mid = body(pitch=5, R=GUARD_R, L=GUARD_L, hips=0.98)
+    feet = {lead: [(0.0, dur * 0.5, x + dx * STAND, dz * STAND, 0.10)],
+            trail: [(dur * 0.5, dur, -x + dx * STAND, dz * STAND, 0.10)]}
     return Move(id, "guard", None, [(0.0, GUARD), (dur * 0.5, mid), (dur, GUARD)], [],
-                [(0.0, 0, 0), (dur, dx, dz)])
+                [(0.0, 0, 0), (dur, dx, dz)], feet)
 
 
 def moves():
@@ -333,12 +381,20 @@ def moves():
     # Defences.
     cover = body(pitch=10, R=((0.08, 1.62, 0.25), (0.5, -1, 0.3)), L=((-0.08, 1.62, 0.25), (-0.5, -1, 0.3)))
     out.append(Move("kf_block_high", "block", None, [(0.0, REST), (0.18, cover), (0.55, cover), (0.80, REST)], []))
-    back = body(pitch=-18, lean=-6, R=GUARD_R, L=GUARD_L, RF=((0.10, 0.08, -0.30), Z))
+    # Dodges step with their travel: the foot on the side he goes first, the other after it, then the first
+    # one back under him.
+    go = 0.50 * STAND
+    back = body(pitch=-18, lean=-6, hips=0.92, R=GUARD_R, L=GUARD_L)
     out.append(Move("kf_dodge_back", "dodge", None, [(0.0, REST), (0.25, back), (0.45, back), (0.70, REST)], [],
-                    [(0.0, 0, 0), (0.35, 0, -0.50), (0.70, 0, -0.50)]))
-    side = body(roll=-16, pitch=8, R=GUARD_R, L=GUARD_L, RF=((0.38, 0.08, 0.0), X))
+                    [(0.0, 0, 0), (0.35, 0, -0.50), (0.70, 0, -0.50)],
+                    {"Right": [(0.0, 0.18, 0.10, -go - 0.075, 0.08), (0.48, 0.70, 0.10, -go, 0.05)],
+                     "Left": [(0.18, 0.36, -0.10, -go + 0.075, 0.08)]}))
+    go = 0.35 * STAND
+    side = body(roll=-16, pitch=8, hips=0.94, R=GUARD_R, L=GUARD_L)
     dodge_r = Move("kf_dodge_right", "dodge", None, [(0.0, REST), (0.22, side), (0.45, side), (0.70, REST)], [],
-                   [(0.0, 0, 0), (0.32, 0.35, 0), (0.70, 0.35, 0)])
+                   [(0.0, 0, 0), (0.32, 0.35, 0), (0.70, 0.35, 0)],
+                   {"Right": [(0.0, 0.18, 0.10 + go + 0.10, 0.0, 0.08), (0.48, 0.70, 0.10 + go, 0.0, 0.05)],
+                    "Left": [(0.18, 0.36, -0.10 + go, 0.0, 0.08)]})
     out.append(dodge_r)
     out.append(dodge_r.mirrored("kf_dodge_left"))
     # On the ground: a punch down kneeling, a stomp, an armed chop; and the leap over a body lying down.
@@ -362,7 +418,9 @@ def moves():
     squat = body(pitch=25, hips=0.80, R=GUARD_R, L=GUARD_L)
     out.append(Move("kf_leap_over", "body", None,
                     [(0.0, REST), (0.20, squat), (0.55, tuck), (0.90, squat), (1.10, REST)], [],
-                    [(0.0, 0, 0), (0.20, 0, 0), (0.90, 0, 2.80), (1.10, 0, 2.80)]))
+                    [(0.0, 0, 0), (0.20, 0, 0), (0.90, 0, 2.80), (1.10, 0, 2.80)],
+                    {"Right": [(0.20, 0.90, 0.10, 2.80 * STAND, 0.45)],
+                     "Left": [(0.20, 0.90, -0.10, 2.80 * STAND, 0.45)]}))
     # Armed: a slash across, an overhead chop, and a shot.
     out.append(Move("kf_swing_right_hand", "weapon_swing", "RightHand",
                     [(0.0, REST), (0.30, body(yaw=25, R=((0.45, 1.45, -0.05), (1, -1, -1)), L=GUARD_L)),

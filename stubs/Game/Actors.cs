@@ -94,6 +94,8 @@ namespace Sons.Ai.Vail
         internal float _actionStartedAt;
         /// <summary>A reaction a hit asked for, run at the next think.</summary>
         internal Group _pendingReaction;
+        /// <summary>The last blow filled its stagger level: the level empties as the reaction it asked for starts.</summary>
+        internal bool _staggerFull;
         /// <summary>When it may attack again, and how many attacks it made.</summary>
         internal float _nextAttackAt;
         internal int _attackCount;
@@ -207,6 +209,10 @@ namespace Sons.Ai.Vail
                 float score = _stateSet.CalculateGroupScore(this, group);
                 if (score > 0f) scored.Add((group, score));
             }
+            // A reaction empties the level that brought it on as it starts: the blow leaves the level full, as it is read after the blow.
+            if (_pendingReaction != null && _pendingReaction._kind == GroupKind.Down) _knockdownLevel = 0f;
+            if (_staggerFull) _staggerLevel = 0f;
+            _staggerFull = false;
             // A reaction is tried once: refused, it is not asked again.
             _pendingReaction = null;
             scored.Sort((a, b) => b.Score.CompareTo(a.Score));
@@ -477,13 +483,12 @@ namespace Sons.Ai.Vail
             }
             if (criticalKnockdown || (_knockdownEnabled && _knockdownLevel >= _knockdownAmount))
             {
-                _knockdownLevel = 0f;
                 _pendingReaction = set.Find(GroupKind.Down);
                 return;
             }
             bool staggered = _staggerLevel >= _staggeredAmount;
             if (weight < _minHitReactWeight && !comboFinisher && !staggered) return;
-            if (staggered) _staggerLevel = 0f;
+            _staggerFull = staggered;
             _pendingReaction = set.Find(impactType == ImpactType.Melee ? GroupKind.HitReaction : GroupKind.ShotReaction) ?? set.Find(GroupKind.HitReaction);
             if (impactType == ImpactType.Melee) _moveState.StartKnockBack(_meleeKnockbackDistance, direction, _meleeKnockbackTime);
         }

@@ -88,4 +88,13 @@ public class DefenceTests
         Assert.True(answered.Success, output);
         Assert.Contains("Combo Attack Reaction: another blow comes in this swing, watched for it", output[answered.Index..]);
     }
+
+    [Fact]
+    public void BlowThatFillsHisKnockdownLevelStaggersHim()
+    {
+        // Four times the weight: the cannibal's first blow (1) fills his knockdown level (4) at once.
+        string output = ExampleRun.Run(ExampleRun.NewFolder(), Fight("0", "set Advanced.DamageTakenMultiplier 4", "run 2.5"));
+
+        Assert.Matches(@"Kelvin1 \(id 1\) is staggered by the game \(level 4 of 4, direction -?\d\): MaleCannibal\w+", output);
+    }
 }

@@ -8,13 +8,10 @@ namespace KelvinFights.Tests;
 /// <summary>The fight step (issue 6) and his blows (issue 7), through the example as the game runs the plug-in.</summary>
 public class FightTests
 {
-    /// <summary>
-    /// A Kelvin given boxing on his notepad, with full logging. The no-slide lock is off: it holds his
-    /// walk-in back short of his strike distance (a body-layer matter), which would leave the path to chance.
-    /// </summary>
+    /// <summary>A Kelvin given boxing on his notepad, with full logging.</summary>
     static readonly string[] Boxer =
     {
-        "set Debug.FullLogging true", "set Advanced.NoSlide false",
+        "set Debug.FullLogging true",
         "spawn kelvin 0 0", "notepad", "pick 0 64", "pick 64 2",
     };
 
@@ -31,6 +28,17 @@ public class FightTests
         Assert.Matches(@"Kelvin1 \(id 1\) strikes Cannibal#\d+ at", output);
         Assert.Matches(@"\[hit\] cannibal2 takes [\d.]+ from Kelvin1 \(Melee\)", output);
         Assert.True(HealthOf(output, "cannibal2") < 80f, output);
+    }
+
+    [Fact]
+    public void WalksInUnderTheNoSlideLockBringsHisEnemyDownAndStops()
+    {
+        // The no-slide lock on (its default): his guard steps and his walk-in carry him to striking distance.
+        string output = ExampleRun.Run(ExampleRun.NewFolder(), Boxer.Concat(new[] { "spawn player -5 0", "spawn cannibal 3 0", "run 90", "print" }).ToArray());
+
+        Assert.Equal(0f, HealthOf(output, "cannibal2"));
+        Assert.Contains("Kelvin1 (id 1) stops fighting (no enemy left within EngageMeters)", output);
+        Assert.Matches(@"  Kelvin1: at [^,]*, health [\d.]+ \(alive\)", output);
     }
 
     [Fact]
@@ -73,7 +81,7 @@ public class FightTests
     public void HeldGunFiresAtTheEnemy()
     {
         string output = ExampleRun.Run(ExampleRun.NewFolder(),
-            "set Debug.FullLogging true", "set Advanced.NoSlide false", "spawn player -5 0", "spawn kelvin 0 0",
+            "set Debug.FullLogging true", "spawn player -5 0", "spawn kelvin 0 0",
             "additem Pistol", "give Pistol", "spawn cannibal 8 0", "run 15", "print");
 
         Assert.Contains("holds Pistol", output);
