@@ -104,8 +104,8 @@ namespace Sons.Ai.Vail
     /// <summary>One behaviour: what it does, the animator state it plays, and its timing.</summary>
     public class Group : Il2CppSystem.Object
     {
-        /// <summary>How long a hostile waits after an attack before the next one, in seconds.</summary>
-        internal const float AttackCooldown = 1.2f;
+        /// <summary>How long a hostile waits after an attack before the next one, in seconds (the game's Attack cools down 2 s).</summary>
+        internal const float AttackCooldown = 2f;
         /// <summary>How long a hostile waits after a block before it blocks again, in seconds (the game's Block Anticipate cools down 3 to 8 s).</summary>
         internal const float BlockCooldown = 5f;
 
