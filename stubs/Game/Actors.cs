@@ -106,6 +106,13 @@ namespace Sons.Ai.Vail
         /// <summary>Which of the running attack's blow windows are on and done.</summary>
         internal int _bladeWindow = -1;
         internal bool _bladeOn;
+        /// <summary>The way the running choosing behaviour took, and how long it lasts.</summary>
+        internal Way _way;
+        internal float _actionSeconds;
+        /// <summary>When each choosing behaviour may be chosen again.</summary>
+        internal readonly Dictionary<Group, float> _coolUntil = new Dictionary<Group, float>();
+        /// <summary>The rolls of the choice being made (a behaviour's chances and its place among its tier), drawn once a choice.</summary>
+        readonly Dictionary<(Group, int), float> _rolls = new Dictionary<(Group, int), float>();
 
         // The mover: the transform or point it goes to, how, and at what speed (game units).
         Transform _pathTarget;
@@ -114,6 +121,8 @@ namespace Sons.Ai.Vail
         MoveToParams _moveParams;
         float _moveSpeed;
         bool _following;
+        /// <summary>What it faces while it goes (stepping back or sideways), or null to face its way.</summary>
+        Transform _pathFacing;
 
         bool _dead;
         float _dyingSince = -1f;
@@ -202,7 +211,8 @@ namespace Sons.Ai.Vail
             if (_activeGroup != null && !_activeGroup.Tick(this, now)) EndAction();
             if (_stateSet == null) return;
             bool dyingUnseen = IsDying() && _activeGroup != null && _activeGroup._kind != GroupKind.Dying && _activeGroup._kind != GroupKind.DyingDismembered;
-            if (_activeGroup != null && !_activeGroup._interruptible && _pendingReaction == null && !dyingUnseen) return;
+            bool held = _activeGroup != null && (!_activeGroup._interruptible || (_way != null && now - _actionStartedAt < _way.RunDelay));
+            if (held && _pendingReaction == null && !dyingUnseen) return;
             var scored = new List<(Group Group, float Score)>();
             foreach (Group group in _stateSet._groups)
             {
@@ -230,8 +240,21 @@ namespace Sons.Ai.Vail
             _activeGroup = group;
             _actionStartedAt = Time.time;
             if (_animator != null && !string.IsNullOrEmpty(group._stateName)) _animator.Play(group._stateName, ClipOf(group), 0, 0.1f);
+            _way = null;
             group.Begin(this, stimuli, target);
+            // The choice is made: the next one rolls anew.
+            _rolls.Clear();
         }
+
+        /// <summary>A roll of the choice being made for a behaviour (<paramref name="which"/>: which of its rolls), the same until it is made.</summary>
+        internal float Roll(Group group, int which)
+        {
+            if (!_rolls.TryGetValue((group, which), out float roll)) _rolls[(group, which)] = roll = UnityEngine.Random.value;
+            return roll;
+        }
+
+        /// <summary>When a behaviour may be chosen again (0: now).</summary>
+        internal float CoolUntil(Group group) => _coolUntil.TryGetValue(group, out float until) ? until : 0f;
 
         /// <summary>The blank clip of a behaviour's state: named after the state, as long as the action.</summary>
         internal AnimationClip ClipOf(Group group)
@@ -289,15 +312,17 @@ namespace Sons.Ai.Vail
             }
             _pathTarget = target;
             _hasPathPoint = false;
+            _pathFacing = null;
             _moveParams = p;
             _moveSpeed = p.Speeds.Max;
             _following = true;
         }
 
-        /// <summary>Sends it to a point at a speed (game units).</summary>
-        internal void MoveToPoint(Vector3 point, float speed)
+        /// <summary>Sends it to a point at a speed (game units), facing <paramref name="facing"/> on the way if given.</summary>
+        internal void MoveToPoint(Vector3 point, float speed, Transform facing = null)
         {
             _pathTarget = null;
+            _pathFacing = facing;
             _pathPoint = point;
             _hasPathPoint = true;
             _moveParams = new MoveToParams { Speeds = SpeedRangeSet.Convert(speed), StopMinDistance = 0.2f, StopMaxDistance = 0.3f, StopIgnoreY = true };
@@ -351,7 +376,9 @@ namespace Sons.Ai.Vail
                 {
                     float step = Math.Min(_moveSpeed * RunMetersPerSecond * dt, distance - _moveParams.StopMinDistance);
                     if (step > 0f) pos += flat.normalized * step;
-                    rot = Quaternion.RotateTowards(rot, Quaternion.LookRotation(flat), TurnDegreesPerSecond * dt);
+                    Vector3 look = _pathFacing != null ? _pathFacing.position - pos : flat;
+                    look.y = 0f;
+                    rot = Quaternion.RotateTowards(rot, Quaternion.LookRotation(look), TurnDegreesPerSecond * dt);
                 }
                 else if (_hasPathPoint) _hasPathPoint = false;
             }
@@ -368,6 +395,16 @@ namespace Sons.Ai.Vail
                 }
 
             t.SetPositionAndRotation(pos, rot);
+        }
+
+        /// <summary>How far a point is off its eyes, in degrees (flat).</summary>
+        internal float FacingOff(Vector3 point)
+        {
+            Vector3 to = point - transform.position;
+            to.y = 0f;
+            Vector3 ahead = transform.forward;
+            ahead.y = 0f;
+            return to.sqrMagnitude < 1e-8f ? 0f : Vector3.Angle(ahead, to);
         }
 
         /// <summary>Turns it toward a point at the mover's turn rate (flat).</summary>

@@ -6,7 +6,11 @@
 //
 // A hostile (cannibal, mutant) aims at the nearest player or Kelvin, walks to him ("Move Closer"), attacks in reach
 // ("Attack", every third one "Combo Attack Reaction": its blade is on in the group's blow windows), faces him between
-// attacks ("Idle Face Enemy") and raises its guard against a melee-attack signal near it ("Block Anticipate").
+// attacks ("Idle Face Enemy") and raises its guard against a melee-attack signal near it ("Block Anticipate"). Once it
+// has attacked, it chooses as the game's cannibals do, with their distances, facings, chances, lengths and cooldowns:
+// when its attack is due it may instead step back from him ("Back Away Reaction") or walk sideways around him ("Circle
+// Enemy Reaction"), and out of reach it may stand and watch him ("Watch Enemy") rather than close in; a roll weighted by
+// how often the game's cannibals pick each decides between those that hold.
 // Kelvin and Virginia stand ("Robby Stand Idle"), follow the player ("Follow Player") and run from a hostile near them
 // ("Flee From Enemies"). Every actor reacts to hits ("Got Hit Melee", "Got Hit Projectile", "Slip And Fall") and dies
 // ("Dying", "Dying Dismembered").
@@ -84,6 +88,28 @@ namespace Sons.Ai.Vail
         Down,
         Dying,
         DyingDismembered,
+        BackAway,
+        Circle,
+        Watch,
+    }
+
+    /// <summary>One way a choosing behaviour may go (the game's table lists them in order): where it holds, how long it lasts and what ends it.</summary>
+    internal sealed class Way
+    {
+        /// <summary>It holds with the target this near (flat, inclusive), in metres.</summary>
+        internal float MinMeters, MaxMeters = float.MaxValue;
+        /// <summary>It holds with the target no farther off the actor's eyes than this, in degrees.</summary>
+        internal float MaxFacing = 180f;
+        /// <summary>It holds only on this chance, rolled once a choice.</summary>
+        internal float Chance = 1f;
+        /// <summary>It lasts a roll between these, in seconds.</summary>
+        internal float MinSeconds, MaxSeconds;
+        /// <summary>It ends with the target nearer or farther than these, or farther off its eyes than this.</summary>
+        internal float StopBelow, StopBeyond = float.MaxValue, StopFacing = 180f;
+        /// <summary>For this long nothing but a hit or death cuts it short, in seconds.</summary>
+        internal float RunDelay;
+        /// <summary>Circling: to its left (1) or right (-1).</summary>
+        internal float Side;
     }
 
     /// <summary>How an actor goes to its target: speed band, where to stop, and what to ignore.</summary>
@@ -128,6 +154,12 @@ namespace Sons.Ai.Vail
         internal bool _interruptible;
         /// <summary>Its move speed, in game units.</summary>
         internal float _speed;
+        /// <summary>A choosing behaviour's ways, the first that holds taken.</summary>
+        internal Way[] _ways = Array.Empty<Way>();
+        /// <summary>Once chosen, it waits a roll between these before it is chosen again, in seconds.</summary>
+        internal float _cooldownMin, _cooldownMax;
+        /// <summary>Its weight in the roll between the choices of one tier: how often the game's cannibals pick it (the counts from real games KelvinFights' GroupWeights default records).</summary>
+        internal float _weight = 1f;
 
         internal Group(string name, GroupKind kind, string stateName, bool interruptible)
         {
@@ -171,10 +203,33 @@ namespace Sons.Ai.Vail
                     return stimuli != null;
                 case GroupKind.Approach:
                 case GroupKind.Attack:
+                case GroupKind.BackAway:
+                case GroupKind.Circle:
+                case GroupKind.Watch:
                     return target != null;
                 default:
                     return true;
             }
+        }
+
+        /// <summary>Its place in the weighted roll of the choice being made (0 to 1): the highest of those that hold wins, each by its share of the weights.</summary>
+        internal float Draw(VailActor actor) => (float)Math.Pow(actor.Roll(this, -1), 1.0 / _weight);
+
+        /// <summary>The first of its ways that holds for the actor and its target now (a way's chance rolled once a choice), or null.</summary>
+        internal Way Holding(VailActor actor)
+        {
+            Transform target = actor.TargetTransform;
+            if (target == null) return null;
+            float distance = StateSet.Flat(actor.transform.position, target.position);
+            float facing = actor.FacingOff(target.position);
+            for (int i = 0; i < _ways.Length; i++)
+            {
+                Way way = _ways[i];
+                if (distance >= way.MinMeters && distance <= way.MaxMeters && facing <= way.MaxFacing
+                    && (way.Chance >= 1f || actor.Roll(this, i) < way.Chance))
+                    return way;
+            }
+            return null;
         }
 
         /// <summary>The action starts.</summary>
@@ -200,6 +255,15 @@ namespace Sons.Ai.Vail
                 case GroupKind.Block:
                     actor.ClearPath();
                     actor._answeredSignal = stimuli != null ? stimuli.Pointer : IntPtr.Zero;
+                    break;
+                case GroupKind.BackAway:
+                case GroupKind.Circle:
+                case GroupKind.Watch:
+                    // The way that won the choice, its length, and the group's cooldown, started with it.
+                    actor._way = Holding(actor);
+                    actor._actionSeconds = actor._way.MinSeconds + UnityEngine.Random.value * (actor._way.MaxSeconds - actor._way.MinSeconds);
+                    actor._coolUntil[this] = Time.time + _cooldownMin + UnityEngine.Random.value * (_cooldownMax - _cooldownMin);
+                    actor.ClearPath();
                     break;
                 default:
                     actor.ClearPath();
@@ -235,9 +299,31 @@ namespace Sons.Ai.Vail
                 case GroupKind.Dying:
                 case GroupKind.DyingDismembered:
                     return actor.IsDying();
+                case GroupKind.BackAway:
+                case GroupKind.Circle:
+                case GroupKind.Watch:
+                    if (target == null) return false;
+                    Way way = actor._way;
+                    float distance = StateSet.Flat(actor.transform.position, target.position);
+                    if (elapsed >= actor._actionSeconds || distance < way.StopBelow || distance > way.StopBeyond || actor.FacingOff(target.position) > way.StopFacing)
+                        return false;
+                    if (_kind == GroupKind.Watch) actor.Face(target.position, Time.deltaTime);
+                    else StepFrom(actor, target);
+                    return true;
                 default:
                     return elapsed < _seconds;
             }
+        }
+
+        /// <summary>A step back from the target, or sideways around it, facing it all the while.</summary>
+        void StepFrom(VailActor actor, Transform target)
+        {
+            Vector3 to = target.position - actor.transform.position;
+            to.y = 0f;
+            // Left of one facing the target is forward × up (Unity's axes).
+            Vector3 step = _kind == GroupKind.BackAway ? -to : Vector3.Cross(to, Vector3.up) * actor._way.Side;
+            if (step.sqrMagnitude < 1e-6f) return;
+            actor.MoveToPoint(actor.transform.position + step.normalized, _speed, target);
         }
 
         /// <summary>The action ends: a reaction's state is left, a blade still on turns off, and after an attack or a block the next one waits.</summary>
@@ -344,10 +430,38 @@ namespace Sons.Ai.Vail
             if (hostile)
             {
                 set._groups.Add(new Group("Idle Face Enemy", GroupKind.Idle, "Idle", true));
-                set._groups.Add(new Group("Move Closer", GroupKind.Approach, "Locomotion", true) { _speed = 0.6f });
-                set._groups.Add(new Group("Attack", GroupKind.Attack, "Attack Swing", false) { _seconds = 1.2f, _windows = new[] { 0.45f, 0.6f }, _weaponId = "RightHand" });
-                set._groups.Add(new Group("Combo Attack Reaction", GroupKind.Attack, "Combo Swing", false) { _seconds = 1.8f, _windows = new[] { 0.3f, 0.4f, 0.65f, 0.75f }, _weaponId = "RightHand", _combo = true, _heavy = true });
+                set._groups.Add(new Group("Move Closer", GroupKind.Approach, "Locomotion", true) { _speed = 0.6f, _weight = 19f });
+                // Its attack in reach, whichever of the two is its turn, weighs as the game's attacks at hand together
+                // (Attack Reaction, Combo Attack Reaction and Attack: 1006, 274 and 172 picks).
+                set._groups.Add(new Group("Attack", GroupKind.Attack, "Attack Swing", false) { _seconds = 1.2f, _windows = new[] { 0.45f, 0.6f }, _weaponId = "RightHand", _weight = 1452f });
+                set._groups.Add(new Group("Combo Attack Reaction", GroupKind.Attack, "Combo Swing", false) { _seconds = 1.8f, _windows = new[] { 0.3f, 0.4f, 0.65f, 0.75f }, _weaponId = "RightHand", _combo = true, _heavy = true, _weight = 1452f });
                 set._groups.Add(new Group("Block Anticipate", GroupKind.Block, "Block", false) { _seconds = 0.8f });
+                // The game's table's numbers: Back Away Reaction and Circle Enemy Reaction (high tier), Watch Enemy (low tier).
+                set._groups.Add(new Group("Back Away Reaction", GroupKind.BackAway, "Walk Back", true)
+                {
+                    _speed = 0.2f, _weight = 99f,
+                    _ways = new[] { new Way { MaxMeters = 2f, MaxFacing = 85f, MinSeconds = 1f, MaxSeconds = 3f, RunDelay = 1f } },
+                });
+                set._groups.Add(new Group("Circle Enemy Reaction", GroupKind.Circle, "Strafe", true)
+                {
+                    _speed = 0.3f, _cooldownMin = 6f, _cooldownMax = 12f, _weight = 175f,
+                    _ways = new[]
+                    {
+                        new Way { MinMeters = 1.2f, MaxMeters = 3.8f, MaxFacing = 50f, Chance = 0.55f, MinSeconds = 5f, MaxSeconds = 9f,
+                                  StopBelow = 1.2f, StopBeyond = 4f, StopFacing = 50f, RunDelay = 1.5f, Side = 1f },
+                        new Way { MinMeters = 1f, MaxMeters = 3.6f, MaxFacing = 55f, MinSeconds = 5f, MaxSeconds = 9f,
+                                  StopBelow = 1f, StopBeyond = 3.8f, StopFacing = 55f, RunDelay = 1.5f, Side = -1f },
+                    },
+                });
+                set._groups.Add(new Group("Watch Enemy", GroupKind.Watch, "Watch", true)
+                {
+                    _cooldownMin = 1f, _cooldownMax = 1f, _weight = 10f,
+                    _ways = new[]
+                    {
+                        new Way { MinMeters = 5.5f, MaxMeters = 60f, MaxFacing = 90f, Chance = 0.4f, MinSeconds = 6f, MaxSeconds = 12f, StopBelow = 5f, StopFacing = 90f },
+                        new Way { MinMeters = 2.5f, MaxMeters = 60f, MinSeconds = 2f, MaxSeconds = 4f, StopBelow = 2.5f },
+                    },
+                });
             }
             else
             {
@@ -372,8 +486,9 @@ namespace Sons.Ai.Vail
 
         /// <summary>
         /// How much the actor wants to run this behaviour now (0 = not at all): dying and a reaction a hit asked for
-        /// come first, then blocking a signal, attacking in reach, running from a hostile, closing in or following,
-        /// and idling last. A running behaviour keeps scoring until its end distance (following to 3 m, fleeing to 10 m).
+        /// come first, then blocking a signal, attacking in reach, backing away or circling, running from a hostile,
+        /// closing in, watching or following, and idling last; the choices of one tier are rolled between, weighted (one
+        /// roll a choice). A running behaviour keeps scoring until its end distance (following to 3 m, fleeing to 10 m).
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float CalculateGroupScore(VailActor actor, Group eachGroup)
@@ -395,13 +510,23 @@ namespace Sons.Ai.Vail
                 case GroupKind.Flee:
                     return VailActorManager.NearestHostile(actor, running ? FleeEndMeters : FleeStartMeters, out _) != null ? 2f : 0f;
                 case GroupKind.Approach:
-                    return actor.IsHostile && target != null && Flat(at, target.position) > AttackReach ? 1f : 0f;
+                    return actor.IsHostile && target != null && Flat(at, target.position) > AttackReach ? 1f + 0.5f * eachGroup.Draw(actor) : 0f;
                 case GroupKind.Attack:
                     bool comboTurn = actor._attackCount % 3 == 2;
                     return actor.IsHostile && target != null && Flat(at, target.position) <= AttackReach
-                        && Time.time >= actor._nextAttackAt && eachGroup._combo == comboTurn ? 2f : 0f;
+                        && Time.time >= actor._nextAttackAt && eachGroup._combo == comboTurn ? 2f + 0.5f * eachGroup.Draw(actor) : 0f;
                 case GroupKind.Block:
                     return actor.IsHostile && Time.time >= actor._nextBlockAt && VailActorManager.SignalNear(actor, BlockMeters) != null ? 3f : 0f;
+                case GroupKind.BackAway:
+                case GroupKind.Circle:
+                case GroupKind.Watch:
+                    // A running one goes on to its own end (Tick), unless an attack comes due or a high-tier choice takes over.
+                    if (running) return 1.5f;
+                    // It opens with an attack; after that, backing away and circling are chosen against its attack when
+                    // that is due (while it cools down the hostile faces its target), watching against closing in.
+                    if (!actor.IsHostile || actor._attackCount == 0 || (kind != GroupKind.Watch && Time.time < actor._nextAttackAt)
+                        || Time.time < actor.CoolUntil(eachGroup) || eachGroup.Holding(actor) == null) return 0f;
+                    return (kind == GroupKind.Watch ? 1f : 2f) + 0.5f * eachGroup.Draw(actor);
                 default:
                     return 0f;
             }
@@ -423,7 +548,7 @@ namespace Sons.Ai.Vail
         {
             string name = dead ? "Dead" : kind switch
             {
-                GroupKind.Idle => "Idle",
+                GroupKind.Idle or GroupKind.Watch => "Idle",
                 GroupKind.Attack => "Attack",
                 GroupKind.Block => "Block",
                 GroupKind.HitReaction or GroupKind.ShotReaction => "Hit",

@@ -82,7 +82,7 @@ public class DefenceTests
     {
         // The third attack is the cannibal's combination: his answer to its first blow must not end the watch
         // on it, so its second blow is watched (and answered) too.
-        string output = ExampleRun.Run(ExampleRun.NewFolder(), Fight("1", "run 10"));
+        string output = ExampleRun.Run(ExampleRun.NewFolder(), Fight("1", "run 30"));
 
         var answered = Regex.Match(output, @"answers Cannibal#\d+'s Combo Attack Reaction");
         Assert.True(answered.Success, output);
