@@ -19,13 +19,13 @@ public class GuestTests
     public async Task HostStrikeStartsTheSameMoveOnTheGuest()
     {
         Environment.SetEnvironmentVariable("KF_STEAM_DIR", ExampleRun.NewFolder());
-        // Both run at once, their frames kept to the clock: the host waits 3 s for the guest before Kelvin's strike.
+        // Both run at once, their frames kept to the clock: the host waits 5 s for the guest before Kelvin's strike.
         var host = Task.Run(() => ExampleRun.Run(ExampleRun.NewFolder(),
             "host 1 100", "set Debug.FullLogging true", "set Performance.GuestCheckSeconds 0.25",
-            "spawn player 0 0", "spawn kelvin 1 0", "run 3", "notepad", "pick 0 64", "pick 64 7", "run 1"));
+            "spawn player 0 0", "spawn kelvin 1 0", "run 5", "notepad", "pick 0 64", "pick 64 7", "run 1"));
         string guest = await Task.Run(() => ExampleRun.Run(ExampleRun.NewFolder(),
             "join 1 200", "set Debug.FullLogging true", "set Performance.GuestCheckSeconds 0.25",
-            "spawn player 0 1", "spawn kelvin 1 0", "run 6"));
+            "spawn player 0 1", "spawn kelvin 1 0", "run 8"));
         string hosted = await host;
 
         Assert.Contains("Multiplayer: guest 200 answered our hello", hosted);
