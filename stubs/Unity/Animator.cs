@@ -141,7 +141,6 @@ namespace UnityEngine
 
         readonly List<Layer> _layers = new List<Layer> { new Layer { Weight = 1f } };
         readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
-        readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
         readonly Dictionary<(int layer, int state), List<StateMachineBehaviour>> _behaviours = new Dictionary<(int, int), List<StateMachineBehaviour>>();
         readonly Dictionary<HumanBodyBones, Transform> _bones = new Dictionary<HumanBodyBones, Transform>();
         readonly Dictionary<HumanBodyBones, (Vector3 Position, Quaternion Rotation)> _rest = new Dictionary<HumanBodyBones, (Vector3, Quaternion)>();
@@ -184,20 +183,11 @@ namespace UnityEngine
         /// <summary>Weight of a layer (the base layer is always 1).</summary>
         public float GetLayerWeight(int layerIndex) => layerIndex == 0 ? 1f : _layers[layerIndex].Weight;
 
-        /// <summary>Sets the weight of a layer above the base one.</summary>
-        public void SetLayerWeight(int layerIndex, float weight) => LayerAt(layerIndex).Weight = weight;
-
         /// <summary>A bool parameter by hash (false if never set).</summary>
         public bool GetBool(int id) => _bools.TryGetValue(id, out bool v) && v;
 
         /// <summary>Sets a bool parameter by hash.</summary>
         public void SetBool(int id, bool value) => _bools[id] = value;
-
-        /// <summary>A float parameter by hash (0 if never set).</summary>
-        public float GetFloat(int id) => _floats.TryGetValue(id, out float v) ? v : 0f;
-
-        /// <summary>Sets a float parameter by hash.</summary>
-        public void SetFloat(int id, float value) => _floats[id] = value;
 
         /// <summary>The state a layer is in (default when it plays nothing).</summary>
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => _layers[layerIndex].Current?.Info ?? default;

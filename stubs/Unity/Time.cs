@@ -17,15 +17,9 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    /// <summary>Unity's log: printed to the console, where a person would read the player log.</summary>
+    /// <summary>Unity's console log, as a person reads it.</summary>
     public static class Debug
     {
-        /// <summary>Logs a message.</summary>
-        public static void Log(object message) => Console.WriteLine($"[unity] {message}");
-
-        /// <summary>Logs a warning.</summary>
-        public static void LogWarning(object message) => Console.WriteLine($"[unity] Warning: {message}");
-
         /// <summary>Logs an error.</summary>
         public static void LogError(object message) => Console.WriteLine($"[unity] Error: {message}");
     }

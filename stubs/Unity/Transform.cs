@@ -141,24 +141,8 @@ namespace UnityEngine
             return new Vector3(Divide(local.x, localScale.x), Divide(local.y, localScale.y), Divide(local.z, localScale.z));
         }
 
-        /// <summary>A direction from its local space to the world (rotation only).</summary>
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
         /// <summary>A direction from the world to its local space (rotation only).</summary>
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        /// <summary>Turns it so its forward points at <paramref name="worldPosition"/>.</summary>
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 to = worldPosition - position;
-            if (to.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(to, Vector3.up);
-        }
-
-        /// <summary>Turns it so its forward points at <paramref name="target"/>.</summary>
-        public void LookAt(Transform target) => LookAt(target.position);
-
-        /// <summary>Turns it by Euler angles in degrees about its own axes.</summary>
-        public void Rotate(float xAngle, float yAngle, float zAngle) => localRotation = localRotation * Quaternion.Euler(xAngle, yAngle, zAngle);
 
         /// <summary>True when it is <paramref name="parent"/> or below it.</summary>
         public bool IsChildOf(Transform parent)
