@@ -962,11 +962,12 @@ public partial class Plugin : BasePlugin
         // read already sees the rewritten and carried-over values.
         ReadSettings();
         // This is attached only after every migration and move above, so none of those writes
-        // fires it. From here on, any entry change reads every setting again and calls
-        // HostInfo.Advertise again, so what it sends follows the change.
+        // fires it. From here on, any entry change reads every setting again, checks the living
+        // body's layers again and calls HostInfo.Advertise again, so what it sends follows the change.
         Config.SettingChanged += (_, _) =>
         {
             ReadSettings();
+            LiveBody.SayLayers();
             HostInfo.Advertise();
         };
 

@@ -146,13 +146,12 @@ public partial class Plugin : BasePlugin
         // One unknown kind makes the whole list fall back on the default, not just that word.
         EnemyKinds = Read(_enemyKinds, s => new HashSet<VailActorClassId>(ClipFilter.ParseWords(s).Select(k => System.Enum.Parse<VailActorClassId>(k, true))));
         ArmedStyleMap = Read(_armedStyles, ArmedStyles.Parse);
-        // auto is never read as a list: it is the word that turns the filtering off.
-        GivePagesAuto = _givePages.Value.Trim().Equals("auto", System.StringComparison.OrdinalIgnoreCase);
-        // When the value is auto, it never reaches Enum.Parse, where that word would fail and
-        // bring back the default list.
-        GivePages = GivePagesAuto
-            ? System.Array.Empty<GrabBagCategory>()
-            : Read(_givePages, s => ClipFilter.ParseWords(s).Select(p => System.Enum.Parse<GrabBagCategory>(p, true)).ToArray());
+        // auto is never read as a list: it is the word that turns the filtering off. It never
+        // reaches Enum.Parse, where it would fail, so a wrong word falls back on auto (the default).
+        GivePages = Read(_givePages, s => s.Trim().Equals("auto", System.StringComparison.OrdinalIgnoreCase) ? null
+            : ClipFilter.ParseWords(s).Select(p => System.Enum.Parse<GrabBagCategory>(p, true)).ToArray());
+        GivePagesAuto = GivePages == null;
+        GivePages ??= System.Array.Empty<GrabBagCategory>();
         // Flags are OR-ed from NONE, so an empty list accepts NONE. An unknown word throws and the
         // whole setting falls back on the default.
         AcceptedTypes = Read(_acceptedTypes, s => ClipFilter.ParseWords(s).Aggregate(Types.NONE, (all, t) => all | System.Enum.Parse<Types>(t, true)));

@@ -180,14 +180,14 @@ internal static class ShownMeter
         string name = m.Mirrored ? m.Name + " (other side)" : m.Name;
         Written.TryGetValue(name, out ShownRecord? had);
         // The first time a name is seen, or whenever it shows worse by more than WorseStep, it is
-        // logged (with FullLogging) and becomes the new mark.
+        // logged and becomes the new mark.
         if (m.Now.WorseThan(had, WorseStep))
         {
             if (had == null)
                 Written[name] = had = new ShownRecord();
             m.Now.CopyTo(had);
             ShownRecord n = m.Now;
-            ModLog.Trace(
+            Plugin.Logger.LogInfo(
                 $"{ActionLog.Who(kelvin)} shown '{m.Name}' ({m.What}{(m.Mirrored ? ", other side" : "")}) over {n.Frames} frames: " +
                 $"hips {n.HipsLow:0.00}-{n.HipsHigh:0.00} m above his root, {n.Lowered:0.00} m under the capture's own height at most" +
                 (n.LoweredBy >= 0 ? " (lowered most by " + PoseSmoother.StageName(n.LoweredBy) + ")" : "") +

@@ -30,8 +30,8 @@ public class DiagnosticsTests
         output = ExampleRun.Run(off, Fight);
         Assert.DoesNotContain("Cost of the fight", output);
         Assert.DoesNotContain("TEST ", output);
-        // The shown-move measures are traces too.
-        Assert.DoesNotContain(" shown '", output);
+        // The line of a move shown worse than before is the plug-in's info log, not a trace.
+        Assert.Contains(" shown '", output);
         Assert.False(File.Exists(ExampleRun.BepInEx(off, "KelvinFights-poses.bin")));
         Assert.False(File.Exists(ExampleRun.BepInEx(off, "KelvinFights-sounds.txt")));
     }

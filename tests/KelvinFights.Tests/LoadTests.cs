@@ -44,4 +44,36 @@ public class LoadTests
         ExampleRun.Run(folder);
         Assert.Contains("DefendChance = 0.6", File.ReadAllText(cfg));
     }
+
+    [Fact]
+    public void MistypedGivePagesFallsBackOnAuto()
+    {
+        string folder = ExampleRun.NewFolder();
+        string cfg = ExampleRun.BepInEx(folder, "config/galteno.sotf.kelvinfights.cfg");
+        Directory.CreateDirectory(Path.GetDirectoryName(cfg));
+        File.WriteAllText(cfg, "[Weapons]\nGivePages = Bogus\n");
+
+        string output = ExampleRun.Run(folder, "spawn player 0 0", "spawn kelvin 1 0", "additem Machete", "bag");
+        Assert.Contains("Setting Weapons.GivePages = 'Bogus' is wrong", output);
+        Assert.Contains("Patches installed: 33 of 33", output);
+        Assert.Contains("[bag] page MeleeWeapons: Machete", output);
+    }
+
+    [Fact]
+    public void CorrectedLivingBodySettingTurnsItsLayerBackOn()
+    {
+        string folder = ExampleRun.NewFolder();
+        string cfg = ExampleRun.BepInEx(folder, "config/galteno.sotf.kelvinfights.cfg");
+        Directory.CreateDirectory(Path.GetDirectoryName(cfg));
+        File.WriteAllText(cfg, "[Advanced]\nLeanInertia = 1.2\n[Debug]\nFullLogging = true\n");
+
+        // Two fights, the setting corrected between them.
+        string[] fight = { "pick 64 2", "run 5", "pick 64 0", "run 6" };
+        string output = ExampleRun.Run(folder, ["spawn player 0 0", "spawn kelvin 1 0", "spawn cannibal 5 0", "notepad", "pick 0 64",
+            .. fight, "set Advanced.LeanInertia 0.5", .. fight]);
+        var leans = Regex.Matches(output, @"living body in this fight: leaned up to ([\d.]+)");
+        Assert.Equal(2, leans.Count);
+        Assert.Equal("0.0", leans[0].Groups[1].Value);
+        Assert.NotEqual("0.0", leans[1].Groups[1].Value);
+    }
 }
