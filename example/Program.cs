@@ -85,7 +85,7 @@ public static class Program
         return plugin;
     }
 
-    /// <summary>The game's part before a world: the ground, its item database, HUD, NPC items, give bag and animation clips.</summary>
+    /// <summary>The game's part before a world: the ground, its item database, HUD, NPC items, give bag, animation clips and sound system.</summary>
     public static void StartGame()
     {
         GameClips.Load();
@@ -97,25 +97,8 @@ public static class Program
         game.AddComponent<HudGui>();
         game.AddComponent<NpcItemManager>();
         game.AddComponent<GiveItemsController>();
-        // Its sound system with the game's sound events: the ones the plug-in's sound settings name, and others.
-        foreach (string sound in GameSounds) FMODUnity.FMOD_StudioSystem.RegisterEvent(sound);
         game.AddComponent<FMODUnity.FMOD_StudioSystem>();
     }
-
-    /// <summary>The game's sound events (FMOD paths) the stand-in sound system knows.</summary>
-    static readonly string[] GameSounds =
-    {
-        "event:/SotF Events/Mutant SFX/mutantWhooshes/whoosh_medium",
-        "event:/SotF Events/Mutant SFX/mutantWhooshes/whoosh_fast",
-        "event:/combat/weapons/club/limb_hits_flesh",
-        "event:/combat/weapons/club/arm_hits_flesh",
-        "event:/combat/weapons/rock/rock_hits_flesh",
-        "event:/combat/weapons/knife/knife_swing",
-        "event:/combat/block/block_flesh",
-        "event:/SotF Events/Mutant SFX/mutant_grunt",
-        "event:/player/footsteps/dirt",
-        "event:/ui/notepad/page_turn",
-    };
 
     static void Do(BasePlugin plugin, string[] w)
     {
@@ -212,8 +195,6 @@ public static class Program
         VailActorTypeId type = kind == "kelvin" ? VailActorTypeId.Robby : Enum.Parse<VailActorTypeId>(w[1], true);
         string name = w.Length > 4 ? w[4] : (kind == "kelvin" ? "Kelvin" : w[1]) + (Actors.Count + 1);
         VailActor actor = VailWorld.Spawn(type, at, name);
-        // The give interaction sits on Kelvin, as in the game.
-        if (type == VailActorTypeId.Robby) actor.gameObject.AddComponent<ReceiveItemsInteractionTrigger>();
         Actors[name] = actor;
         Console.WriteLine($"  {name} ({type}) at {at.x:0.#} {at.z:0.#}");
     }

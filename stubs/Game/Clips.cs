@@ -1,6 +1,7 @@
 // Stand-in for the game's animation content: the AnimationClips its controllers load when the game starts (the
 // player's, Robby's and the cannibals'), as far as KelvinFights' settings name them (its own steps, the cannibal
-// steps and stance, taunts, staggers, falls and ground clips it borrows, the fist it closes from a player's clip).
+// steps and stance, taunts, staggers, falls and ground clips it borrows, the fist it closes from a player's clip)
+// and its move table names (a player's weapon swing).
 // The game's art can't be had: each clip is blank (a name and a length, no curves), so sampling one leaves the pose as
 // it is. The lengths are a plain guess per kind of motion (a stride cycle about a second, a fall a few seconds).
 // Robby's own steps carry their root motion (averageSpeed, averageAngularSpeed): his loops at the speeds the plug-in's
@@ -16,8 +17,9 @@ namespace Sons.Ai.Vail
         /// <summary>Each clip's name and length in seconds.</summary>
         static readonly (string Name, float Seconds)[] Content =
         {
-            // The player's: the small rock throw, whose hand closes round the rock (KelvinFights' fist).
-            ("PlayerASmallRockThrowMP", 1.2f),
+            // The player's: the small rock throw, whose hand closes round the rock (KelvinFights' fist), and a katana
+            // swing, whose hand grips the blade (its move table's clip row).
+            ("PlayerASmallRockThrowMP", 1.2f), ("PlayerKatanaSwing", 1.0f),
             // Robby's own steps: starts, loops, stops and turns on the spot.
             ("IdleToWalkForward", 0.6f), ("WalkForward", 1.07f), ("WalkForwardToIdle", 0.7f),
             ("IdleToRunForward", 0.5f), ("RunForward", 0.73f), ("RunForwardToIdle", 0.8f),

@@ -1,8 +1,10 @@
 // Stand-in for the game's character rigs: the bones of Kelvin (Robby) and of the cannibals, built under an actor's
 // animator. Kelvin's bones carry the names the mod's move bank, rest pose and bone limits name (src/data); the
 // cannibals' carry the names of their own rig (src/data/cannibal-rig.txt), whose head, chest, hips and knees the
-// mod aims at (AimBones). Both are a 1.8 m figure standing with its arms hanging: every bone's local rotation is
-// identity, so identity rotations in the move bank are this rest pose.
+// mod aims at (AimBones). Kelvin's hands have a bone for each finger, named after the hand and the finger as the
+// mod's grip and fist look for them (MovePlayer.IsFinger), and mapped on the animator's finger bones. Both are a
+// 1.8 m figure standing with its arms hanging: every bone's local rotation is identity, so identity rotations in the
+// move bank are this rest pose.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -39,6 +41,17 @@ namespace Sons.Ai.Vail
             ("Hips/RightUpLeg/RightLeg", new Vector3(0f, -0.42f, 0f), HumanBodyBones.RightLowerLeg),
             ("Hips/RightUpLeg/RightLeg/RightFoot", new Vector3(0f, -0.40f, 0f), HumanBodyBones.RightFoot),
             ("Hips/RightUpLeg/RightLeg/RightFoot/RightToeBase", new Vector3(0f, -0.06f, 0.13f), HumanBodyBones.RightToes),
+            // The fingers, one bone each, last so the bones above keep their places in this list.
+            ("Hips/Spine/Spine1/Spine2/LeftShoulder/LeftArm/LeftForeArm/LeftHand/LeftHandThumb1", new Vector3(0f, -0.04f, 0.035f), HumanBodyBones.LeftThumbProximal),
+            ("Hips/Spine/Spine1/Spine2/LeftShoulder/LeftArm/LeftForeArm/LeftHand/LeftHandIndex1", new Vector3(0f, -0.09f, 0.025f), HumanBodyBones.LeftIndexProximal),
+            ("Hips/Spine/Spine1/Spine2/LeftShoulder/LeftArm/LeftForeArm/LeftHand/LeftHandMiddle1", new Vector3(0f, -0.095f, 0.008f), HumanBodyBones.LeftMiddleProximal),
+            ("Hips/Spine/Spine1/Spine2/LeftShoulder/LeftArm/LeftForeArm/LeftHand/LeftHandRing1", new Vector3(0f, -0.09f, -0.01f), HumanBodyBones.LeftRingProximal),
+            ("Hips/Spine/Spine1/Spine2/LeftShoulder/LeftArm/LeftForeArm/LeftHand/LeftHandPinky1", new Vector3(0f, -0.08f, -0.028f), HumanBodyBones.LeftLittleProximal),
+            ("Hips/Spine/Spine1/Spine2/RightShoulder/RightArm/RightForeArm/RightForeArmTwistNew4/RightHand/RightHandThumb1", new Vector3(0f, -0.04f, 0.035f), HumanBodyBones.RightThumbProximal),
+            ("Hips/Spine/Spine1/Spine2/RightShoulder/RightArm/RightForeArm/RightForeArmTwistNew4/RightHand/RightHandIndex1", new Vector3(0f, -0.09f, 0.025f), HumanBodyBones.RightIndexProximal),
+            ("Hips/Spine/Spine1/Spine2/RightShoulder/RightArm/RightForeArm/RightForeArmTwistNew4/RightHand/RightHandMiddle1", new Vector3(0f, -0.095f, 0.008f), HumanBodyBones.RightMiddleProximal),
+            ("Hips/Spine/Spine1/Spine2/RightShoulder/RightArm/RightForeArm/RightForeArmTwistNew4/RightHand/RightHandRing1", new Vector3(0f, -0.09f, -0.01f), HumanBodyBones.RightRingProximal),
+            ("Hips/Spine/Spine1/Spine2/RightShoulder/RightArm/RightForeArm/RightForeArmTwistNew4/RightHand/RightHandPinky1", new Vector3(0f, -0.08f, -0.028f), HumanBodyBones.RightLittleProximal),
         };
 
         /// <summary>The cannibals' bones, the same figure under their own rig's names.</summary>

@@ -12,7 +12,8 @@
 //                                                   cannibal's, mapped on the Animator), a body capsule, a melee hitbox
 //                                                   "RightHand" on the right hand (trigger SphereCollider + MeleeWeapon,
 //                                                   off), a network entity, the VailActor with its kind, id and health,
-//                                                   and for Robby the Robby component, attached at once (Robby.Attached).
+//                                                   and for Robby the Robby component, attached at once (Robby.Attached),
+//                                                   and the give interaction (ReceiveItemsInteractionTrigger).
 //   VailWorld.Bone(VailActor actor, string path) -> a bone of the skeleton by its path, or null.
 using System;
 using Sons.Gameplay;
@@ -70,6 +71,8 @@ namespace Sons.Ai.Vail
             actor._stateSet = StateSet.For(actor);
             Windows(animator, actor._stateSet);
             if (kelvin) root.AddComponent<Robby>().Attached();
+            // The give interaction sits on Kelvin, as in the game.
+            if (kelvin) root.AddComponent<ReceiveItemsInteractionTrigger>();
             return actor;
         }
 

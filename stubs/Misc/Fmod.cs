@@ -1,5 +1,5 @@
-// Stand-in for the game's FMOD sound system (FMODUnity): the sound events the game stand-in registers, and playing
-// one prints "[sound] <path> at <position>" where a person would hear it.
+// Stand-in for the game's FMOD sound system (FMODUnity): the sound events the game has, and playing one prints
+// "[sound] <path> at <position>" where a person would hear it.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -10,17 +10,20 @@ namespace FMODUnity
     public class FMOD_StudioSystem : MonoBehaviour
     {
         private static FMOD_StudioSystem _instance;
-        // The paths of the game's sound events, in the order they were registered.
-        private static readonly List<string> Events = new List<string>();
-
-        /// <summary>Stand-in only: adds a sound event the game has (its path, e.g. "event:/..."), once.</summary>
-        public static void RegisterEvent(string path)
+        // The paths of the game's sound events: the ones the plug-in's sound settings name, and others.
+        private static readonly List<string> Events = new List<string>
         {
-            if (!Events.Contains(path))
-            {
-                Events.Add(path);
-            }
-        }
+            "event:/SotF Events/Mutant SFX/mutantWhooshes/whoosh_medium",
+            "event:/SotF Events/Mutant SFX/mutantWhooshes/whoosh_fast",
+            "event:/combat/weapons/club/limb_hits_flesh",
+            "event:/combat/weapons/club/arm_hits_flesh",
+            "event:/combat/weapons/rock/rock_hits_flesh",
+            "event:/combat/weapons/knife/knife_swing",
+            "event:/combat/block/block_flesh",
+            "event:/SotF Events/Mutant SFX/mutant_grunt",
+            "event:/player/footsteps/dirt",
+            "event:/ui/notepad/page_turn",
+        };
 
         /// <summary>
         /// The sound system, once it is made; false before. The second argument is the game's own

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace KelvinFights.Tests;
 
-/// <summary>His body in a fight (jobs 24 to 27): his own steps, the borrowed cannibal clips, the feet held.</summary>
+/// <summary>His body in a fight (jobs 24 to 27): his own steps, the borrowed cannibal clips, the feet held, his grip.</summary>
 public class BodyTests
 {
     /// <summary>Kelvin in the notepad style <paramref name="style"/> against a cannibal 5 m away, with FullLogging and
@@ -37,6 +37,21 @@ public class BodyTests
         Assert.DoesNotContain("not found among the loaded clips", output);
         var arms = Regex.Match(output, @"lets his arms follow his steps \((\d+) arm bones");
         Assert.True(arms.Success && int.Parse(arms.Groups[1].Value) > 0, output);
+    }
+
+    [Fact]
+    public void ArmedHePlaysThePlayersClipGripsAndHoldsHisWeaponBareHandedHeClosesBothFists()
+    {
+        string output = Fight(2, new string[0], "additem Katana", "give Katana", "run 10", "takeback Katana", "run 3");
+
+        // The katana's clip row: its clip played on his rig copy, his right hand's fingers posed from it, his arms too.
+        Assert.Contains("plays the player's clip PlayerKatanaSwing", output);
+        var grip = Regex.Match(output, @"grips his weapon: (\d+) finger bones");
+        Assert.True(grip.Success && int.Parse(grip.Groups[1].Value) > 0, output);
+        Assert.Contains("holds his weapon like the player", output);
+        // Given back, he fights on with his fists: the fingers of both hands.
+        var fists = Regex.Match(output, @"closes his fists: (\d+) finger bones");
+        Assert.True(fists.Success && int.Parse(fists.Groups[1].Value) == 2 * int.Parse(grip.Groups[1].Value), output);
     }
 
     [Theory]

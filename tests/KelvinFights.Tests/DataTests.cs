@@ -45,7 +45,8 @@ public class DataTests
         foreach (string weapon in new[] { "Katana", "Machete", "Stick", "Crafted Axe", "Pistol" })
             Assert.True(table.Reach(ArmedStyles.For(weapon, armed)) > 0f, weapon + " has no armed style with a reach");
 
-        // As MovePlayer: the bank holds every demo move and every move the table names, and the stances loop.
+        // As MovePlayer: the bank holds every demo move and every move the table names (a clip row names the game's), and
+        // the stances loop.
         MoveBank bank;
         using (var stream = Plugin.GetManifestResourceStream("KelvinFights.kelvin-moves.bin"))
             bank = MoveBank.Read(stream);
@@ -55,7 +56,7 @@ public class DataTests
                 foreach (string id in pair.Value)
                     Assert.True(bank.Moves.ContainsKey(id), $"demo move {id} ({pair.Key}) is not in the bank");
         foreach (string style in Styles.All)
-            foreach (var row in table.Of(style))
+            foreach (var row in table.Of(style).Where(r => r.Clip == null))
             {
                 foreach (string part in row.Parts)
                     Assert.True(bank.Moves.ContainsKey(part), $"{style} {row.Name}: {part} is not in the bank");
