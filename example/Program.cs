@@ -10,9 +10,8 @@
 //   additem Item [count]                             put an item into the player's inventory
 //   notepad [kelvin]                                 open Kelvin's notepad (prints its pages)
 //   pick PAGE LINE [kelvin]                          pick a line of the notepad
-//   guestorder ORDER SUB [kelvin]                    a guest's notepad order reaches Kelvin on the host (fight: 64 STYLE)
 //   bag [kelvin]                                     open the give bag for Kelvin (prints its pages)
-//   give Item [kelvin]                               give Kelvin the item through the bag
+//   give Item [kelvin]                               give Kelvin the item through the bag (opened unless open to him)
 //   takeback Item [kelvin]                           ask Kelvin for the item back
 //   kill NAME                                        the actor's health runs out (he dies after his dying time)
 //   save SLOT / load SLOT                            save the world to / load it from a slot
@@ -24,7 +23,7 @@
 //                                                    LOBBY once its host has opened it (waits up to 60 s)
 // In a lobby, "run" keeps its frames to the clock, as the game does, so a host and a guest started at the same time
 // (two folders, one Steam folder: KF_STEAM_DIR) meet. A guest spawns the same actors in the same order as its host,
-// which gives them the same network ids.
+// which gives them the same network ids; its notepad orders, gives and take-backs go to its host.
 using System.Globalization;
 using System.Reflection;
 using BepInEx;
@@ -136,15 +135,11 @@ public static class Program
                 break;
             case "notepad": Robby(w, 1).OpenTactipad(); break;
             case "pick": Robby(w, 3).PickOnTactipad(int.Parse(w[1]), int.Parse(w[2])); break;
-            case "guestorder":
-                // What a guest's order carries when it reaches the host: the order, its sub-order (a fight pick's
-                // style index), and the guest who asked.
-                Robby(w, 3).ServerReceiveOrder((Robby.OrderType)int.Parse(w[1]), int.Parse(w[2]), new GameObject("Guest").transform, true);
-                break;
             case "bag": Trigger(w, 1).BeginInteraction(); break;
             case "give":
                 ItemData item = Item(w[1]);
-                Trigger(w, 2).BeginInteraction();
+                // Clicked in the bag as it was opened ("bag"), else the bag opens for it.
+                if (GiveItemsController._instance._grabBagController._actor != Kelvin(w, 2)) Trigger(w, 2).BeginInteraction();
                 GiveItemsController._instance._grabBagController.Give(LocalPlayerInventory().GetInstance(item.Id));
                 GiveItemsController._instance._grabBagController.Close();
                 break;
@@ -171,6 +166,7 @@ public static class Program
                 BoltNetwork.isServer = BoltNetwork.isRunning = true;
                 Steamworks.SteamStandIn.LogOn(ulong.Parse(w[2]));
                 Steamworks.SteamStandIn.CreateLobby(ulong.Parse(w[1]));
+                new GameObject("Coop").AddComponent<CoopServerCallbacks>();
                 Console.WriteLine($"  hosting lobby {w[1]} as {w[2]}");
                 break;
             case "join": Join(ulong.Parse(w[1]), ulong.Parse(w[2])); break;
@@ -183,6 +179,7 @@ public static class Program
     {
         BoltNetwork.isClient = BoltNetwork.isRunning = true;
         Steamworks.SteamStandIn.LogOn(me);
+        new GameObject("Coop").AddComponent<CoopClientCallbacks>();
         // The host is started at the same time and may not have opened the lobby yet.
         var clock = System.Diagnostics.Stopwatch.StartNew();
         while (!Steamworks.SteamStandIn.JoinLobby(lobby))

@@ -54,7 +54,7 @@ namespace Sons.Gameplay.GrabBag
         public Il2CppSystem.Collections.Generic.List<GrabBagCategoryGroup> _categoryGroups;
 
         /// <summary>The actor given to while the bag is open, else null.</summary>
-        VailActor _actor;
+        public VailActor _actor;
 
         /// <summary>The pages shown while the bag is open.</summary>
         readonly List<GrabBagCategory> _open = new List<GrabBagCategory>();
@@ -205,8 +205,8 @@ namespace Sons.Gameplay.GrabBag
 
         /// <summary>The player clicks an item in the open bag: if it can be given, the actor is
         /// given it; it leaves the player's inventory, and what the actor hands back comes in
-        /// (or falls at the player's feet when the inventory is full).</summary>
-        /// <returns>True when the actor took it.</returns>
+        /// (or falls at the player's feet when the inventory is full). A guest's give goes to the host.</summary>
+        /// <returns>True when the actor took it (on a guest: when it went to the host).</returns>
         public bool Give(ItemInstance item)
         {
             string name = item?.Data != null ? item.Data.Name : "nothing";
@@ -217,12 +217,22 @@ namespace Sons.Gameplay.GrabBag
                 return false;
             }
 
+            VailActor actor = _actor;
+
+            // A guest's give is the host's to carry out: the item goes there, nothing is given here.
+            if (BoltNetwork.isClient)
+            {
+                LocalPlayer.Inventory.RemoveItem(item);
+                new PlayerGiveActorItem { Actor = actor.GetComponent<BoltEntity>(), ItemId = item._itemId, ItemInstance = new ItemInstanceBoltDataToken { ItemInstance = item } }.Send();
+                Console.WriteLine($"[bag] you give the {name} to {actor.name} (sent to the host)");
+                return true;
+            }
+
             if (!Sons.Inventory.NpcItemManager.TryGetInstance(out Sons.Inventory.NpcItemManager manager))
             {
                 return false;
             }
 
-            VailActor actor = _actor;
             MonoBehaviourStimuli giver = LocalPlayer.Transform != null ? LocalPlayer.Transform.GetComponentInChildren<MonoBehaviourStimuli>(true) : null;
 
             if (!manager.TryGiveActorItem(actor, item, out ItemInstance returned, giver))
@@ -302,9 +312,17 @@ namespace Sons.Inventory
         /// <summary>The player asks the actor for an item back: when the actor lets go of it, it
         /// leaves his store for the player's inventory (or the ground at the player's feet when
         /// the inventory is full).</summary>
-        /// <returns>True when the actor handed it over.</returns>
+        /// <returns>True when the actor handed it over (on a guest: when it was asked of the host).</returns>
         public bool RequestItemBack(int itemId)
         {
+            // A guest asks the host, whose actor hands it over (CoopClientCallbacks).
+            if (BoltNetwork.isClient && TryGetVailActor(out VailActor asked))
+            {
+                new PlayerRequestActorItem { Actor = asked.GetComponent<BoltEntity>(), ItemId = itemId }.Send();
+                Console.WriteLine($"[bolt] you ask {asked.name} for the {ItemDatabaseManager.ItemById(itemId)?.Name} back (sent to the host)");
+                return true;
+            }
+
             if (!TryGetVailActor(out VailActor actor) || !actor.TryRequestItemBack(itemId, out int returned) || returned <= 0
                 || !NpcItemManager.TryGetInstance(out NpcItemManager manager))
             {

@@ -1,7 +1,7 @@
 // Stand-in for Kelvin's own component (Sons.Ai.Vail.Robby): the link to his actor when he joins the network
 // (Attached), what he carries (DropCarriedItems), his order notepad (BuildTactipadUI, shown by OpenTactipad, picked by
 // PickOnTactipad), and his orders: a player's pick goes out through ClientSendOrders and reaches him on the host
-// through ServerReceiveOrder (also the way a guest's order arrives there).
+// through ServerReceiveOrder (a guest's through Bolt, from that guest's player: CoopServerCallbacks).
 using System;
 using System.Runtime.CompilerServices;
 using Sons.Gui;
@@ -92,6 +92,7 @@ namespace Sons.Ai.Vail
         {
             if (BoltNetwork.isClient)
             {
+                BoltNetwork.SendToServer($"order {GetComponent<BoltEntity>().networkId.PackedValue} {(int)orderType} {subOrderType}");
                 Console.WriteLine($"[bolt] order {(int)orderType}/{subOrderType} for {name} sent to the host");
                 return;
             }

@@ -9,7 +9,8 @@ using Xunit;
 
 namespace KelvinFights.Tests;
 
-/// <summary>Guests see the host's Kelvin fight (jobs 28 to 30): a host and a guest run of the example meet through one Steam folder.</summary>
+/// <summary>Guests see the host's Kelvin fight (jobs 28 to 30), and their notepad picks, gives and take-backs reach the
+/// host under WhoCanChange (jobs 6, 31): a host and a guest run of the example meet through one Steam folder.</summary>
 public class GuestTests
 {
     /// <summary>The mod's P2P channel (GuestView.Channel).</summary>
@@ -37,6 +38,47 @@ public class GuestTests
         Assert.Contains($"Kelvin1 (id 1) plays {sent.Groups[1].Value} ", guest);
         Assert.Matches(@"Multiplayer: Kelvin1 \(id 1\) shows the host's .+ \(cannibal\)", guest);
         Assert.DoesNotContain("[Error:", hosted + guest);
+    }
+
+    [Fact]
+    public async Task GuestsPickGiveAndTakeBackReachTheHost()
+    {
+        Environment.SetEnvironmentVariable("KF_STEAM_DIR", ExampleRun.NewFolder());
+        // The guest picks karate (the page's line 3) for the second Kelvin, gives him a Machete, then asks for it back.
+        var host = Task.Run(() => ExampleRun.Run(ExampleRun.NewFolder(),
+            "host 2 100", "set Debug.FullLogging true", "spawn player 0 0", "spawn kelvin 1 0", "spawn kelvin 2 0", "spawn cannibal 5 0", "run 12"));
+        string guest = await Task.Run(() => ExampleRun.Run(ExampleRun.NewFolder(),
+            "join 2 200", "set Debug.FullLogging true", "set Performance.GuestCheckSeconds 0.25",
+            "spawn player 0 1", "spawn kelvin 1 0", "spawn kelvin 2 0", "spawn cannibal 5 0", "additem Machete", "run 1",
+            "notepad Kelvin2", "pick 0 64 Kelvin2", "pick 64 3 Kelvin2", "run 3", "give Machete Kelvin2", "run 2", "takeback Machete Kelvin2", "run 1"));
+        string hosted = await host;
+
+        Assert.Contains("[world] Kelvin2 takes order 64/3 from a guest", hosted);
+        Assert.Matches(@"Kelvin2 \(id 2, game \S+\): style karate \(notepad\)", hosted);
+        Assert.Matches(@"Kelvin2 \(id 2\) fights Cannibal#\d+ at [\d.]+ m \(karate\)", hosted);
+        Assert.Contains("Kelvin2 (id 2) holds Machete (item 2)", hosted);
+        Assert.Contains("Multiplayer: Kelvin2 (id 2) shows item 2 in his hand, as the host says", guest);
+        Assert.Matches(@"\[actor\] Kelvin2 hands the Machete back\r?\n\[hud\] \+1 Machete", guest);
+    }
+
+    [Fact]
+    public async Task UnderHostOnlyTheHostRefusesAGuestsPickAndTakeBackAndDropsHisGive()
+    {
+        Environment.SetEnvironmentVariable("KF_STEAM_DIR", ExampleRun.NewFolder());
+        // The guest's notepad page and bag are opened before the host turns HostOnly on, and used after it.
+        var host = Task.Run(() => ExampleRun.Run(ExampleRun.NewFolder(),
+            "host 3 100", "set Debug.FullLogging true", "spawn player 0 0", "spawn kelvin 1 0", "additem Katana", "give Katana", "run 5",
+            "set Multiplayer.WhoCanChange HostOnly", "notepad", "pick 0 64", "pick 64 2", "run 6", "print"));
+        await Task.Run(() => ExampleRun.Run(ExampleRun.NewFolder(),
+            "join 3 200", "spawn player 0 1", "spawn kelvin 1 0", "additem Machete", "run 1", "notepad", "pick 0 64", "bag", "run 6",
+            "pick 64 3", "takeback Katana", "give Machete"));
+        string hosted = await host;
+
+        Assert.Contains("Multiplayer: a guest's order 64 for Kelvin1 refused (WhoCanChange = HostOnly)", hosted);
+        Assert.Contains("Kelvin1 (id 1) keeps item 1: a guest asked (WhoCanChange = HostOnly)", hosted);
+        Assert.Matches(@"the guest's item 2 put on the ground \(WhoCanChange = HostOnly\)\r?\n\[world\] MachetePickup lies on the ground", hosted);
+        // The host's own pick is his to make.
+        Assert.Matches(@"Kelvin1: .*, style boxing, .*, holds Katana", hosted);
     }
 
     [Fact]

@@ -3,8 +3,8 @@ using Xunit;
 
 namespace KelvinFights.Tests;
 
-/// <summary>Kelvin's notepad (issue 9): a pick is stored per world and Kelvin and fought in, a guest's pick follows
-/// WhoCanChange, the choices follow the world to another save slot, and the hand-back and other orders act.</summary>
+/// <summary>Kelvin's notepad (issue 9): a pick is stored per world and Kelvin and fought in, the choices follow the
+/// world to another save slot, and the hand-back and other orders act. A guest's pick: GuestTests.</summary>
 public class NotepadTests
 {
     /// <summary>The choices file a run left.</summary>
@@ -24,23 +24,6 @@ public class NotepadTests
         Assert.Contains("Kelvin1 (id 1) plays cmu_13_17_215_punch_right_hand + cmu_13_18_1375_punch_left_hand", output);
         Assert.Matches(@"(?m)^new-\d+ 1 brawler$", Choices(folder));
         Assert.Matches(@"Kelvin1 \(id 1\) fights Cannibal#\d+ at [\d.]+ m \(brawler\)", output);
-    }
-
-    [Fact]
-    public void GuestPickIsRefusedUnderHostOnlyButNotTheHostsOrUnderEveryone()
-    {
-        string folder = ExampleRun.NewFolder();
-        // Styles.All: 2 boxing, 3 karate, 4 kickboxing; a guest's order carries the style's index.
-        string output = ExampleRun.Run(folder, "set Multiplayer.WhoCanChange HostOnly",
-            "spawn player 0 0", "spawn kelvin 1 0", "run 0.5", "guestorder 64 3", "print",
-            "notepad", "pick 0 64", "pick 64 2", "print",
-            "set Multiplayer.WhoCanChange Everyone", "guestorder 64 4", "print");
-
-        Assert.Contains("Multiplayer: a guest's order 64 for Kelvin1 refused (WhoCanChange = HostOnly)", output);
-        Assert.Contains("style none", output);
-        Assert.Contains("style boxing", output);
-        Assert.Contains("style kickboxing", output);
-        Assert.DoesNotContain("karate", Choices(folder));
     }
 
     [Fact]
