@@ -65,12 +65,13 @@ public class GuestTests
     public async Task UnderHostOnlyTheHostRefusesAGuestsPickAndTakeBackAndDropsHisGive()
     {
         Environment.SetEnvironmentVariable("KF_STEAM_DIR", ExampleRun.NewFolder());
-        // The guest's notepad page and bag are opened before the host turns HostOnly on, and used after it.
+        // The guest's notepad page and bag are opened before the host turns HostOnly on, and used after it (room for a
+        // guest that starts a few seconds late).
         var host = Task.Run(() => ExampleRun.Run(ExampleRun.NewFolder(),
-            "host 3 100", "set Debug.FullLogging true", "spawn player 0 0", "spawn kelvin 1 0", "additem Katana", "give Katana", "run 5",
-            "set Multiplayer.WhoCanChange HostOnly", "notepad", "pick 0 64", "pick 64 2", "run 6", "print"));
+            "host 3 100", "set Debug.FullLogging true", "spawn player 0 0", "spawn kelvin 1 0", "additem Katana", "give Katana", "run 8",
+            "set Multiplayer.WhoCanChange HostOnly", "notepad", "pick 0 64", "pick 64 2", "run 9", "print"));
         await Task.Run(() => ExampleRun.Run(ExampleRun.NewFolder(),
-            "join 3 200", "spawn player 0 1", "spawn kelvin 1 0", "additem Machete", "run 1", "notepad", "pick 0 64", "bag", "run 6",
+            "join 3 200", "spawn player 0 1", "spawn kelvin 1 0", "additem Machete", "run 1", "notepad", "pick 0 64", "bag", "run 9",
             "pick 64 3", "takeback Katana", "give Machete"));
         string hosted = await host;
 
