@@ -2,9 +2,13 @@
 // player's, Robby's and the cannibals'), as far as KelvinFights' settings name them (its own steps, the cannibal
 // steps and stance, taunts, staggers, falls and ground clips it borrows, the fist it closes from a player's clip).
 // The game's art can't be had: each clip is blank (a name and a length, no curves), so sampling one leaves the pose as
-// it is. The lengths are a plain guess per kind of motion (a stride cycle about a second, a fall a few seconds).
-// Robby's own steps carry their root motion (averageSpeed, averageAngularSpeed): his loops at the speeds the plug-in's
-// OwnLoopSpeeds default gives them, his starts and stops at half that, his turns a quarter or half turn in one clip.
+// it is, but for the locomotion loops, which move the legs in a plain gait. The lengths are a plain guess per kind of
+// motion (a stride cycle about a second, a fall a few seconds). Robby's own steps carry their root motion
+// (averageSpeed, averageAngularSpeed): his loops at the speeds the plug-in's OwnLoopSpeeds default gives them, his
+// starts and stops at half that, his turns a quarter or half turn in one clip; the cannibals' walks and run at a
+// walker's and a runner's pace. A loop's strides and the place of its left foot's furthest step are those the
+// plug-in's OwnLoopCycles default gives it (the cannibals' loops: one stride from the left foot's step).
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -48,8 +52,8 @@ namespace Sons.Ai.Vail
             ("HeavyMaleCannibalDeathHeadHitFallOnBack", 3.0f), ("FingersHitFallDownBack", 2.6f),
         };
 
-        /// <summary>The root motion of Robby's own steps: velocity in his own space (m/s, x to his right, z ahead) and
-        /// turn (degrees/s, + to his right).</summary>
+        /// <summary>The root motion of Robby's own steps and of the cannibals' walks and run: velocity in the body's own
+        /// space (m/s, x to its right, z ahead) and turn (degrees/s, + to its right).</summary>
         static readonly Dictionary<string, (Vector3 Speed, float Turn)> RootMotion = new Dictionary<string, (Vector3, float)>
         {
             ["IdleToWalkForward"] = (new Vector3(0f, 0f, 0.77f), 0f), ["WalkForward"] = (new Vector3(0f, 0f, 1.54f), 0f),
@@ -62,7 +66,45 @@ namespace Sons.Ai.Vail
             ["RobbyWalkBackToIdle"] = (new Vector3(0f, 0f, -0.53f), 0f),
             ["WalkLeft"] = (new Vector3(-1.27f, 0f, 0f), 0f), ["WalkRight"] = (new Vector3(1.47f, 0f, 0f), 0f),
             ["IdleTurnLeft"] = (Vector3.zero, -90f), ["IdleTurnRight"] = (Vector3.zero, 90f), ["IdleTurnAround"] = (Vector3.zero, 180f / 1.3f),
+            ["MaleCannibalWalkAggressive"] = (new Vector3(0f, 0f, 1.3f), 0f), ["MaleCannibalWalkForwardStrafe"] = (new Vector3(0f, 0f, 1.1f), 0f),
+            ["MaleCannibalWalkBack"] = (new Vector3(0f, 0f, -1.0f), 0f),
+            ["MaleCannibalWalkSideStrafeLeft"] = (new Vector3(-1.0f, 0f, 0f), 0f), ["MaleCannibalWalkSideStrafeRight"] = (new Vector3(1.0f, 0f, 0f), 0f),
+            ["MaleCannibalWalkForwardSideStrafeLeft"] = (new Vector3(-0.75f, 0f, 0.75f), 0f), ["MaleCannibalWalkForwardSideStrafeRight"] = (new Vector3(0.75f, 0f, 0.75f), 0f),
+            ["MaleCannibalWalkBackStrafeLeft"] = (new Vector3(-0.7f, 0f, -0.7f), 0f), ["MaleCannibalWalkBackStrafeRight"] = (new Vector3(0.7f, 0f, -0.7f), 0f),
+            ["MaleCannibalRunAggressive"] = (new Vector3(0f, 0f, 3.5f), 0f),
         };
+
+        /// <summary>The locomotion loops: how many strides each holds, the share of the clip where its left foot is
+        /// furthest forward, and whose bones its curves name (Robby's or the cannibals').</summary>
+        static readonly Dictionary<string, (int Strides, float Lead, bool Robby)> Loops = new Dictionary<string, (int, float, bool)>
+        {
+            ["WalkForward"] = (1, 0.95f, true), ["RunForward"] = (1, 0.40f, true), ["RobbySprintForward"] = (2, 0.20f, true),
+            ["RobbyWalkBack"] = (2, 0.56f, true), ["WalkLeft"] = (1, 0f, true), ["WalkRight"] = (1, 0.96f, true),
+            ["MaleCannibalWalkAggressive"] = (1, 0f, false), ["MaleCannibalWalkForwardStrafe"] = (1, 0f, false),
+            ["MaleCannibalWalkBack"] = (1, 0f, false), ["MaleCannibalWalkSideStrafeLeft"] = (1, 0f, false),
+            ["MaleCannibalWalkSideStrafeRight"] = (1, 0f, false), ["MaleCannibalWalkForwardSideStrafeLeft"] = (1, 0f, false),
+            ["MaleCannibalWalkForwardSideStrafeRight"] = (1, 0f, false), ["MaleCannibalWalkBackStrafeLeft"] = (1, 0f, false),
+            ["MaleCannibalWalkBackStrafeRight"] = (1, 0f, false), ["MaleCannibalRunAggressive"] = (1, 0f, false),
+        };
+
+        /// <summary>The paths a gait's curves name: the hips, then the left leg's thigh, shin and foot, then the right's
+        /// (Robby's and the cannibals' skeletons, Skeleton).</summary>
+        static readonly string[] RobbyLegs =
+        {
+            "Hips", "Hips/LeftUpLeg", "Hips/LeftUpLeg/LeftLeg", "Hips/LeftUpLeg/LeftLeg/LeftFoot",
+            "Hips/RightUpLeg", "Hips/RightUpLeg/RightLeg", "Hips/RightUpLeg/RightLeg/RightFoot",
+        };
+
+        static readonly string[] CannibalLegs =
+        {
+            "c_hip_SC", "c_hip_SC/L_leg0_SC", "c_hip_SC/L_leg0_SC/L_leg1_SC", "c_hip_SC/L_leg0_SC/L_leg1_SC/L_foot_SC",
+            "c_hip_SC/R_leg0_SC", "c_hip_SC/R_leg0_SC/R_leg1_SC", "c_hip_SC/R_leg0_SC/R_leg1_SC/R_foot_SC",
+        };
+
+        // The figure both skeletons share (Skeleton): hips height, hip joints out and down from the hips, thigh, shin;
+        // the ankle stands this high over the ground, and a stepping foot is lifted this high.
+        const float HipsHeight = 0.95f, HipOut = 0.10f, HipDown = 0.05f, Thigh = 0.42f, Shin = 0.40f;
+        const float AnkleHeight = HipsHeight - HipDown - Thigh - Shin, Lift = 0.12f;
 
         static readonly List<AnimationClip> Loaded = new List<AnimationClip>();
 
@@ -73,7 +115,45 @@ namespace Sons.Ai.Vail
             foreach (var (name, seconds) in Content)
             {
                 RootMotion.TryGetValue(name, out var root);
-                Loaded.Add(new AnimationClip { name = name, length = seconds, averageSpeed = root.Speed, averageAngularSpeed = root.Turn });
+                var clip = new AnimationClip { name = name, length = seconds, averageSpeed = root.Speed, averageAngularSpeed = root.Turn };
+                if (Loops.TryGetValue(name, out var loop)) Gait(clip, loop.Strides, loop.Lead, loop.Robby ? RobbyLegs : CannibalLegs);
+                Loaded.Add(clip);
+            }
+        }
+
+        /// <summary>Gives a loop the curves of a plain gait at its own speed and length: each foot is planted half of
+        /// each stride, going back under the body at the clip's speed while the other is lifted forward; the hips travel
+        /// with the clip, as low as its longest step needs.</summary>
+        static void Gait(AnimationClip clip, int strides, float lead, string[] paths)
+        {
+            Vector3 speed = clip.averageSpeed, way = speed.normalized;
+            float stride = speed.magnitude * clip.length / strides, reach = 0.97f * (Thigh + Shin);
+            float hips = Mathf.Min(HipsHeight, AnkleHeight + HipDown + Mathf.Sqrt(reach * reach - stride * stride / 16f));
+            clip.SetCurve(paths[0], t => (new Vector3(0f, hips, 0f) + speed * t, Quaternion.identity));
+            for (int side = 0; side < 2; side++)
+            {
+                Vector3 joint = new Vector3(side == 0 ? -HipOut : HipOut, -HipDown, 0f);
+                float late = 0.5f * side;
+                // The leg's turns at time t, thigh, shin and foot, reaching its foot where its place in the stride
+                // (0: the step lands) puts it; the knee bends forward and the foot stays level.
+                (Quaternion Thigh, Quaternion Shin, Quaternion Foot) Leg(float t)
+                {
+                    float phase = (t / clip.length - lead) * strides - late;
+                    phase -= MathF.Floor(phase);
+                    float swing = 2f * MathF.PI * (phase - 0.5f);
+                    float along = phase < 0.5f ? stride * (0.25f - phase) : -0.25f * stride * MathF.Cos(swing);
+                    Vector3 reachTo = way * along + new Vector3(0f, AnkleHeight + HipDown - hips + (phase < 0.5f ? 0f : Lift * MathF.Sin(swing)), 0f);
+                    float length = Mathf.Min(reachTo.magnitude, 0.999f * (Thigh + Shin));
+                    Vector3 toward = reachTo.normalized, knee = (Vector3.forward - toward * Vector3.Dot(Vector3.forward, toward)).normalized;
+                    float cos = Mathf.Clamp((Thigh * Thigh + length * length - Shin * Shin) / (2f * Thigh * length), -1f, 1f);
+                    Vector3 thigh = toward * cos + knee * Mathf.Sqrt(1f - cos * cos);
+                    Quaternion upper = Quaternion.FromToRotation(Vector3.down, thigh);
+                    Quaternion lower = Quaternion.FromToRotation(Vector3.down, toward * length - thigh * Thigh);
+                    return (upper, Quaternion.Inverse(upper) * lower, Quaternion.Inverse(lower));
+                }
+                clip.SetCurve(paths[1 + 3 * side], t => (joint, Leg(t).Thigh));
+                clip.SetCurve(paths[2 + 3 * side], t => (new Vector3(0f, -Thigh, 0f), Leg(t).Shin));
+                clip.SetCurve(paths[3 + 3 * side], t => (new Vector3(0f, -Shin, 0f), Leg(t).Foot));
             }
         }
     }

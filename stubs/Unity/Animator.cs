@@ -2,8 +2,9 @@
 // The game's art (controllers, clips) can't be had, so the Animator is a plain state holder: the game stand-in says
 // what each layer plays (Play), which behaviours a state carries (AddBehaviour), how the body moves under it
 // (SetRootMotion) and where the human bones are (SetBone); the frame loop advances the states' normalized time.
-// Clips are blank: sampling one leaves the pose as it is. As Unity's does, the animator writes its human bones every
-// frame before LateUpdate; with the game's clips not here, what it writes is the pose the bones were given to it in.
+// A clip holds only the curves its maker gave it (SetCurve): sampled or played, it poses the bones those name and
+// leaves the others as they are. As Unity's does, the animator writes its human bones every frame before LateUpdate:
+// the pose the bones were given to it in, then the clips its graphs play into it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,9 +23,11 @@ namespace UnityEngine
         public Motion(IntPtr pointer) : base(pointer) { }
     }
 
-    /// <summary>An animation clip. Blank here: it has a name and a length but no curves.</summary>
+    /// <summary>An animation clip: a name, a length and the curves it was given (none: a blank clip).</summary>
     public class AnimationClip : Motion
     {
+        readonly Dictionary<string, Func<float, (Vector3 Position, Quaternion Rotation)>> _curves = new Dictionary<string, Func<float, (Vector3, Quaternion)>>();
+
         /// <summary>Makes a blank clip.</summary>
         public AnimationClip() { }
 
@@ -44,11 +47,32 @@ namespace UnityEngine
         /// <summary>Its root's average turn about the up axis, degrees per second (settable here, as averageSpeed).</summary>
         public float averageAngularSpeed { get; set; }
 
-        /// <summary>Poses <paramref name="go"/> as the clip is at <paramref name="time"/>: a blank clip has no
-        /// curves, so every bone keeps the pose it has.</summary>
+        /// <summary>Stand-in only: gives the clip a curve, the local place and turn of the bone at
+        /// <paramref name="relativePath"/> (under the object the clip animates) at each time in seconds.</summary>
+        public void SetCurve(string relativePath, Func<float, (Vector3 Position, Quaternion Rotation)> pose) => _curves[relativePath] = pose;
+
+        /// <summary>Stand-in only: each bone the clip animates, by its path, with its local place and turn at <paramref name="time"/>.</summary>
+        internal IEnumerable<(string Path, Vector3 Position, Quaternion Rotation)> Sample(float time)
+        {
+            foreach (var (path, curve) in _curves)
+            {
+                var (position, rotation) = curve(time);
+                yield return (path, position, rotation);
+            }
+        }
+
+        /// <summary>Poses <paramref name="go"/> as the clip is at <paramref name="time"/>: the bones its curves name
+        /// (by path under <paramref name="go"/>); every other bone keeps the pose it has.</summary>
         public void SampleAnimation(GameObject go, float time)
         {
             if (go == null) throw new ArgumentNullException(nameof(go));
+            foreach (var (path, position, rotation) in Sample(time))
+            {
+                Transform bone = go.transform.Find(path);
+                if (bone == null) continue;
+                bone.localPosition = position;
+                bone.localRotation = rotation;
+            }
         }
     }
 
@@ -311,14 +335,33 @@ namespace UnityEngine
             float own = Mathf.Clamp01(1f - graphWeight);
             deltaPosition = transform.rotation * ((_rootVelocity * own + graphVelocity) * dt);
             deltaRotation = Quaternion.AngleAxis((_rootYawSpeed * own + graphYaw) * dt, Vector3.up);
-            // The frame's pose, as a humanoid animator writes it: every human bone's rotation and the hips' place, so
-            // what scripts set on them last LateUpdate does not carry over.
+            // The frame's pose, as a humanoid animator writes it: every human bone's place and rotation, so what
+            // scripts set on them last LateUpdate does not carry over.
             foreach (var (bone, rest) in _rest)
             {
                 Transform t = _bones[bone];
                 if (t == null) continue;
                 t.localRotation = rest.Rotation;
-                if (bone == HumanBodyBones.Hips) t.localPosition = rest.Position;
+                t.localPosition = rest.Position;
+            }
+            // Then the clips the graphs play into it, blended over that pose by their outputs' weights. A clip's travel
+            // goes to the body as root motion, so it is taken out of the hips' place.
+            var blended = new Dictionary<Transform, (float Weight, Vector3 Position, Quaternion Rotation)>();
+            foreach (var (clip, time, weight) in Playables.PlayableGraph.ClipsInto(this))
+                foreach (var (path, position, rotation) in clip.Sample(time))
+                {
+                    Transform t = transform.Find(path);
+                    if (t == null || weight <= 0f) continue;
+                    if (!blended.TryGetValue(t, out var b)) b = (own, t.localPosition, t.localRotation);
+                    b.Weight += weight;
+                    b.Position = Vector3.Lerp(b.Position, t == GetBoneTransform(HumanBodyBones.Hips) ? position - clip.averageSpeed * time : position, weight / b.Weight);
+                    b.Rotation = Quaternion.Slerp(b.Rotation, rotation, weight / b.Weight);
+                    blended[t] = b;
+                }
+            foreach (var (t, b) in blended)
+            {
+                t.localPosition = b.Position;
+                t.localRotation = b.Rotation;
             }
         }
 

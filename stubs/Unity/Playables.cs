@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Playables and UnityEngine.Animations' playable graph types: plain holders. A graph
-// holds its outputs and clip playables with their time, speed and weight; the clips are blank, so what the graph
-// plays leaves the pose as it is, but a playing graph hands its target animator its clips' root motion.
+// holds its outputs and clip playables with their time, speed and weight; a playing graph hands its target animator
+// its clips, at their playables' times, and their root motion.
 using System;
 using System.Collections.Generic;
 
@@ -40,17 +40,31 @@ namespace UnityEngine.Playables
         {
             velocity = Vector3.zero;
             yaw = weight = 0f;
+            foreach (var (source, output) in Playing(target))
+            {
+                float share = output.Weight * (float)source.Speed;
+                velocity += source.Clip.averageSpeed * share;
+                yaw += source.Clip.averageAngularSpeed * share;
+                weight += output.Weight;
+            }
+        }
+
+        /// <summary>Stand-in only: the clips the playing graphs play into <paramref name="target"/>, each at its
+        /// playable's time and with its output's weight.</summary>
+        internal static IEnumerable<(AnimationClip Clip, float Time, float Weight)> ClipsInto(Animator target)
+        {
+            foreach (var (source, output) in Playing(target)) yield return (source.Clip, (float)source.Time, output.Weight);
+        }
+
+        static IEnumerable<(PlayableHandle.Data Source, PlayableOutput.Data Output)> Playing(Animator target)
+        {
             foreach (Data graph in s_graphs)
             {
                 if (!graph.Playing) continue;
                 foreach (PlayableOutput.Data output in graph.Outputs)
                 {
                     PlayableHandle.Data source = output.Source._data;
-                    if (output.Target != target || source == null || source.Destroyed || source.Clip == null) continue;
-                    float share = output.Weight * (float)source.Speed;
-                    velocity += source.Clip.averageSpeed * share;
-                    yaw += source.Clip.averageAngularSpeed * share;
-                    weight += output.Weight;
+                    if (output.Target == target && source != null && !source.Destroyed && source.Clip != null) yield return (source, output);
                 }
             }
         }
