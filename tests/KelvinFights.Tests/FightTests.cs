@@ -42,6 +42,23 @@ public class FightTests
     }
 
     [Fact]
+    public void RunsToAFarEnemyUnderTheNoSlideLock()
+    {
+        // The no-slide lock on (its default): his own loops plant each foot in turn, so the lock lets his run carry him.
+        // (His plan may watch or walk in first: 30 s leave room for either.)
+        string output = ExampleRun.Run(ExampleRun.NewFolder(),
+            Boxer.Concat(new[] { "set Fight.EngageMeters 40", "spawn cannibal 0 35", "run 30", "print" }).ToArray());
+
+        Assert.DoesNotMatch("no headway .* 5 of 5", output);
+        Assert.Matches(@"Kelvin1 \(id 1\) strikes Cannibal#\d+ at", output);
+        float[] PlaceOf(string name) => Regex.Matches(output, "  " + name + @": at (\S+) ([^,]+),").Last().Groups.Values.Skip(1)
+            .Select(g => float.Parse(g.Value, CultureInfo.InvariantCulture)).ToArray();
+        float[] kelvin = PlaceOf("Kelvin1"), cannibal = PlaceOf("cannibal2");
+        float dx = kelvin[0] - cannibal[0], dz = kelvin[1] - cannibal[1];
+        Assert.True(dx * dx + dz * dz < 9f, output);
+    }
+
+    [Fact]
     public void StyleNoneOrDisabledLeavesHimOutOfTheFight()
     {
         // No style picked (none), and boxing picked with the plug-in switched off afterwards.
