@@ -102,9 +102,10 @@ namespace Sons.Ai.Vail
         };
 
         // The figure both skeletons share (Skeleton): hips height, hip joints out and down from the hips, thigh, shin;
-        // the ankle stands this high over the ground, and a stepping foot is lifted this high.
+        // the ankle stands this high over the ground, a stepping foot is lifted this high, and a planted one gets at
+        // most this far ahead of or behind its hip.
         const float HipsHeight = 0.95f, HipOut = 0.10f, HipDown = 0.05f, Thigh = 0.42f, Shin = 0.40f;
-        const float AnkleHeight = HipsHeight - HipDown - Thigh - Shin, Lift = 0.12f;
+        const float AnkleHeight = HipsHeight - HipDown - Thigh - Shin, Lift = 0.12f, FurthestStep = 0.4f;
 
         static readonly List<AnimationClip> Loaded = new List<AnimationClip>();
 
@@ -121,14 +122,15 @@ namespace Sons.Ai.Vail
             }
         }
 
-        /// <summary>Gives a loop the curves of a plain gait at its own speed and length: each foot is planted half of
-        /// each stride, going back under the body at the clip's speed while the other is lifted forward; the hips travel
-        /// with the clip, as low as its longest step needs.</summary>
+        /// <summary>Gives a loop the curves of a plain gait at its own speed and length: each foot is planted in turn
+        /// (half of each stride, less in a stride too long for that: a run's flight), going back under the body at the
+        /// clip's speed while the other is lifted forward; the hips travel with the clip, as low as its steps need.</summary>
         static void Gait(AnimationClip clip, int strides, float lead, string[] paths)
         {
             Vector3 speed = clip.averageSpeed, way = speed.normalized;
-            float stride = speed.magnitude * clip.length / strides, reach = 0.97f * (Thigh + Shin);
-            float hips = Mathf.Min(HipsHeight, AnkleHeight + HipDown + Mathf.Sqrt(reach * reach - stride * stride / 16f));
+            float stride = speed.magnitude * clip.length / strides, planted = Mathf.Min(0.5f, 2f * FurthestStep / stride);
+            float step = 0.5f * planted * stride, reach = 0.97f * (Thigh + Shin);
+            float hips = Mathf.Min(HipsHeight, AnkleHeight + HipDown + Mathf.Sqrt(reach * reach - step * step));
             clip.SetCurve(paths[0], t => (new Vector3(0f, hips, 0f) + speed * t, Quaternion.identity));
             for (int side = 0; side < 2; side++)
             {
@@ -140,9 +142,9 @@ namespace Sons.Ai.Vail
                 {
                     float phase = (t / clip.length - lead) * strides - late;
                     phase -= MathF.Floor(phase);
-                    float swing = 2f * MathF.PI * (phase - 0.5f);
-                    float along = phase < 0.5f ? stride * (0.25f - phase) : -0.25f * stride * MathF.Cos(swing);
-                    Vector3 reachTo = way * along + new Vector3(0f, AnkleHeight + HipDown - hips + (phase < 0.5f ? 0f : Lift * MathF.Sin(swing)), 0f);
+                    float swing = MathF.PI * (phase - planted) / (1f - planted);
+                    float along = phase < planted ? step - stride * phase : -step * MathF.Cos(swing);
+                    Vector3 reachTo = way * along + new Vector3(0f, AnkleHeight + HipDown - hips + (phase < planted ? 0f : Lift * MathF.Sin(swing)), 0f);
                     float length = Mathf.Min(reachTo.magnitude, 0.999f * (Thigh + Shin));
                     Vector3 toward = reachTo.normalized, knee = (Vector3.forward - toward * Vector3.Dot(Vector3.forward, toward)).normalized;
                     float cos = Mathf.Clamp((Thigh * Thigh + length * length - Shin * Shin) / (2f * Thigh * length), -1f, 1f);
