@@ -35,7 +35,11 @@ public class BodyTests
         Assert.DoesNotContain("slide by his stance", output);
         Assert.DoesNotContain("body shown away from him", output);
         Assert.DoesNotContain("body away from root", output);
-        // Nor does his hips' turn: in the pose recording (PoseRecorder's format) the line across his up-legs stays
+        // The fist clip is loaded, and his arms (under his hips, as his spine is) are not taken for legs.
+        Assert.DoesNotContain("not found among the loaded clips", output);
+        var arms = Regex.Match(output, @"lets his arms follow his steps \((\d+) arm bones");
+        Assert.True(arms.Success && int.Parse(arms.Groups[1].Value) > 0, output);
+        // Nor do his hips turn off his facing: in the pose recording (PoseRecorder's format) the line across his up-legs stays
         // within 45 degrees of square to his facing in all but a few of his fought frames.
         using var poses = new BinaryReader(File.OpenRead(ExampleRun.BepInEx(folder, "KelvinFights-poses.bin")));
         poses.ReadBytes(8);
@@ -58,10 +62,6 @@ public class BodyTests
                 if (x * v[7] - z * v[5] < 0.7071f * MathF.Sqrt((x * x + z * z) * (v[5] * v[5] + v[7] * v[7]))) off++;
             }
         Assert.True(frames > 100 && off < frames / 20, $"hips off his facing in {off} of {frames} frames");
-        // The fist clip is loaded, and his arms (under his hips, as his spine is) are not taken for legs.
-        Assert.DoesNotContain("not found among the loaded clips", output);
-        var arms = Regex.Match(output, @"lets his arms follow his steps \((\d+) arm bones");
-        Assert.True(arms.Success && int.Parse(arms.Groups[1].Value) > 0, output);
     }
 
     [Theory]
