@@ -39,8 +39,8 @@ public class BodyTests
         Assert.DoesNotContain("not found among the loaded clips", output);
         var arms = Regex.Match(output, @"lets his arms follow his steps \((\d+) arm bones");
         Assert.True(arms.Success && int.Parse(arms.Groups[1].Value) > 0, output);
-        // Nor do his hips turn off his facing: in the pose recording (PoseRecorder's format) the line across his up-legs stays
-        // within 45 degrees of square to his facing in all but a few of his fought frames.
+        // Nor do his hips turn off his facing: in the pose recording (PoseRecorder's format) the line across his
+        // up-legs stays within 45 degrees of square to his facing in all but a few of his fought frames.
         using var poses = new BinaryReader(File.OpenRead(ExampleRun.BepInEx(folder, "KelvinFights-poses.bin")));
         poses.ReadBytes(8);
         string[] names = null;
