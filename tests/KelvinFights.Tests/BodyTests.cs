@@ -67,7 +67,7 @@ public class BodyTests
     [Fact]
     public void ArmedHePlaysThePlayersClipGripsAndHoldsHisWeaponBareHandedHeClosesBothFists()
     {
-        string output = Fight(2, new string[0], "additem Katana", "give Katana", "run 10", "takeback Katana", "run 3");
+        string output = Fight(ExampleRun.NewFolder(), 2, new string[0], "additem Katana", "give Katana", "run 10", "takeback Katana", "run 3");
 
         // The katana's clip row: its clip played on his rig copy, his right hand's fingers posed from it, his arms too.
         Assert.Contains("plays the player's clip PlayerKatanaSwing", output);
