@@ -333,7 +333,7 @@ public partial class FightDriver : MonoBehaviour
             var stat = HealthStatOf(kelvin, out _);
             if (stat == null) return;
             var now = kelvin.GetHealth();
-            stat.SetCurrentValue(FightPlan.HealthAfter(now, factor, full, Plugin.HealthAfterFight.Value, kelvin.IsDying()));
+            stat.SetCurrentValue(FightPlan.HealthAfter(now, factor, full, Plugin.HealthAfterFight.Value, kelvin.IsDying() || kelvin.IsDead()));
             stat.SetMax(full);
             if (ModLog.Full) ModLog.Trace($"{ActionLog.Who(kelvin)}: fight over, health {now:0.#} -> {kelvin.GetHealth():0.#} of {full:0.#}");
         }

@@ -148,7 +148,7 @@ public partial class FightDriver : MonoBehaviour
     }
 
     /// <summary>
-    /// The start of his fight: fight health, his own push-apart off, the enemy's footing, his
+    /// The start of his fight: his own behaviour stopped, fight health, his own push-apart off, the enemy's footing, his
     /// guard and steps, and what he carries put down.
     /// </summary>
     static void Engage(VailActor kelvin, Fighter f, VailActor enemy, string style, float distance, float now)
@@ -164,6 +164,7 @@ public partial class FightDriver : MonoBehaviour
             && (!Plugin.GroupWeights.TryGetValue("Taunt", out float taunt) || taunt > 0f);
         f.EnterTauntPlaying = false;
         ModLog.Trace($"{ActionLog.Who(kelvin)} fights {ActionLog.Who(enemy)} at {distance:0.0} m ({style})");
+        StopOwnBehaviour(kelvin);
         StartFightHealth(kelvin);
         HoldPushApart(kelvin);
         KnockLikeEnemy(kelvin, enemy);
