@@ -27,14 +27,15 @@ namespace KelvinFights
 		[HarmonyPatch(typeof(VailActor), "DamageActor")]
 		internal static class DamageCap
 		{
-			private static void Prefix(VailActor __instance, ref float damage)
+			private static void Prefix(VailActor __instance, ref float damage, MonoBehaviourStimuli source)
 			{
 				// Only a positive hit on a fighting one is touched; zero or negative damage passes
 				// through unchanged.
 				if (!Plugin.Enabled.Value || !Kelvins.Is(__instance) || !Kelvins.Fights(__instance) || damage <= 0)
 					return;
 
-				Guard guard = GuardOf(__instance, Time.time, null);
+				// Asked with the blow's attacker, as TakesHits asks, so one blow gets one answer.
+				Guard guard = GuardOf(__instance, Time.time, SourceOf(source));
 
 				if (guard != null && guard.Effect == StrikeEffect.Dodge && guard.Works)
 				{
