@@ -12,8 +12,8 @@
 // Enemy Reaction"), and out of reach it may stand and watch him ("Watch Enemy") rather than close in; a roll weighted by
 // how often the game's cannibals pick each decides between those that hold.
 // Kelvin and Virginia stand ("Robby Stand Idle"), follow the player ("Follow Player") and run from a hostile near them
-// ("Flee From Enemies"). Every actor reacts to hits ("Got Hit Melee", "Got Hit Projectile", "Slip And Fall") and dies
-// ("Dying", "Dying Dismembered").
+// ("Flee From Enemies"). Every actor reacts to hits ("Got Hit Melee", "Got Hit Projectile") and dies ("Dying", "Dying
+// Dismembered"); knocked down, a hostile falls in "Slip And Fall", Kelvin and Virginia in "Got Hit Melee" playing a fall.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -462,16 +462,18 @@ namespace Sons.Ai.Vail
                         new Way { MinMeters = 2.5f, MaxMeters = 60f, MinSeconds = 2f, MaxSeconds = 4f, StopBelow = 2.5f },
                     },
                 });
+                set._groups.Add(new Group("Slip And Fall", GroupKind.Down, "Fall OnBack", false) { _seconds = 2.5f });
             }
             else
             {
                 set._groups.Add(new Group("Robby Stand Idle", GroupKind.Idle, "Idle", true));
                 set._groups.Add(new Group("Follow Player", GroupKind.Follow, "Locomotion", true) { _speed = 0.6f });
                 set._groups.Add(new Group("Flee From Enemies", GroupKind.Flee, "Locomotion", true) { _speed = 1f });
+                // A companion is knocked down by his hit reaction playing a fall.
+                set._groups.Add(new Group("Got Hit Melee", GroupKind.Down, "Fall OnBack", false) { _seconds = 2.5f });
             }
             set._groups.Add(new Group("Got Hit Melee", GroupKind.HitReaction, "Hit Front", false) { _seconds = 0.6f });
             set._groups.Add(new Group("Got Hit Projectile", GroupKind.ShotReaction, "Hit Shot", false) { _seconds = 0.5f });
-            set._groups.Add(new Group("Slip And Fall", GroupKind.Down, "Fall OnBack", false) { _seconds = 2.5f });
             set._groups.Add(new Group("Dying", GroupKind.Dying, "Death", false));
             set._groups.Add(new Group("Dying Dismembered", GroupKind.DyingDismembered, "Death", false));
             s_byHostility[hostile] = set;
