@@ -11,8 +11,9 @@
 //                                                   windows on it), the skeleton (Skeleton.Build: Kelvin's or a
 //                                                   cannibal's, mapped on the Animator), a body capsule, a melee hitbox
 //                                                   "RightHand" on the right hand (trigger SphereCollider + MeleeWeapon,
-//                                                   off), a network entity, the VailActor with its kind, id and health,
-//                                                   and for Robby the Robby component, attached at once (Robby.Attached).
+//                                                   off; Kelvin's cuts as an axe does), a network entity, the VailActor
+//                                                   with its kind, id and health, and for Robby the Robby component,
+//                                                   attached at once (Robby.Attached).
 //   VailWorld.Bone(VailActor actor, string path) -> a bone of the skeleton by its path, or null.
 using System;
 using Sons.Gameplay;
@@ -59,6 +60,8 @@ namespace Sons.Ai.Vail
             Body(root);
             bool kelvin = type == VailActorTypeId.Robby;
             GameObject hitbox = Hitbox(Skeleton.RightHand(root.transform, kelvin), kelvin ? 0.2f : 0.45f, kelvin ? 0f : 0.4f, DamageOf(type));
+            // Kelvin's own hitbox cuts as an axe does.
+            if (kelvin) hitbox.GetComponent<MeleeWeapon>()._dismember = 1f;
             root.AddComponent<BoltEntity>().Attach((ulong)id);
 
             VailActor actor = root.AddComponent<VailActor>();
