@@ -97,4 +97,40 @@ public class DefenceTests
 
         Assert.Matches(@"Kelvin1 \(id 1\) is staggered by the game \(level 4 of 4, direction -?\d\): MaleCannibal\w+", output);
     }
+
+    [Fact]
+    public void KnockdownThrowsHimLyingAndHeGetsUpToFightOn()
+    {
+        // A blow that fills his knockdown level: he falls, lies, gets up and fights on.
+        string output = ExampleRun.Run(ExampleRun.NewFolder(), Fight("0", "set Advanced.DamageTakenMultiplier 4", "run 8"));
+
+        int up = output.IndexOf("Kelvin1 (id 1) is no longer down: his own getting up plays");
+        Assert.True(up > output.IndexOf("Kelvin1 (id 1) lies down like a cannibal: "), output);
+        Assert.Matches(@"Kelvin1 \(id 1\) (walks in to|strikes|runs to|picks ')", output[up..]);
+    }
+
+    [Fact]
+    public void BlowOfASecondAttackerDuringHisDodgeIsHitOrCancelledNotBoth()
+    {
+        // Without its cannibal 3 m off: one in front of him and one at his side, both in reach at once.
+        string output = ExampleRun.Run(ExampleRun.NewFolder(), Fight("1")[..^1].Concat(new[] { "spawn cannibal 0 1.5", "spawn cannibal 1.5 0", "run 12" }).ToArray());
+
+        Assert.Contains("hit while fighting", output);
+        // Counted as a hit, the blow lowers his health.
+        Assert.DoesNotMatch(new Regex(@"\[hit\] Kelvin1 takes .*, health ([\d.]+) -> \1$", RegexOptions.Multiline), output);
+    }
+
+    [Fact]
+    public void KelvinWhoDiesInHisFightStaysDeadAtZero()
+    {
+        string folder = ExampleRun.NewFolder();
+        string output = ExampleRun.Run(folder, Fight("0", "set Fight.FightHealthMultiplier 3", "set Advanced.HealthAfterFight 95",
+            "run 1", "kill Kelvin1", "run 3", "print", "save 1"));
+
+        Assert.Contains("Kelvin1 (id 1): fight over, health 0 -> 0 of 100", output);
+        Assert.Matches(@"  Kelvin1: at [^,]*, health 0 \(dead\)", output);
+        using var world = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "saves", "1", "World.json")));
+        var kelvin = world.RootElement.GetProperty("Actors").EnumerateArray().Single(a => a.GetProperty("Name").GetString() == "Kelvin1");
+        Assert.Equal(0f, kelvin.GetProperty("Health").GetSingle());
+    }
 }

@@ -28,6 +28,21 @@ public class FightTests
         Assert.Matches(@"Kelvin1 \(id 1\) strikes Cannibal#\d+ at", output);
         Assert.Matches(@"\[hit\] cannibal2 takes [\d.]+ from Kelvin1 \(Melee\)", output);
         Assert.True(HealthOf(output, "cannibal2") < 80f, output);
+        // His hitbox cuts as an axe does; his bare hands cut nothing.
+        Assert.Contains("the game's impact carried its cut 1, taken off (bare hands never cut a limb)", output);
+        Assert.DoesNotContain("loses a limb", output);
+    }
+
+    [Fact]
+    public void EngagingStopsTheBehaviourHeRuns()
+    {
+        // You walk off, he follows; an enemy comes up close, so he has no run to it to stop his following.
+        string output = ExampleRun.Run(ExampleRun.NewFolder(), Boxer.Concat(new[]
+            { "set Fight.Aggression 0", "spawn player 0 -3", "run 2", "spawn player 0 -12", "run 0.5", "print", "spawn cannibal 0 0.3", "run 0.5", "print" }).ToArray());
+
+        int engaged = output.IndexOf("Kelvin1 (id 1) fights Cannibal#");
+        Assert.Contains("doing 'Follow Player'", output[..engaged]);
+        Assert.DoesNotContain("doing 'Follow Player'", output[engaged..]);
     }
 
     [Fact]
