@@ -31,10 +31,8 @@ public class LoadTests
     [Fact]
     public void OldDefaultIsRewrittenOnceAndThenKept()
     {
-        string folder = ExampleRun.NewFolder();
+        string folder = FolderWithCfg("[Advanced]\nDefendChance = 0.6\n");
         string cfg = ExampleRun.BepInEx(folder, "config/galteno.sotf.kelvinfights.cfg");
-        Directory.CreateDirectory(Path.GetDirectoryName(cfg));
-        File.WriteAllText(cfg, "[Advanced]\nDefendChance = 0.6\n");
 
         ExampleRun.Run(folder);
         Assert.Contains("DefendChance = 0.8", File.ReadAllText(cfg));
@@ -48,10 +46,7 @@ public class LoadTests
     [Fact]
     public void MistypedGivePagesFallsBackOnAuto()
     {
-        string folder = ExampleRun.NewFolder();
-        string cfg = ExampleRun.BepInEx(folder, "config/galteno.sotf.kelvinfights.cfg");
-        Directory.CreateDirectory(Path.GetDirectoryName(cfg));
-        File.WriteAllText(cfg, "[Weapons]\nGivePages = Bogus\n");
+        string folder = FolderWithCfg("[Weapons]\nGivePages = Bogus\n");
 
         string output = ExampleRun.Run(folder, "spawn player 0 0", "spawn kelvin 1 0", "additem Machete", "bag");
         Assert.Contains("Setting Weapons.GivePages = 'Bogus' is wrong", output);
@@ -62,10 +57,7 @@ public class LoadTests
     [Fact]
     public void CorrectedLivingBodySettingTurnsItsLayerBackOn()
     {
-        string folder = ExampleRun.NewFolder();
-        string cfg = ExampleRun.BepInEx(folder, "config/galteno.sotf.kelvinfights.cfg");
-        Directory.CreateDirectory(Path.GetDirectoryName(cfg));
-        File.WriteAllText(cfg, "[Advanced]\nLeanInertia = 1.2\n[Debug]\nFullLogging = true\n");
+        string folder = FolderWithCfg("[Advanced]\nLeanInertia = 1.2\n[Debug]\nFullLogging = true\n");
 
         // Two fights, the setting corrected between them.
         string[] fight = { "pick 64 2", "run 5", "pick 64 0", "run 6" };
@@ -75,5 +67,15 @@ public class LoadTests
         Assert.Equal(2, leans.Count);
         Assert.Equal("0.0", leans[0].Groups[1].Value);
         Assert.NotEqual("0.0", leans[1].Groups[1].Value);
+    }
+
+    /// <summary>A fresh folder whose .cfg holds <paramref name="text"/>, as a user wrote it before the start.</summary>
+    static string FolderWithCfg(string text)
+    {
+        string folder = ExampleRun.NewFolder();
+        string cfg = ExampleRun.BepInEx(folder, "config/galteno.sotf.kelvinfights.cfg");
+        Directory.CreateDirectory(Path.GetDirectoryName(cfg));
+        File.WriteAllText(cfg, text);
+        return folder;
     }
 }
