@@ -89,25 +89,8 @@ namespace Sons.Ai.Vail
             ["MaleCannibalWalkBackStrafeRight"] = (1, 0f, false), ["MaleCannibalRunAggressive"] = (1, 0f, false),
         };
 
-        /// <summary>The paths a gait's curves name: the hips, then the left leg's thigh, shin and foot, then the right's
-        /// (Robby's and the cannibals' skeletons, Skeleton).</summary>
-        static readonly string[] RobbyLegs =
-        {
-            "Hips", "Hips/LeftUpLeg", "Hips/LeftUpLeg/LeftLeg", "Hips/LeftUpLeg/LeftLeg/LeftFoot",
-            "Hips/RightUpLeg", "Hips/RightUpLeg/RightLeg", "Hips/RightUpLeg/RightLeg/RightFoot",
-        };
-
-        static readonly string[] CannibalLegs =
-        {
-            "c_hip_SC", "c_hip_SC/L_leg0_SC", "c_hip_SC/L_leg0_SC/L_leg1_SC", "c_hip_SC/L_leg0_SC/L_leg1_SC/L_foot_SC",
-            "c_hip_SC/R_leg0_SC", "c_hip_SC/R_leg0_SC/R_leg1_SC", "c_hip_SC/R_leg0_SC/R_leg1_SC/R_foot_SC",
-        };
-
-        // The figure both skeletons share (Skeleton): hips height, hip joints out and down from the hips, thigh, shin;
-        // the ankle stands this high over the ground, a stepping foot is lifted this high, and a planted one gets at
-        // most this far ahead of or behind its hip.
-        const float HipsHeight = 0.95f, HipOut = 0.10f, HipDown = 0.05f, Thigh = 0.42f, Shin = 0.40f;
-        const float AnkleHeight = HipsHeight - HipDown - Thigh - Shin, Lift = 0.12f, FurthestStep = 0.4f;
+        // A stepping foot is lifted this high, and a planted one gets at most this far ahead of or behind its hip.
+        const float Lift = 0.12f, FurthestStep = 0.4f;
 
         static readonly List<AnimationClip> Loaded = new List<AnimationClip>();
 
@@ -119,7 +102,7 @@ namespace Sons.Ai.Vail
             {
                 RootMotion.TryGetValue(name, out var root);
                 var clip = new AnimationClip { name = name, length = seconds, averageSpeed = root.Speed, averageAngularSpeed = root.Turn };
-                if (Loops.TryGetValue(name, out var loop)) Gait(clip, loop.Strides, loop.Lead, loop.Robby ? RobbyLegs : CannibalLegs);
+                if (Loops.TryGetValue(name, out var loop)) Gait(clip, loop.Strides, loop.Lead, Skeleton.Legs(loop.Robby));
                 Loaded.Add(clip);
             }
         }
@@ -127,17 +110,21 @@ namespace Sons.Ai.Vail
         /// <summary>Gives a loop the curves of a plain gait at its own speed and length: each foot is planted in turn
         /// (half of each stride, less in a stride too long for that: a run's flight), going back under the body at the
         /// clip's speed while the other is lifted forward; the hips travel with the clip, as low as its steps need.</summary>
-        static void Gait(AnimationClip clip, int strides, float lead, string[] paths)
+        static void Gait(AnimationClip clip, int strides, float lead, (string Path, Vector3 Local)[] legs)
         {
+            // The figure, from the skeleton the curves name: hips height, hip joints down from the hips, thigh, shin,
+            // and the ankle's height over the ground when he stands.
+            float hipsHeight = legs[0].Local.y, hipDown = -legs[1].Local.y, thighLength = -legs[2].Local.y, shinLength = -legs[3].Local.y;
+            float ankleHeight = hipsHeight - hipDown - thighLength - shinLength;
             Vector3 speed = clip.averageSpeed, way = speed.normalized;
             float stride = speed.magnitude * clip.length / strides, planted = Mathf.Min(0.5f, 2f * FurthestStep / stride);
-            float step = 0.5f * planted * stride, reach = 0.97f * (Thigh + Shin);
-            float hips = Mathf.Min(HipsHeight, AnkleHeight + HipDown + Mathf.Sqrt(reach * reach - step * step));
-            clip.SetCurve(paths[0], t => (new Vector3(0f, hips, 0f) + speed * t, Quaternion.identity));
+            float step = 0.5f * planted * stride, reach = 0.97f * (thighLength + shinLength);
+            float hips = Mathf.Min(hipsHeight, ankleHeight + hipDown + Mathf.Sqrt(reach * reach - step * step));
+            clip.SetCurve(legs[0].Path, t => (new Vector3(0f, hips, 0f) + speed * t, Quaternion.identity));
             for (int side = 0; side < 2; side++)
             {
-                Vector3 joint = new Vector3(side == 0 ? -HipOut : HipOut, -HipDown, 0f);
                 float late = 0.5f * side;
+                var (upperLeg, lowerLeg, foot) = (legs[1 + 3 * side], legs[2 + 3 * side], legs[3 + 3 * side]);
                 // The leg's turns at time t, thigh, shin and foot, reaching its foot where its place in the stride
                 // (0: the step lands) puts it; the knee bends forward and the foot stays level.
                 (Quaternion Thigh, Quaternion Shin, Quaternion Foot) Leg(float t)
@@ -146,18 +133,18 @@ namespace Sons.Ai.Vail
                     phase -= MathF.Floor(phase);
                     float swing = MathF.PI * (phase - planted) / (1f - planted);
                     float along = phase < planted ? step - stride * phase : -step * MathF.Cos(swing);
-                    Vector3 reachTo = way * along + new Vector3(0f, AnkleHeight + HipDown - hips + (phase < planted ? 0f : Lift * MathF.Sin(swing)), 0f);
-                    float length = Mathf.Min(reachTo.magnitude, 0.999f * (Thigh + Shin));
+                    Vector3 reachTo = way * along + new Vector3(0f, ankleHeight + hipDown - hips + (phase < planted ? 0f : Lift * MathF.Sin(swing)), 0f);
+                    float length = Mathf.Min(reachTo.magnitude, 0.999f * (thighLength + shinLength));
                     Vector3 toward = reachTo.normalized, knee = (Vector3.forward - toward * Vector3.Dot(Vector3.forward, toward)).normalized;
-                    float cos = Mathf.Clamp((Thigh * Thigh + length * length - Shin * Shin) / (2f * Thigh * length), -1f, 1f);
+                    float cos = Mathf.Clamp((thighLength * thighLength + length * length - shinLength * shinLength) / (2f * thighLength * length), -1f, 1f);
                     Vector3 thigh = toward * cos + knee * Mathf.Sqrt(1f - cos * cos);
                     Quaternion upper = Quaternion.FromToRotation(Vector3.down, thigh);
-                    Quaternion lower = Quaternion.FromToRotation(Vector3.down, toward * length - thigh * Thigh);
+                    Quaternion lower = Quaternion.FromToRotation(Vector3.down, toward * length - thigh * thighLength);
                     return (upper, Quaternion.Inverse(upper) * lower, Quaternion.Inverse(lower));
                 }
-                clip.SetCurve(paths[1 + 3 * side], t => (joint, Leg(t).Thigh));
-                clip.SetCurve(paths[2 + 3 * side], t => (new Vector3(0f, -Thigh, 0f), Leg(t).Shin));
-                clip.SetCurve(paths[3 + 3 * side], t => (new Vector3(0f, -Shin, 0f), Leg(t).Foot));
+                clip.SetCurve(upperLeg.Path, t => (upperLeg.Local, Leg(t).Thigh));
+                clip.SetCurve(lowerLeg.Path, t => (lowerLeg.Local, Leg(t).Shin));
+                clip.SetCurve(foot.Path, t => (foot.Local, Leg(t).Foot));
             }
         }
     }

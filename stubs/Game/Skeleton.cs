@@ -5,7 +5,9 @@
 // mod's grip and fist look for them (MovePlayer.IsFinger), and mapped on the animator's finger bones. Both are a
 // 1.8 m figure standing with its arms hanging: every bone's local rotation is identity, so identity rotations in the
 // move bank are this rest pose.
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Sons.Ai.Vail
@@ -98,6 +100,15 @@ namespace Sons.Ai.Vail
             }
             return made[kelvin ? Kelvin[0].Path : Cannibal[0].Path];
         }
+
+        /// <summary>The bones a gait poses (GameClips): the hips, then the left leg's thigh, shin and foot, then the
+        /// right's, each with its path and offset from its parent.</summary>
+        internal static (string Path, Vector3 Local)[] Legs(bool kelvin) =>
+            new[]
+            {
+                HumanBodyBones.Hips, HumanBodyBones.LeftUpperLeg, HumanBodyBones.LeftLowerLeg, HumanBodyBones.LeftFoot,
+                HumanBodyBones.RightUpperLeg, HumanBodyBones.RightLowerLeg, HumanBodyBones.RightFoot,
+            }.Select(human => Array.Find(kelvin ? Kelvin : Cannibal, b => b.Human == human)).Select(b => (b.Path, b.Local)).ToArray();
 
         /// <summary>The right hand's bone, where the actor's melee hitbox sits.</summary>
         public static Transform RightHand(Transform animatorRoot, bool kelvin)
