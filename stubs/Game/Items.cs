@@ -286,17 +286,19 @@ namespace Sons.Item
             public float Damage, ChargeDamage;
             /// <summary>Item id of the ammunition it takes; 0 for none.</summary>
             public int AmmoId;
-            /// <summary>Where the player's hand holds it: position and turn of the held locator.</summary>
+            /// <summary>Where the player's hand holds it: position and turn of the held locator. The hand's fingers hang
+            /// along its −y with the thumb at +z; a turn of (90, 0, 0) lays a model's +y (a blade's length) along +z, ahead
+            /// of the fist, as the pistol's barrel points.</summary>
             public Vector3 Grip, GripEuler;
         }
 
         /// <summary>Every item, in id order.</summary>
         public static readonly Entry[] All =
         {
-            new Entry { Id = 1, Name = "Katana", Type = Types.Weapon, Held = true, Size = new Vector3(0.03f, 1.0f, 0.01f), Damage = 30f, ChargeDamage = 55f, Grip = new Vector3(0f, 0.02f, 0.01f), GripEuler = new Vector3(0f, 0f, 90f) },
-            new Entry { Id = 2, Name = "Machete", Type = Types.Weapon, Held = true, Size = new Vector3(0.05f, 0.6f, 0.01f), Damage = 24f, ChargeDamage = 40f, Grip = new Vector3(0f, 0.02f, 0.01f), GripEuler = new Vector3(0f, 0f, 90f) },
-            new Entry { Id = 3, Name = "Stick", Type = Types.Weapon | Types.Material, MaxAmount = 10, BagPage = GrabBagCategory.MeleeWeapons, Held = true, Size = new Vector3(0.04f, 1.2f, 0.04f), Damage = 10f, ChargeDamage = 16f, Grip = new Vector3(0f, 0.03f, 0f) },
-            new Entry { Id = 4, Name = "Crafted Axe", Type = Types.Weapon, BagPage = GrabBagCategory.MeleeWeapons, Held = true, Size = new Vector3(0.2f, 0.7f, 0.03f), Damage = 20f, ChargeDamage = 34f, Grip = new Vector3(0f, 0.03f, 0.01f), GripEuler = new Vector3(0f, 0f, 90f) },
+            new Entry { Id = 1, Name = "Katana", Type = Types.Weapon, Held = true, Size = new Vector3(0.03f, 1.0f, 0.01f), Damage = 30f, ChargeDamage = 55f, Grip = new Vector3(0f, 0.02f, 0.01f), GripEuler = new Vector3(90f, 0f, 0f) },
+            new Entry { Id = 2, Name = "Machete", Type = Types.Weapon, Held = true, Size = new Vector3(0.05f, 0.6f, 0.01f), Damage = 24f, ChargeDamage = 40f, Grip = new Vector3(0f, 0.02f, 0.01f), GripEuler = new Vector3(90f, 0f, 0f) },
+            new Entry { Id = 3, Name = "Stick", Type = Types.Weapon | Types.Material, MaxAmount = 10, BagPage = GrabBagCategory.MeleeWeapons, Held = true, Size = new Vector3(0.04f, 1.2f, 0.04f), Damage = 10f, ChargeDamage = 16f, Grip = new Vector3(0f, 0.03f, 0f), GripEuler = new Vector3(90f, 0f, 0f) },
+            new Entry { Id = 4, Name = "Crafted Axe", Type = Types.Weapon, BagPage = GrabBagCategory.MeleeWeapons, Held = true, Size = new Vector3(0.2f, 0.7f, 0.03f), Damage = 20f, ChargeDamage = 34f, Grip = new Vector3(0f, 0.03f, 0.01f), GripEuler = new Vector3(90f, 0f, 0f) },
             new Entry { Id = 5, Name = "Pistol", Type = Types.RangedWeapon, Held = true, Size = new Vector3(0.03f, 0.15f, 0.2f), AmmoId = 6, Grip = new Vector3(0f, 0.01f, 0.02f) },
             new Entry { Id = 6, Name = "Pistol Ammo", Type = Types.Ammo, MaxAmount = 30, BagPage = GrabBagCategory.RangedWeapons, Size = new Vector3(0.01f, 0.02f, 0.01f) },
             new Entry { Id = 7, Name = "Aloe Vera", Type = Types.Plant, MaxAmount = 10, BagPage = GrabBagCategory.Medicine, Size = new Vector3(0.1f, 0.2f, 0.1f) },

@@ -3,7 +3,7 @@ using Xunit;
 namespace KelvinFights.Tests;
 
 /// <summary>Giving Kelvin weapons through the give bag (issue 10): its weapon pages and places, his hand, taking back,
-/// and his weapon through death and a loaded save.</summary>
+/// his blows with it, and his weapon through death and a loaded save.</summary>
 public class BagTests
 {
     [Fact]
@@ -20,6 +20,8 @@ public class BagTests
         Assert.Contains("[bag] Pistol Ammo can't be given", output);
         Assert.Contains("style none, move none, holds Katana in RightHandWeapon", output);
         Assert.Contains("Kelvin1 (id 1) fights holding Katana (item 1): armed style katana", output);
+        // The blade, held ahead of his fist, reaches the cannibal he swings at.
+        Assert.Matches(@"\[hit\] cannibal2 takes [\d.]+ from Kelvin1", output);
     }
 
     [Fact]
