@@ -31,7 +31,7 @@ public partial class FightDriver : MonoBehaviour
         {
             // A BackOffTo of zero means no set distance, so the configured meters apply.
             float stopAt = f.BackOffTo > 0f ? f.BackOffTo : Plugin.BackOffMeters.Value;
-            if (dist >= stopAt) { f.BackOffTo = 0f; return false; }
+            if (dist >= stopAt) { StopBackOff(f, now, dist); return false; }
             float rate = Plugin.BackOffMetersPerSecond.Value;
             // Passing what is left as stopAt − dist lets the pace brake as he nears the distance.
             // For example, with stopAt 5 and dist 3, 2 m are left.
