@@ -24,9 +24,9 @@ namespace KelvinFights.Logic
         {
             // Zero "full" or "seconds" is no limit at all, never a permanent stop: a leg's full
             // speed still being zero when its turn comes round is no reason to strand a fight.
-            float add = startSeconds > 0f ? full / startSeconds : float.PositiveInfinity;
+            float add = startSeconds > 0f && full > 0f ? full / startSeconds : float.PositiveInfinity;
             // Zero seconds makes the rate infinite, so the whole change lands in one frame.
-            float sub = stopSeconds > 0f ? full / stopSeconds : float.PositiveInfinity;
+            float sub = stopSeconds > 0f && full > 0f ? full / stopSeconds : float.PositiveInfinity;
             // A negative wish reads as stopping.
             float target = Math.Max(0f, wanted);
             // sqrt(2 * decel * distance) is the fastest speed that can still stop within what is
