@@ -459,6 +459,8 @@ namespace KelvinFights.Logic
                 if (targetDown
                     ? (down ? s.When != StrikeWhen.Down : s.When != StrikeWhen.Any)
                     : (s.When == StrikeWhen.Down || s.When == StrikeWhen.Ground)) continue;
+                // A reach that lands nowhere at this tier is never taken.
+                if (s.MinAt(tier) > s.MaxAt(tier)) continue;
                 // The miss is the gap to the nearer end of the range, and 0 inside it. A range of
                 // 0.8 to 1.2 at 1.5 misses by 0.3.
                 float miss = s.FitsAt(distance, tier) ? 0 : Math.Min(Math.Abs(distance - s.MinAt(tier)),

@@ -93,6 +93,11 @@ shape;kick;2;0.5;1;0;1.0";
         Assert.Equal(new[] { 1.1f }, row.HeightsAt(1.5f));
         var axe = table.Of("armed")[0];
         Assert.Equal((StrikeClass.Stationary, 0.5f, 1.5f), (axe.Class, axe.MinMeters, axe.MaxMeters));
+
+        // At a tier where the jab lands nowhere, the nearest-range pick takes another row, even up close.
+        var nowhere = MoveTable.Parse(Table);
+        nowhere.ApplyShapes(StrikeShapes.Parse("shape;jab;close;0.6;1;0;1.2\ntier;jab;standing;2;none;0.3;40;10;0;0;1.1;0.1", bad));
+        Assert.Same(nowhere.Of("boxing")[1], nowhere.Pick("boxing", 0.1f, null, null, false, 2f));
     }
 
     [Fact]
