@@ -30,7 +30,7 @@ public static class PathAhead
         float bestD = float.MaxValue;
         // At corner 0 there is no segment into it, so the animal's own position stands as the
         // nearest point.
-        for (int i = Math.Max(1, corner - 1); i <= corner; i++)
+        for (int i = corner; i >= 1 && i <= Math.Min(corner + 1, count - 1); i++)
         {
             float ax = xs[i - 1], az = zs[i - 1], bx = xs[i] - ax, bz = zs[i] - az;
             float ay = ys[i - 1];

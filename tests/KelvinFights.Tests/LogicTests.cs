@@ -200,6 +200,15 @@ shape;kick;2;0.5;1;0;1.0";
     static readonly Situation Close = new Situation { Distance = 1.5f, Facing = 0f, FightSeconds = 1f };
 
     [Fact]
+    public void PathLookAheadGoesOnFromTheSegmentOutOfTheCorner()
+    {
+        // Past the corner at (10, 10), still his target, he looks 1 m on along the way out of it.
+        PathAhead.Point(12f, 10f, new[] { 0f, 10f, 10f, 20f }, new float[4], new[] { 0f, 0f, 10f, 10f }, 4, 2, 1f,
+            out float x, out _, out float z);
+        Assert.Equal((13f, 10f), (x, z));
+    }
+
+    [Fact]
     public void CannibalChoiceTriesTiersFromTheTopAndInterruptsOnlyFromAbove()
     {
         var pick = CannibalChoice.Pick(Close, null, 0f, null, () => 0f);
