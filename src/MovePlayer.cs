@@ -1665,7 +1665,7 @@ namespace KelvinFights {
                 var stand = CannibalSteps.StandHips(p.Kelvin);
                 if (stand > 0f)
                     return StrikeAim.PointAt(p.Target, from,
-                        p.Kelvin.transform.position.y + heights[Math.Min(p.NextHit, heights.Length - 1)] * stand);
+                        p.Kelvin.transform.position.y + heights[Math.Min(Math.Max(0, p.NextHit - 1), heights.Length - 1)] * stand);
             }
             return StrikeAim.PointOn(p.Target, from, strike != null ? strike.Target : default(StrikeTarget));
         }
