@@ -391,7 +391,7 @@ internal static class WeaponSlot
             if (ByKelvin.TryGetValue(kelvin.Pointer, out Held previous))
             {
                 // The very instance is handed back when the store has it. When only a pile of that
-                // id is there, one of the pile is removed and nothing is returned.
+                // id is there, one of the pile is removed and a fresh instance is returned.
                 returned = store.GetSingleInstance(previous.ItemId);
 
                 // let go of this very instance, or else of one of the pile
@@ -399,6 +399,8 @@ internal static class WeaponSlot
                 {
                     store.RemoveItems(previous.ItemId, 1, false);
                 }
+
+                returned ??= new ItemInstance(previous.ItemId);
 
                 if (ModLog.Full)
                 {
