@@ -2,7 +2,7 @@ using Xunit;
 
 namespace KelvinFights.Tests;
 
-/// <summary>Giving Kelvin weapons through the give bag (issue 10): its weapon pages and places, his hand, taking back,
+/// <summary>Giving Kelvin weapons through the give bag: its weapon pages and places, his hand, taking back,
 /// his blows with it, and his weapon through death and a loaded save.</summary>
 public class BagTests
 {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace KelvinFights.Tests;
 
-/// <summary>His body in a fight (jobs 24 to 27): his own steps, the borrowed cannibal clips, the feet held, his grip.</summary>
+/// <summary>His body in a fight: his own steps, the borrowed cannibal clips, the feet held, his grip.</summary>
 public class BodyTests
 {
     /// <summary>Kelvin in the notepad style <paramref name="style"/> against a cannibal 5 m away, with FullLogging and

@@ -32,7 +32,7 @@ public class DataTests
         Assert.Empty(table.ApplyShapes(shapes));
         table.ApplyReach(new List<string>(), KeyTiers.Snap(1f, shapes.Tiers));
 
-        // Every style can strike, guard, block and dodge each way; the armed ones of the give job have a reach.
+        // Every style can strike, guard, block and dodge each way; the armed ones of the give bag have a reach.
         foreach (string style in Styles.All.Where(s => s != Styles.None))
         {
             Assert.True(table.Of(style).Any(s => s.Strikes), style + " has no strike");

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace KelvinFights.Tests;
 
-/// <summary>A fighting Kelvin meets a cannibal's blows (job 15) and takes those he does not answer (jobs 16, 17).</summary>
+/// <summary>A fighting Kelvin meets a cannibal's blows and takes those he does not answer.</summary>
 public class DefenceTests
 {
     /// <summary>A boxing Kelvin who only defends, and a cannibal that comes at him once the notepad's demo is over.</summary>

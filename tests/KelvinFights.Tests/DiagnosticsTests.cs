@@ -4,7 +4,7 @@ using Xunit;
 
 namespace KelvinFights.Tests;
 
-/// <summary>Full logging on a fight: traces, cost meter, action log, pose recording, sound list (jobs 33 to 36).</summary>
+/// <summary>Full logging on a fight: traces, cost meter, action log, pose recording, sound list.</summary>
 public class DiagnosticsTests
 {
     /// <summary>Kelvin boxes a cannibal for six seconds, then is told not to fight.</summary>

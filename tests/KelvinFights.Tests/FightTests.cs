@@ -5,7 +5,7 @@ using Xunit;
 
 namespace KelvinFights.Tests;
 
-/// <summary>The fight step (issue 6) and his blows (issue 7), through the example as the game runs the plug-in.</summary>
+/// <summary>The fight step and his blows, through the example as the game runs the plug-in.</summary>
 public class FightTests
 {
     /// <summary>A Kelvin given boxing on his notepad, with full logging.</summary>

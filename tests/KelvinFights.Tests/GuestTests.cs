@@ -9,8 +9,8 @@ using Xunit;
 
 namespace KelvinFights.Tests;
 
-/// <summary>Guests see the host's Kelvin fight (jobs 28 to 30), and their notepad picks, gives and take-backs reach the
-/// host under WhoCanChange (jobs 6, 31): a host and a guest run of the example meet through one Steam folder.</summary>
+/// <summary>Guests see the host's Kelvin fight, and their notepad picks, gives and take-backs reach the
+/// host under WhoCanChange: a host and a guest run of the example meet through one Steam folder.</summary>
 public class GuestTests
 {
     /// <summary>The mod's P2P channel (GuestView.Channel).</summary>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace KelvinFights.Tests;
 
-/// <summary>The plug-in started as BepInEx starts it (job 1) and its settings brought up once (job 2).</summary>
+/// <summary>The plug-in started as BepInEx starts it and its settings brought up once.</summary>
 public class LoadTests
 {
     [Fact]

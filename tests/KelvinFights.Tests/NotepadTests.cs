@@ -3,7 +3,7 @@ using Xunit;
 
 namespace KelvinFights.Tests;
 
-/// <summary>Kelvin's notepad (issue 9): a pick is stored per world and Kelvin and fought in, the choices follow the
+/// <summary>Kelvin's notepad: a pick is stored per world and Kelvin and fought in, the choices follow the
 /// world to another save slot, and the hand-back and other orders act. A guest's pick: GuestTests.</summary>
 public class NotepadTests
 {
