@@ -37,8 +37,8 @@ namespace KelvinFights.Logic
         /// </summary>
         public void Forget(long kelvin) => _held.Remove(kelvin);
 
-        // Whether this item is a glove of the Kelvin family, by its equipment page, so the
-        // catalogue is found by behaviour rather than by a written-down ID of the game's.
+        // Whether this give bag page is one of Kelvin's, that is any page but Virginia's, so his
+        // pages are found by name rather than by a written-down ID of the game's.
         public static bool IsKelvinPage(string category) => !category.StartsWith("Virginia", StringComparison.Ordinal);
 
         readonly Dictionary<long, int> _held = new Dictionary<long, int>();
