@@ -6,7 +6,7 @@ using BelneTro.SotfCommon;
 namespace KelvinFights;
 
 /// <summary>
-///     What the monkeying costs (tracked #69), opt-in: per-part Stopwatch ticks accumulated while a fight is on and
+///     What the monkeying costs, opt-in: per-part Stopwatch ticks accumulated while a fight is on and
 ///     logged as an average per rendered frame. The same machinery measures any later change against this baseline.
 /// </summary>
 internal static class CostMeter

@@ -5,7 +5,7 @@ using Sons.Ai.Vail;
 namespace KelvinFights;
 
 /// <summary>
-///     Hostiles that have come to life (tracked #79): Harmony reports each actor as it starts; we register whatever is
+///     Hostiles that have come to life: Harmony reports each actor as it starts; we register whatever is
 ///     not a Kelvin, and Kelvins are handed to <see cref="Kelvins.Seen" />. The list drops what has gone on its own
 ///     notice (<see cref="Clean" />): Sons destroys an actor without telling anyone. <see cref="All" /> hands out the
 ///     working set.

@@ -10,7 +10,7 @@ using static KelvinFights.Plugin;
 namespace KelvinFights;
 
 /// <summary>
-///     The pose of a struck limb, measured for each enemy (tracked #34): its home clip does not move the limb back, so the
+///     The pose of a struck limb, measured for each enemy: its home clip does not move the limb back, so the
 ///     faster the attacker swung the more the difference showed — a flail hung in the Kelvin's arm. Late in its swell a
 ///     meeting blends the limb from where the clip holds it to the same joints brought in line with the enemy's front
 ///     (orientations follow bend with a gain in between, <see cref="StrikeAim.TwoBone" />).
@@ -98,7 +98,7 @@ internal static class ParryPose
             if (bones == null || limb[0] < 0 || limb[1] < 0 || limb[2] < 0 || limb[2] >= bones.Length ||
                 bones[limb[0]] == null || bones[limb[1]] == null || bones[limb[2]] == null)
                 continue;
-            // the weight follows the blend's envelope, so the limb releases where the clip takes over (s-13b twitched otherwise)
+            // the weight follows the blend's envelope, so the limb releases where the clip takes over (the limb twitched otherwise)
             float weight = Plugin.ParryPoseWeight.Value *
                            Math.Min(1f, Math.Min((now - m.Start) / FadeSeconds, (m.Until - now) / FadeSeconds));
             // For example, a weight setting of 1 at 0.04 s after Start and 0.5 s before Until

@@ -8,7 +8,7 @@ using static KelvinFights.Plugin;
 namespace KelvinFights;
 
 /// <summary>
-///     The enemy's chest tipped back after a parried blow (tracked #73): the engine recoils an actor only from a real
+///     The enemy's chest tipped back after a parried blow: the engine recoils an actor only from a real
 ///     saber strike (HandleRigidbodyHit filters by layer and verifies the flesh collider it finds), so a parried hand
 ///     writes the same NPCRagdoll.OnHit it writes for a real strike — to the flesh, without lifting the feet — and we
 ///     add a brace-and-recover envelope through the spine (<see cref="Exchange.TiltAt" />).
@@ -36,7 +36,7 @@ internal static class ShoveTilt
         Transform chest = StrikeAim.ChestOf(enemy);
         if (chest == null)
         {
-            // a kind without an AimBones chest skips the tilt (logged once per kind, s-10b/c pattern)
+            // a kind without an AimBones chest skips the tilt (logged once per kind)
             ModLog.Once($"tilt {enemy.TypeId}",
                 $"{enemy.TypeId} has no chest bone (AimBones): a parried blow pushes it back without tipping it (logged once per kind)",
                 BepInEx.Logging.LogLevel.Info);
