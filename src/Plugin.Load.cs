@@ -924,15 +924,15 @@ public partial class Plugin : BasePlugin
             if (HeadMaxDegrees.Value == OldHeadMaxDefault) HeadMaxDegrees.Value = HeadMaxDefault;
             File.WriteAllText(marker360, "3.6.0 changed defaults migrated once (see NOTES).");
         }
-        string markerLot3 = Path.Combine(Paths.ConfigPath, "galteno.sotf.kelvinfights.defaults-lot3-demos.done");
-        if (!File.Exists(markerLot3))
+        string markerDemos = Path.Combine(Paths.ConfigPath, "galteno.sotf.kelvinfights.defaults-lot3-demos.done");
+        if (!File.Exists(markerDemos))
         {
             // the previous demo default is replaced by the current one; any other value is untouched
             if (_demoMoves.Value == "brawler=cmu_13_17_215_punch_right_hand+cmu_13_18_1375_punch_left_hand; boxing=cmu_14_02_1967_punch_left_hand+cmu_14_02_4437_punch_right_hand; karate=cmu_135_09_1281_punch_right_hand+cmu_135_04_764_kick_right_foot; kickboxing=cmu_15_13_1575_punch_right_hand+cmu_135_07_70_kick_right_foot; taekwondo=cmu_143_24_92_kick_left_foot+cmu_135_11_312_kick_right_foot; wrestling=cmu_144_05_731_kick_right_foot+cmu_90_07_670_kick_left_foot; cannibal=cmu_13_17_215_punch_right_hand+cmu_13_18_1375_punch_left_hand; muaythai=cmu_86_06_6473_knee_right_knee+cmu_135_02_4364_knee_right_knee; wingchun=cmu_14_02_1967_punch_left_hand+cmu_14_02_4437_punch_right_hand; mma=cmu_15_13_1776_punch_right_hand+cmu_143_24_92_kick_left_foot; capoeira=cmu_135_07_70_kick_right_foot+cmu_135_04_331_kick_right_foot")
             {
                 _demoMoves.Value = "brawler=cmu_13_17_215_punch_right_hand+cmu_13_18_1375_punch_left_hand; boxing=cmu_14_02_1967_punch_left_hand+cmu_14_02_4437_punch_right_hand; karate=cmu_135_09_1281_punch_right_hand+cmu_144_06_848_kick_right_foot; kickboxing=cmu_15_13_1575_punch_right_hand+accad_g9_1_54_kick_right_foot; taekwondo=cmu_143_24_92_kick_left_foot+cmu_144_05_2196_kick_right_foot; wrestling=cmu_144_05_731_kick_right_foot+cmu_90_07_670_kick_left_foot; cannibal=cmu_13_17_215_punch_right_hand+cmu_13_18_1375_punch_left_hand; muaythai=cmu_86_06_6473_knee_right_knee+mixamo_c9c7a323_47_knee_right_knee; wingchun=cmu_14_02_1967_punch_left_hand+cmu_14_02_4437_punch_right_hand; mma=cmu_15_13_1776_punch_right_hand+cmu_143_24_92_kick_left_foot; capoeira=mixamo_m121200901_4_kick_left_foot+mixamo_c9cba193_4_kick_right_foot";
             }
-            File.WriteAllText(markerLot3, "Lot 3 changed demo defaults migrated once (see NOTES).");
+            File.WriteAllText(markerDemos, "Lot 3 changed demo defaults migrated once (see NOTES).");
         }
         string marker2160 = Path.Combine(Paths.ConfigPath, "galteno.sotf.kelvinfights.defaults-2.16.0.done");
         if (!File.Exists(marker2160))
