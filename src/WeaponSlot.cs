@@ -267,9 +267,9 @@ internal static class WeaponSlot
 
                 for (int k = 0; k < group._layoutItemGroups.Count; k++)
                 {
-                    GrabBagLayoutItemGroup group2 = group._layoutItemGroups[k];
+                    GrabBagLayoutItemGroup place = group._layoutItemGroups[k];
 
-                    if (group2 != null && Accepts(group2.ItemId))
+                    if (place != null && Accepts(place.ItemId))
                     {
                         _autoPages.Add(group._categoryType);
                         break;
@@ -328,20 +328,20 @@ internal static class WeaponSlot
 
                 for (int k = 0; k < group._layoutItemGroups.Count; k++)
                 {
-                    GrabBagLayoutItemGroup group2 = group._layoutItemGroups[k];
+                    GrabBagLayoutItemGroup place = group._layoutItemGroups[k];
 
-                    if (group2 == null || Accepts(group2.ItemId))
+                    if (place == null || Accepts(place.ItemId))
                     {
                         continue;
                     }
 
-                    _greyIds.Add(group2.ItemId);
+                    _greyIds.Add(place.ItemId);
 
                     // Hidden places are only found on pages already set in _pages, so those must
                     // be chosen before this runs.
                     if (_pages != null && _pages.Contains(group._categoryType))
                     {
-                        _hide.Add(group2);
+                        _hide.Add(place);
                     }
                 }
             }
@@ -486,7 +486,7 @@ internal static class WeaponSlot
         item?.Data != null ? item.Data.Id : NoItem;
 
     static bool FromGuest(int itemId) =>
-        _guestItem.Item1 == itemId && _guestItem.Frame == Time.frameCount;
+        _guestItem.Item == itemId && _guestItem.Frame == Time.frameCount;
 
     /// <summary>
     /// Puts back in his hand a weapon his store still holds, as after loading a saved game.
@@ -697,7 +697,7 @@ internal static class WeaponSlot
         GuestModels.TryGetValue(kelvin.Pointer, out Held current);
 
         // A repeated message for the same item keeps the model already shown.
-        if ((current != null ? current.ItemId : -1) == itemId)
+        if ((current != null ? current.ItemId : NoItem) == itemId)
         {
             return;
         }
