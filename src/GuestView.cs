@@ -384,7 +384,7 @@ public class GuestView : MonoBehaviour
     private static void GuestCheck()
     {
         CoopLobby lobby = CoopLobbyManager.GetActiveInstance();
-        (string Version, bool Hostile)? host = lobby != null ? HostInfo.HostSays() : null;
+        (string Version, bool HostOnly)? host = lobby != null ? HostInfo.HostSays() : null;
         _hostRunsMod = host != null;
         if (!_hostRunsMod)
         {
@@ -494,9 +494,8 @@ public class GuestView : MonoBehaviour
             // Which Kelvins are here and their ids: what a "nobody has that id" line must answer.
             var here = new List<string>();
             foreach (VailActor v in Kelvins.All()) here.Add($"{ActionLog.Who(v)} {NetId(v)}");
-            string here1 = "nokelvin";
             // One fixed key, so this is written once per game whatever id the host named.
-            WarnOnce(here1, $"Multiplayer: the host named Kelvin {m.Kelvin} ('{m.Kind}'), no Kelvin here has that network id (here: {(here.Count > 0 ? string.Join(", ", here) : "none")}): his moves do not show");
+            WarnOnce("nokelvin", $"Multiplayer: the host named Kelvin {m.Kelvin} ('{m.Kind}'), no Kelvin here has that network id (here: {(here.Count > 0 ? string.Join(", ", here) : "none")}): his moves do not show");
             return;
         }
         switch (m.Kind)

@@ -176,12 +176,12 @@ internal static class Kelvins
         {
             return;
         }
-        if (Plugin.DemoMoves.TryGetValue(style, out string[] props))
+        if (Plugin.DemoMoves.TryGetValue(style, out string[] moves))
         {
-            MovePlayer.Play(actor, props, Plugin.DemoDelaySeconds.Value);
+            MovePlayer.Play(actor, moves, Plugin.DemoDelaySeconds.Value);
             if (withGesture)
             {
-                GuestView.Demo(actor, props);
+                GuestView.Demo(actor, moves);
             }
         }
     }

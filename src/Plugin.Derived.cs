@@ -24,7 +24,7 @@ namespace KelvinFights {
             if (!IsGuest) { return false; }
             var info = HostInfo.HostSays();
             // Until the host answers, guests get hidden settings.
-            return info == null || info.Value.Item2;
+            return info == null || info.Value.HostOnly;
         } }
     }
 }
