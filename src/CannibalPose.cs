@@ -144,19 +144,19 @@ internal static class CannibalPose
         skeleton.Parents = new int[count];
         skeleton.Offsets = new Quaternion[count];
         skeleton.Worked = new Quaternion[count];
-        Dictionary<string, int> namesOfKelvins = [];
+        Dictionary<string, int> kelvinBoneIndex = [];
         // Bones are keyed by their last path segment, e.g. "Root/Spine/Hips" gives "Hips". With
         // duplicate names, the later index wins.
-        for (int i = 0; i < count; i++) namesOfKelvins[bonePaths[i][(bonePaths[i].LastIndexOf('/') + 1)..]] = i;
+        for (int i = 0; i < count; i++) kelvinBoneIndex[bonePaths[i][(bonePaths[i].LastIndexOf('/') + 1)..]] = i;
         for (int i = 0; i < count; i++) { skeleton.Parents[i] = -1; skeleton.Offsets[i] = Quaternion.identity; }
         foreach (CannibalRig.Follow follow in skeleton.Rig.Follows)
         {
-            if (!namesOfKelvins.TryGetValue(follow.Kelvin, out int kelvin)) continue;
-            skeleton.Offsets[kelvin] = new(follow.Rotation[0], follow.Rotation[1], follow.Rotation[2], follow.Rotation[3]);
+            if (!kelvinBoneIndex.TryGetValue(follow.Kelvin, out int bone)) continue;
+            skeleton.Offsets[bone] = new(follow.Rotation[0], follow.Rotation[1], follow.Rotation[2], follow.Rotation[3]);
             // A parent follow names one of Kelvin's own bones. If he has no bone of that name, the
             // bone gets no parent and stays at identity.
-            if (follow.FromParent) skeleton.Parents[kelvin] = namesOfKelvins.TryGetValue(follow.Source, out int parent) ? parent : -1;
-            else skeleton.Made.TryGetValue(follow.Source, out skeleton.Sources[kelvin]);
+            if (follow.FromParent) skeleton.Parents[bone] = kelvinBoneIndex.TryGetValue(follow.Source, out int parent) ? parent : -1;
+            else skeleton.Made.TryGetValue(follow.Source, out skeleton.Sources[bone]);
         }
         skeleton.BuiltFor = bonePaths;
     }
