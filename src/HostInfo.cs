@@ -39,12 +39,12 @@ internal static class HostInfo
             var data = Logic.HostAdvert.Format(Plugin.Version, Plugin.HostOnly || !Plugin.Enabled.Value);
             // The lobby id is part of the key, so a new lobby gets the data again even when the
             // text is unchanged.
-            var wrote = $"{lobby.LobbyId.m_SteamID} {data}";
-            if (wrote == _written)
+            var advert = $"{lobby.LobbyId.m_SteamID} {data}";
+            if (advert == _written)
                 return;
             var ok = SteamMatchmaking.SetLobbyData(lobby.LobbyId, Key, data);
             if (ok)
-                _written = wrote;
+                _written = advert;
             var line = $"Multiplayer: guests told '{data}' through the lobby {lobby.LobbyId.m_SteamID} ({(ok ? "done" : "refused by Steam")})";
             if (ok)
                 Plugin.Logger.LogInfo(line);

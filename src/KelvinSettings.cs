@@ -135,11 +135,11 @@ internal static class KelvinSettings
         Copy(own, ini, section, Plugin.StrikeDamageMultiplier);
         Copy(own, ini, section, Plugin.BackOffBelowHealth);
         Copy(own, ini, section, Plugin.OrderPauseSeconds);
-        for (int field = 0; field < 15; field++)
+        for (int layer = 0; layer < LiveLayers.Count; layer++)
         {
-            own.Levels[field] = ini.Bind(section, LiveLevels.SettingKeys[field], BodyLevel.Normal, $"Kelvin {number}'s level of the {LiveBody.Names[field]}: Off = none, Soft = its shared setting × LiveNotepadSoftShare, Normal = its shared setting, Strong = × LiveNotepadStrongShare. Applies even with OwnSettings off. Kept for this game. Host only. Default Normal.");
-            own.Levels[field].SettingChanged += Changed;
-            LayerOf[own.Levels[field]] = field;
+            own.Levels[layer] = ini.Bind(section, LiveLevels.SettingKeys[layer], BodyLevel.Normal, $"Kelvin {number}'s level of the {LiveBody.Names[layer]}: Off = none, Soft = its shared setting × LiveNotepadSoftShare, Normal = its shared setting, Strong = × LiveNotepadStrongShare. Applies even with OwnSettings off. Kept for this game. Host only. Default Normal.");
+            own.Levels[layer].SettingChanged += Changed;
+            LayerOf[own.Levels[layer]] = layer;
         }
         return own;
     }

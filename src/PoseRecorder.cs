@@ -55,12 +55,12 @@ namespace KelvinFights
                     Open();
                 }
 
-                int kid = kelvin.GetInstanceID();
+                int kelvinId = kelvin.GetInstanceID();
                 // HashSet.Add is true only the first time, so a Kelvin's bones record always comes
                 // before his first frame record.
-                if (Described.Add(kid))
+                if (Described.Add(kelvinId))
                 {
-                    Describe(kid, kelvin, bones);
+                    Describe(kelvinId, kelvin, bones);
                 }
 
                 Transform tf = kelvin.transform;
@@ -69,11 +69,11 @@ namespace KelvinFights
                 // A frame record: the game's clock, his id, his position and facing, the enemy's
                 // position (his own when there is none) and whether there is one, then each
                 // bone's world position (his own for a missing bone).
-                _out.Write((byte)FrameRecord);
+                _out.Write(FrameRecord);
                 // With n bones a frame record is 1 + 4 + 4 + 3·12 + 1 + 12n bytes: 286 bytes for
                 // 20 bones.
                 _out.Write(Time.time);
-                _out.Write(kid);
+                _out.Write(kelvinId);
                 WriteVector(tf.position);
                 WriteVector(tf.forward);
                 WriteVector(enemy != null ? enemy.transform.position : tf.position);
@@ -123,7 +123,7 @@ namespace KelvinFights
         // name and its parent among the rest (-1 for none), so the preview's rig is what Unity's was.
         private static void Describe(int id, VailActor kelvin, Transform[] bones)
         {
-            _out.Write((byte)BonesRecord);
+            _out.Write(BonesRecord);
             _out.Write(id);
             // BinaryWriter writes strings length-prefixed, so the preview reads them without a
             // terminator.

@@ -135,11 +135,11 @@ internal static class ShownMeter
                 return;
         }
 
-        float capt = CannibalSteps.StandFoot(kelvin);
+        float standFoot = CannibalSteps.StandFoot(kelvin);
         int[]? leg = CannibalSteps.Leg();
         // The leg order is six bone indices, hip, knee and foot on each side. One bad index skips
         // the whole frame.
-        if (float.IsNaN(capt) || leg == null)
+        if (float.IsNaN(standFoot) || leg == null)
             return;
         foreach (int l in leg)
             if (l < 0 || l >= bones.Length || bones[l] == null)
@@ -156,11 +156,11 @@ internal static class ShownMeter
         float legs = Math.Max(m.OwnLeft > 0.01f ? ownLen / m.OwnLeft : 1f, m.OwnRight > 0.01f ? oppLen / m.OwnRight : 1f);
 
         // Example: foot at 10.30, root at 10.00 and stand foot at 0.05 gives 0.25 m.
-        float capLow = Math.Min(foot.y, footOpp.y) - root - capt;
-        float capHigh = Math.Max(foot.y, footOpp.y) - root - capt;
+        float capLow = Math.Min(foot.y, footOpp.y) - root - standFoot;
+        float capHigh = Math.Max(foot.y, footOpp.y) - root - standFoot;
         // The writers' foot level is taken against the stand foot only, not the root.
-        float foots = float.IsNaN(writersFoot) ? capLow : writersFoot - capt;
-        m.Now.Frame(bones[0]!.position.y - root, capture, writersHips, stage, foots, capLow, capHigh, legs);
+        float writersFootLevel = float.IsNaN(writersFoot) ? capLow : writersFoot - standFoot;
+        m.Now.Frame(bones[0]!.position.y - root, capture, writersHips, stage, writersFootLevel, capLow, capHigh, legs);
     }
 
     private static void Open(Meter m, object? key, string? name, string what, bool move, bool mirrored)
