@@ -102,8 +102,8 @@ namespace KelvinFights
                     Rest.Add(b);
             foreach (var b in Rest)
             {
-                int swing = CannibalSteps.Posing(b.Kelvin);
-                float crouch = BodyRules.StanceCrouch(b.Crouch, swing == 1 || swing == 3,
+                int posing = CannibalSteps.Posing(b.Kelvin);
+                float crouch = BodyRules.StanceCrouch(b.Crouch, posing == CannibalSteps.StanceLegs || posing == CannibalSteps.StepClip,
                     OwnSteps.Velocity(b.Kelvin).HasValue, MovePlayer.IsPlaying(b.Kelvin, false));
                 // Crouch scales the configured maxima: crouch 0.5 with CrouchMeters 0.1 gives a
                 // 0.05 m hips target.

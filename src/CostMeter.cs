@@ -60,8 +60,8 @@ internal static class CostMeter
         double msPerTick = 1000.0 / Stopwatch.Frequency;
         if (ModLog.Full)
             ModLog.Trace(
-                $"Cost of the fight(s) just over, {_frames} frames: fight {Ticks[0] * msPerTick / _frames:0.000} ms/frame (worst {Worst[0] * msPerTick:0.00}), " +
-                $"moves {Ticks[1] * msPerTick / _frames:0.000} (worst {Worst[1] * msPerTick:0.00}), guests {Ticks[2] * msPerTick / _frames:0.000} (worst {Worst[2] * msPerTick:0.00}); " +
+                $"Cost of the fight(s) just over, {_frames} frames: fight {Ticks[(int)Part.Fight] * msPerTick / _frames:0.000} ms/frame (worst {Worst[(int)Part.Fight] * msPerTick:0.00}), " +
+                $"moves {Ticks[(int)Part.Moves] * msPerTick / _frames:0.000} (worst {Worst[(int)Part.Moves] * msPerTick:0.00}), guests {Ticks[(int)Part.Guests] * msPerTick / _frames:0.000} (worst {Worst[(int)Part.Guests] * msPerTick:0.00}); " +
                 $"up to {_mostFighting} of {Kelvins.Count} Kelvin(s) fighting and {_mostMoves} move(s) playing at once");
         // one overlap (or the gap before the next piece) spans at most one summary
         for (int i = 0; i < Ticks.Length; i++)

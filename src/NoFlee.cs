@@ -114,7 +114,7 @@ internal static class NoFlee
 
             // Add fails for a pair already seen, which keeps the trace to once per Kelvin and
             // group until Reset.
-            if (ModLog.Full && Logged.Add((actor.Pointer, __instance.Pointer)) && ModLog.Full)
+            if (ModLog.Full && Logged.Add((actor.Pointer, __instance.Pointer)))
                 ModLog.Trace($"{ActionLog.Who(actor)}: '{__instance._name}' refused ({(next ? "next step of a sequence" : "picked")}, style {Kelvins.StyleOf(actor)}); further refusals of it are not logged");
             return false;
         }

@@ -52,7 +52,7 @@ internal static class Notepad
             if (!Plugin.Enabled.Value || keys.Length == 0 || Plugin.HiddenForGuest)
                 return;
             var notepad = __instance._tactiPad;
-            notepad.AddMenuItem(RootPage, StylePage, Plugin.Text("fight"), StylePage);
+            notepad.AddMenuItem(RootPage, FightOrder, Plugin.Text("fight"), StylePage);
             for (int i = 0; i < keys.Length; i++)
                 notepad.AddMenuItem(StylePage, i, Plugin.Text(keys[i]), NoNextPage);
             // Checked when the pad is built, so the item reflects the weapon held at that moment.
