@@ -24,7 +24,7 @@ namespace KelvinFights
             public int BonesFrame = -10;
             public int ShapedFrame = -10;
             public float Crouch;          // body posture: windup + charge of a held attack
-            public float Hips;            // degrees of extra saddle bend
+            public float Hips;            // metres of extra hips drop
             public float HipsVel;
             public float Spine;           // degrees of lean toward the swing
             public float SpineVel;

@@ -144,7 +144,7 @@ public class GuestView : MonoBehaviour
 
     private static bool Hosting() => Active && !Plugin.IsGuest;
 
-    /// <summary>A Kelvin's bolt network id, 0 while his entity is not attached.</summary>
+    /// <summary>An actor's bolt network id, 0 while its entity is not attached.</summary>
     internal static ulong NetId(VailActor actor)
     {
         if (actor == null) return 0;
@@ -582,7 +582,7 @@ public class GuestView : MonoBehaviour
         return null;
     }
 
-    /// <summary>Network id per Kelvin instance id, cached once known.</summary>
+    /// <summary>Network id per actor instance id, cached once known.</summary>
     private static readonly System.Collections.Generic.Dictionary<int, ulong> NetIds = new();
     /// <summary>Players already logged as not running the mod, once each (cleared when there is no lobby).</summary>
     private static readonly System.Collections.Generic.HashSet<ulong> ToldWithoutMod = new();

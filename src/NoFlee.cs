@@ -30,8 +30,8 @@ internal static class NoFlee
     }
 
     /// <summary>
-    /// Whether a group keeps him from fighting: every group except the ones "Fighting Kelvins' proceeds"
-    /// allows. Memoized per group.
+    /// Whether a group keeps him from fighting: every group except the ones the setting AllowedWhileFighting
+    /// lists. Memoized per group.
     /// </summary>
     internal static bool IsBusy(Group group)
     {

@@ -493,7 +493,7 @@ public partial class Plugin : BasePlugin
             new ConfigDescription("Going to strike, he walks in only the last metres: farther than this from where his strike starts, in metres, he runs. Default 1.2. Advised: 0.5 to 3.", null, "HostDecides"));
         WalkInMetersPerSecond = Config.Bind("Advanced", "WalkInMetersPerSecond", 1.55f,
             new ConfigDescription("How fast he walks in, in metres per second (his cannibal walk steps follow it). Default 1.55: the cannibals' walk (1.37 m/s played 1.15 times as fast). Advised: 0.8 to 2.", null, "HostDecides"));
-        // EnemyAttackGroupsDefault is the end of the migration chain OldEnemyAttackGroups → 0159 →
+        // EnemyAttackGroupsDefault is the end of the migration chain EnemyAttackGroupsOld → 0159 →
         // default run further down. It must stay the value the 2.11.0 step writes.
         _enemyAttackGroups = Config.Bind("Advanced", "EnemyAttackGroups", EnemyAttackGroupsDefault,
             new ConfigDescription("The enemies' attack behaviours (the game's names, separated by commas): when one starts close to him (DefendMeters), he may block or dodge before the blow comes out.", null, "HostDecides"));
