@@ -26,10 +26,10 @@ public partial class FightDriver : MonoBehaviour
             {
                 if (f.Struck && f.ComboLeft <= 0) { Hold(kelvin, f); return; }
 
-                var style2 = PickStrike(kelvin, style, f, target, distance);
+                var strike = PickStrike(kelvin, style, f, target, distance);
                 // A strike drawn from a shot source is not swung on this path; it ends the thought
                 // just as having no strike does.
-                if (style2 == null || style2.From == DamageSource.Shot)
+                if (strike == null || strike.From == DamageSource.Shot)
                 {
                     // No blow of this style fits here: the thought is over.
                     EndDoing(f, now, true);
@@ -37,7 +37,7 @@ public partial class FightDriver : MonoBehaviour
                         BelneTro.SotfCommon.ModLog.Trace($"{ActionLog.Who(kelvin)}: style {style} has no strike for {ActionLog.Who(target)} at {distance:0.0} m");
                     return;
                 }
-                float from = StrikeFromFor(kelvin, style2);
+                float from = StrikeFromFor(kelvin, strike);
                 if (distance > from)
                 {
                     // Once a blow has landed, a target that has moved out of reach ends the
@@ -50,7 +50,7 @@ public partial class FightDriver : MonoBehaviour
                     if (thought.Act == Act.RunAttack || thought.Act == Act.JumpAttack
                         || now < f.WalkInBlockedUntil || distance - from > Plugin.WalkInMaxMeters.Value)
                         RunIn(kelvin, f, target, distance, now, newTarget);
-                    else WalkTo(kelvin, f, target, from, distance, style2);
+                    else WalkTo(kelvin, f, target, from, distance, strike);
                 }
                 else
                 {
@@ -60,7 +60,7 @@ public partial class FightDriver : MonoBehaviour
                     // the follow-up blows go ahead without asking again.
                     if (!f.Struck && !KelvinMind.MayStrike(f.Goal, Aggression(kelvin))) return; // Bluffing
                     if (f.Struck) f.ComboLeft--;
-                    Strike(kelvin, style, f, target, style2, distance, now);
+                    Strike(kelvin, style, f, target, strike, distance, now);
                 }
                 return;
             }
@@ -121,7 +121,7 @@ public partial class FightDriver : MonoBehaviour
         // Index 1 of the parts is the chest. With fewer than two parts, the root distance is used
         // instead.
         if (parts == null || parts.Length < 2 || parts[1] == null) return root;
-        var to = parts[1].position - ((Component)kelvin).transform.position;
+        var to = parts[1].position - kelvin.transform.position;
         to.y = 0f;
         return to.magnitude;
     }
@@ -139,7 +139,7 @@ public partial class FightDriver : MonoBehaviour
         var parts = StrikeAim.PartsOf(target);
         if (parts != null && parts.Length > 1 && parts[1] != null)
         {
-            float height = ((Component)kelvin).transform.position.y + shape.Height;
+            float height = kelvin.transform.position.y + shape.Height;
             float chest = parts[1].position.y;
             // The blow fits when its height lies within Depth of the chest. For example, a chest
             // at 1.2 m and a Depth of 0.3 accept heights from 0.9 to 1.5 m.
@@ -147,12 +147,12 @@ public partial class FightDriver : MonoBehaviour
                 fails = $"his blow at {height - chest:+0.00;-0.00} m from its chest's height (most {shape.Depth:0.00})";
         }
 
-        var ahead = ((Component)kelvin).transform.forward;
+        var ahead = kelvin.transform.forward;
         ahead.y = 0f;
         // The lying check runs only when the height passed and his forward direction has a
         // horizontal part to measure along.
         if (fails == null && ahead.sqrMagnitude > 1e-6f
-            && StrikeAim.LyingSpan(target, ((Component)kelvin).transform.position, ahead.normalized,
+            && StrikeAim.LyingSpan(target, kelvin.transform.position, ahead.normalized,
                 out float near, out _, out _)
             && near < shape.Feet)
             fails = $"its body {near:0.00} m ahead, under his feet (they go {shape.Feet:0.00} m ahead)";
@@ -208,14 +208,14 @@ public partial class FightDriver : MonoBehaviour
     {
         f.WalkingIn = false;
         f.InReach = false;
-        bool targetMoved = (((Component)target).transform.position - f.OrderedAt).magnitude >= Plugin.ReaimMeters.Value;
+        bool targetMoved = (target.transform.position - f.OrderedAt).magnitude >= Plugin.ReaimMeters.Value;
         // A new target always gets a new order. Otherwise a new order needs both the cooldown to
         // be over and either no order standing or the target having moved ReaimMeters from where
         // it stood at the last order.
         if (newTarget || (!f.Ordered || targetMoved) && now >= f.NextApproachAt)
         {
             f.NextApproachAt = now + Plugin.ReaimSeconds.Value;
-            f.OrderedAt = ((Component)target).transform.position;
+            f.OrderedAt = target.transform.position;
             f.Ordered = true;
             Approach(kelvin, target, distance);
             f.ProgressCheckAt = 0f;
@@ -313,11 +313,11 @@ public partial class FightDriver : MonoBehaviour
     internal static string Armed(VailActor kelvin, Sons.Items.Core.ItemData data, string armed)
     {
         string style = Kelvins.StyleOf(kelvin);
-        string free = Kelvins.Fights(kelvin)
+        string fightNote = Kelvins.Fights(kelvin)
             ? (style == "none" ? "; he fights with it although his notepad style is " + style + " (GivenWeaponFights)" : "")
             : "; he does not fight while his notepad style is " + style;
         if (armed == null)
-            return "no armed style for it, he fights with his own (" + style + ")" + free;
+            return "no armed style for it, he fights with his own (" + style + ")" + fightNote;
 
         var strikes = Plugin.Strikes.Of(armed);
         int playable = 0;
@@ -327,7 +327,7 @@ public partial class FightDriver : MonoBehaviour
         var melee = data.MeleeWeaponData;
         return $"armed style {armed} instead of his own ({style}): {playable} of {strikes.Count} of its moves playable now (the game's clips for this weapon)" +
                (melee != null ? $", damage {melee.Damage}, heavy {melee.ChargeAttackDamage}" : "") +
-               free;
+               fightNote;
     }
 
     /// <summary>The angle over the ground between where Kelvin faces and where the target stands; 0 when either is too short to tell.</summary>
@@ -337,7 +337,7 @@ public partial class FightDriver : MonoBehaviour
         to.y = 0f;
         var ahead = kelvin.transform.forward;
         ahead.y = 0f;
-        // 0.0001 squared is 1 cm, below which no direction can be told.
+        // A squared length of 0.0001 is 1 cm, below which no direction can be told.
         if (to.sqrMagnitude < 0.0001f || ahead.sqrMagnitude < 0.0001f) return 0f;
         return Vector3.Angle(ahead, to);
     }
@@ -382,7 +382,7 @@ public partial class FightDriver : MonoBehaviour
         VailActor attacker = null;
         foreach (var attack in Attacks.Values)
         {
-            var who = attack.Item1;
+            var who = attack.Enemy;
             if (who == null || !Fightable(who, kelvin) || Crowded(who, kelvin, false)) continue;
             var to = who.transform.position - kelvin.transform.position;
             to.y = 0f;
@@ -657,10 +657,10 @@ public partial class FightDriver : MonoBehaviour
     {
         // With StrikeClasses off, strikes are picked by distance alone, with no wished-for class.
         if (!Plugin.StrikeClasses.Value)
-            return Plugin.Strikes.Pick(style, distance, (IReadOnlyDictionary<string, float>)f.LastUsed, FitsNow, false, _fitTier);
+            return Plugin.Strikes.Pick(style, distance, f.LastUsed, FitsNow, false, _fitTier);
 
         var want = WantClass(kelvin, f, target, distance);
-        var strike = Plugin.Strikes.Pick(style, distance, (IReadOnlyDictionary<string, float>)f.LastUsed, FitsNow, want,
+        var strike = Plugin.Strikes.Pick(style, distance, f.LastUsed, FitsNow, want,
             out StrikeClass got, out bool fits, _fitTier);
         if (strike != null
             && BelneTro.SotfCommon.ModLog.Changed(kelvin.GetInstanceID(), "strike class", HashCode.Combine((int)want, (int)got, fits))
