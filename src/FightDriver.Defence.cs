@@ -286,7 +286,7 @@ namespace KelvinFights
             f.PlanLimb = LimbNow(enemy);
             f.PlanOnSwing = false;
             // Timed for the combo's next blow; OnEnemyAttack holds it until the hit reaction lets him go.
-            f.PlanAt = PlannedAt(enemy, attack.Hit, attack.Group, back);
+            f.PlanAt = PlannedAt(enemy, attack.Since, attack.Group, back);
             f.PlanEnemyPos = enemy.transform.position;
             f.PlanEnemyAt = now;
             f.PlanClosing = 0f;

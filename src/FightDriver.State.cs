@@ -39,7 +39,7 @@ namespace KelvinFights
         private static readonly List<Guard> Guards = new List<Guard>();
         private static readonly Dictionary<nint, DodgeWatch> Dodges = new Dictionary<nint, DodgeWatch>();
         private static readonly List<nint> DodgesDone = new List<nint>();
-        private static readonly Dictionary<nint, (VailActor Enemy, float Hit, string Group)> Attacks = new Dictionary<nint, (VailActor, float, string)>();
+        private static readonly Dictionary<nint, (VailActor Enemy, float Since, string Group)> Attacks = new Dictionary<nint, (VailActor, float, string)>();
         private static readonly List<nint> AttacksDone = new List<nint>();
         /// <summary>
         /// A reused buffer; its contents last only until the next call that fills it.
@@ -191,10 +191,10 @@ namespace KelvinFights
         /// An attack matches only the tracked start of the same enemy, within a millisecond; a
         /// negative time never matches.
         /// </summary>
-        private static bool SameAttack(float attack, VailActor enemy)
+        private static bool SameAttack(float since, VailActor enemy)
         {
-            return Attacks.TryGetValue(enemy.Pointer, out var k) &&
-                attack >= 0f && Math.Abs(k.Hit - attack) < 0.001f;
+            return Attacks.TryGetValue(enemy.Pointer, out var tracked) &&
+                since >= 0f && Math.Abs(tracked.Since - since) < 0.001f;
         }
         private sealed class DodgeWatch
         {
@@ -433,7 +433,7 @@ namespace KelvinFights
                     }
                     // Boosted fight health wins over the stored full health; with neither, full is
                     // 0 and no back-off can trigger.
-                    float full = Boosted.TryGetValue(__instance.Pointer, out var boost) ? boost.Item1 * boost.Item2
+                    float full = Boosted.TryGetValue(__instance.Pointer, out var boost) ? boost.Saved * boost.Boost
                         : FullHealth.TryGetValue(__instance.Pointer, out var max) ? max : 0f;
                     float backOffBelow = KelvinSettings.Get<float>(__instance, Plugin.BackOffBelowHealth);
                     // Backing off happens only on the hit that crosses the threshold: with full
