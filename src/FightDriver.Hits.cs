@@ -161,7 +161,7 @@ public partial class FightDriver : MonoBehaviour
     static void React(VailActor kelvin, Blow b)
     {
         // A dying or lying Kelvin is not pushed by what hits him.
-        if (!Kelvins.Fights(kelvin) || kelvin.IsDying() || (Fighters.TryGetValue(kelvin.Pointer, out var fl) && fl.Lying != 0)) return;
+        if (!Kelvins.Fights(kelvin) || kelvin.IsDying() || (Fighters.TryGetValue(kelvin.Pointer, out var fighter) && fighter.Lying != 0)) return;
 
         // The blow's direction is read in the attacker's frame; without an attacker, as from in front of Kelvin.
         var attacker = b.From;
@@ -182,8 +182,8 @@ public partial class FightDriver : MonoBehaviour
         var side = Vector3.Cross(Vector3.up, ahead);
         // The side is reported in the attacker's frame and in Kelvin's own frame. Both are only
         // used in the log.
-        var facingM = Reactions.SideOf(wx, wz, right.x, right.z, facing.x, facing.z);
-        var actualM = Reactions.SideOf(wx, wz, side.x, side.z, ahead.x, ahead.z);
+        var attackerSide = Reactions.SideOf(wx, wz, right.x, right.z, facing.x, facing.z);
+        var ownSide = Reactions.SideOf(wx, wz, side.x, side.z, ahead.x, ahead.z);
 
         var metres = Plugin.RecoilMetersPerSecond.Value * LiveBody.RecoilStrength(kelvin);
         var seconds = Plugin.RecoilSeconds.Value;
@@ -204,16 +204,16 @@ public partial class FightDriver : MonoBehaviour
                 ModLog.Once("recoil", $"a light blow could not push Kelvin back by the game's knockback ({e.Message}): he still flinches (logged once)", LogLevel.Info);
             }
 
-        var reels = kelvin._knockdownLevel;
+        var level = kelvin._knockdownLevel;
         var line = kelvin._knockdownAmount;
         // He only reels when the game's knockdown is on for him.
-        var reeling = kelvin._knockdownEnabled && Reactions.Reels(reels, line, Plugin.ReelFromKnockdownShare.Value);
+        var reeling = kelvin._knockdownEnabled && Reactions.Reels(level, line, Plugin.ReelFromKnockdownShare.Value);
         LiveBody.Flinch(kelvin, wx, wz, low: b.Kind == BlowKind.Low, reeling);
 
         var swung = attacker != null ? ActionLog.Who(attacker) : "an enemy";
-        if (ModLog.Full) ModLog.Trace($"{ActionLog.Who(kelvin)} pushed toward {swung}'s {Lower(facingM)} (his {Lower(actualM)}) by its {b.Limb ?? "unread limb"} {b.Kind} blow (light, weight {b.Weight:0.##}): "
+        if (ModLog.Full) ModLog.Trace($"{ActionLog.Who(kelvin)} pushed toward {swung}'s {Lower(attackerSide)} (his {Lower(ownSide)}) by its {b.Limb ?? "unread limb"} {b.Kind} blow (light, weight {b.Weight:0.##}): "
             + (pushed ? $"recoil {metres:0.0} m/s for {seconds:0.00} s by the game's push, at most {Reactions.RecoilPerFrame(metres, Time.deltaTime):0.000} m this frame" : "no recoil")
-            + (reeling ? $"; reels (knockdown level {reels:0.##} of {line:0.##}): the game fells him if it reaches the line" : ""));
+            + (reeling ? $"; reels (knockdown level {level:0.##} of {line:0.##}): the game fells him if it reaches the line" : ""));
     }
 
     static string Lower(Reactions.Side side) => side switch
@@ -247,9 +247,9 @@ public partial class FightDriver : MonoBehaviour
         // During a fight his health is raised, so only the health noted before the fight counts as
         // full.
         if (Boosted.ContainsKey(kelvin.Pointer)) return; // already in fight: the full one is the one recorded, not the fight one
-        var now = kelvin.GetHealth();
+        var health = kelvin.GetHealth();
         // The noted value only rises. It keeps the highest health seen outside a fight.
-        if (!FullHealth.TryGetValue(kelvin.Pointer, out var full) || now > full) FullHealth[kelvin.Pointer] = now;
+        if (!FullHealth.TryGetValue(kelvin.Pointer, out var full) || health > full) FullHealth[kelvin.Pointer] = health;
     }
 
     /// <summary>Turns the game's push-apart off while Kelvin fights; <see cref="ReleasePushApart"/> puts it back.</summary>
@@ -301,15 +301,15 @@ public partial class FightDriver : MonoBehaviour
             // afterwards.
             NoteHealth(kelvin); // the full health, to give back after the fight
             var full = FullHealth[kelvin.Pointer];
-            var now = kelvin.GetHealth();
+            var health = kelvin.GetHealth();
             // Full 100, current 80 and factor 2 give a max of 200 and a current of 160. The share
             // of health stays the same.
             stat.SetMax(full * factor);
-            stat.SetCurrentValue(now * factor);
+            stat.SetCurrentValue(health * factor);
             Boosted[kelvin.Pointer] = (full, factor);
             // The cut is taken after the boost, from the raised health.
             NoteHitCap(kelvin);
-            if (ModLog.Full) ModLog.Trace($"{ActionLog.Who(kelvin)}: fight health {now:0.#} of {full:0.#} -> {kelvin.GetHealth():0.#} of {full * factor:0.#}");
+            if (ModLog.Full) ModLog.Trace($"{ActionLog.Who(kelvin)}: fight health {health:0.#} of {full:0.#} -> {kelvin.GetHealth():0.#} of {full * factor:0.#}");
         }
         catch (Exception e)
         {
@@ -332,10 +332,10 @@ public partial class FightDriver : MonoBehaviour
         {
             var stat = HealthStatOf(kelvin, out _);
             if (stat == null) return;
-            var now = kelvin.GetHealth();
-            stat.SetCurrentValue(FightPlan.HealthAfter(now, factor, full, Plugin.HealthAfterFight.Value, kelvin.IsDying() || kelvin.IsDead()));
+            var health = kelvin.GetHealth();
+            stat.SetCurrentValue(FightPlan.HealthAfter(health, factor, full, Plugin.HealthAfterFight.Value, kelvin.IsDying() || kelvin.IsDead()));
             stat.SetMax(full);
-            if (ModLog.Full) ModLog.Trace($"{ActionLog.Who(kelvin)}: fight over, health {now:0.#} -> {kelvin.GetHealth():0.#} of {full:0.#}");
+            if (ModLog.Full) ModLog.Trace($"{ActionLog.Who(kelvin)}: fight over, health {health:0.#} -> {kelvin.GetHealth():0.#} of {full:0.#}");
         }
         catch (Exception e)
         {
