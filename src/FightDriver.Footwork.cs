@@ -175,11 +175,11 @@ public partial class FightDriver : MonoBehaviour
         float rate = Ground(f, cap * Gait.TurnShare(Off(kelvin, dir)), cap, dist - f.WalkInTo, dt);
         float step = Math.Min(rate * dt, dist - f.WalkInTo);
         var look = Quaternion.LookRotation(dir);
-        var look3 = Turn(kelvin, f, look, dt);
+        var turned = Turn(kelvin, f, look, dt);
         RunAnimation(kelvin, 0f);
         // When he is already at or inside WalkInTo, the step is zero or less, so he stands but
         // keeps turning.
-        if (step <= 0f) { MoveBody(kelvin, p, look3, Quaternion.LookRotation(dir), dt, "walk in: arrived"); return; }
+        if (step <= 0f) { MoveBody(kelvin, p, turned, Quaternion.LookRotation(dir), dt, "walk in: arrived"); return; }
         var move = dir * step;
         var want = p + move;
         // The check stops at the lunge distance, so what lies past his stopping point does not
@@ -194,7 +194,7 @@ public partial class FightDriver : MonoBehaviour
             return;
         }
         want.y = hit.y;
-        MoveBody(kelvin, want, look3, Quaternion.LookRotation(dir), dt, "walk in");
+        MoveBody(kelvin, want, turned, Quaternion.LookRotation(dir), dt, "walk in");
     }
 
     // Ground travel along the game's own way (A* path): corner after corner,
@@ -275,12 +275,12 @@ public partial class FightDriver : MonoBehaviour
         // watch on higher ground meanwhile), and what is solid over his low deck
         // stops him at it instead of lifting his feet.
         string stand = null;
-        var move = Vector3.zero;
+        var ground = Vector3.zero;
         if (step > 0f)
         {
             if (Blocked(kelvin, enemy, p, facingDir * step, toEnemy.magnitude - Girth(kelvin, enemy) - Plugin.LungeStopMeters.Value))
                 stand = RunStandSolid;
-            else if (!GroundHit(p + facingDir * step, kelvin, enemy, out move, out _))
+            else if (!GroundHit(p + facingDir * step, kelvin, enemy, out ground, out _))
                 stand = "no ground under his next step";
         }
         var want = p;
@@ -289,7 +289,7 @@ public partial class FightDriver : MonoBehaviour
         if (step > 0f && stand == null)
         {
             want = p + facingDir * step;
-            want.y = move.y;
+            want.y = ground.y;
         }
         else if (stand != null && !f.StandLogged)
         {

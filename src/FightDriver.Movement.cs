@@ -34,29 +34,29 @@ public partial class FightDriver : MonoBehaviour
                 OwnKnock[kelvin.Pointer] = kelvinKnock;
                 // A second read gives the gate its own reading to raise, so the reading stored in
                 // OwnKnock stays his own.
-                var h = ReadKnock(kelvin);
-                LightGate(kelvin, h);
-                WriteKnock(kelvin, h);
+                var gated = ReadKnock(kelvin);
+                LightGate(kelvin, gated);
+                WriteKnock(kelvin, gated);
                 return;
             }
-            var en = ReadKnock(enemy);
-            en.Amount = Math.Min(kelvinKnock.Amount, en.Amount);
-            en.StaggerPerHit = Math.Max(kelvinKnock.StaggerPerHit, en.StaggerPerHit);
+            var enemyKnock = ReadKnock(enemy);
+            enemyKnock.Amount = Math.Min(kelvinKnock.Amount, enemyKnock.Amount);
+            enemyKnock.StaggerPerHit = Math.Max(kelvinKnock.StaggerPerHit, enemyKnock.StaggerPerHit);
             // Push distance and time are taken together, so a longer push keeps its own duration.
-            if (kelvinKnock.Distance > en.Distance)
+            if (kelvinKnock.Distance > enemyKnock.Distance)
             {
-                en.Distance = kelvinKnock.Distance;
-                en.Time = kelvinKnock.Time;
+                enemyKnock.Distance = kelvinKnock.Distance;
+                enemyKnock.Time = kelvinKnock.Time;
             }
-            en.MinReact = Math.Min(kelvinKnock.MinReact, en.MinReact);
+            enemyKnock.MinReact = Math.Min(kelvinKnock.MinReact, enemyKnock.MinReact);
             // Knockdown is on if either of them has it on.
-            en.Enabled |= kelvinKnock.Enabled;
-            if (light) LightGate(kelvin, en);
+            enemyKnock.Enabled |= kelvinKnock.Enabled;
+            if (light) LightGate(kelvin, enemyKnock);
             // His own values are stored before the copy is written, so RestoreKnock can put them
             // back.
             OwnKnock[kelvin.Pointer] = kelvinKnock;
-            WriteKnock(kelvin, en);
-            if (ModLog.Full) ModLog.Trace($"{ActionLog.Who(kelvin)} takes {ActionLog.Who(enemy)}'s footing: his {Say(kelvinKnock)} -> {Say(en)}");
+            WriteKnock(kelvin, enemyKnock);
+            if (ModLog.Full) ModLog.Trace($"{ActionLog.Who(kelvin)} takes {ActionLog.Who(enemy)}'s footing: his {Say(kelvinKnock)} -> {Say(enemyKnock)}");
         }
         catch (Exception e)
         {
@@ -339,7 +339,7 @@ public partial class FightDriver : MonoBehaviour
         var act = f.Doing.Thought.Act;
         // The uint cast keeps negative acts out. An act still counts until it has struck, or while
         // combo hits are left.
-        return ((uint)act <= 5u || act == Logic.Act.MoveCloser) && (!f.Struck || f.ComboLeft > 0);
+        return ((uint)act <= (uint)Logic.Act.JumpAttack || act == Logic.Act.MoveCloser) && (!f.Struck || f.ComboLeft > 0);
     }
 
     // The flat push that takes pos out to min from from, scaled by share.
