@@ -126,13 +126,13 @@ namespace KelvinFights
             }
             if (owner == null) return;
             var kelvin = owner.Kelvin;
-            var head = enemy.transform.position - kelvin.transform.position; head.y = 0f;
+            var apart = enemy.transform.position - kelvin.transform.position; apart.y = 0f;
             var toward = enemy.transform.forward; toward.y = 0f;
             // The causes are tested in this order, so the first that holds is the one reported.
             var why = owner.Held ? "held by the game (hit reaction, down)"
                 : MovePlayer.IsPlaying(kelvin, false) ? "playing a move"
                 : bestGap > Plugin.DefendMeters.Value ? $"beyond DefendMeters ({Plugin.DefendMeters.Value:0.0} m)"
-                : Vector3.Angle(toward, -head) > Plugin.DefendFacingDegrees.Value ? "enemy not turned to him"
+                : Vector3.Angle(toward, -apart) > Plugin.DefendFacingDegrees.Value ? "enemy not turned to him"
                 : "cooldown or DefendChance roll";
             // Written again only when the cause changes.
             if (ModLog.Changed(enemy.GetInstanceID(), "unanswered", HashCode.Combine(kelvin.GetInstanceID(), group, why)) && ModLog.Full)
@@ -208,7 +208,7 @@ namespace KelvinFights
                 Start = now,
                 BlowAt = evadeAt + Plugin.DefendLeadSeconds.Value,
                 Works = Exchange.Succeeds(Situations.DefenceSuccess(Plugin.PerfectDodges.Value, Plugin.DefenceSuccess.Value * Level(kelvin, LiveLayer.DefenceSuccess)), UnityEngine.Random.value),
-                Kind = planned ? f.PlanKind : default,
+                Kind = planned ? f.PlanKind : BlowKind.Unknown,
                 Limb = limb,
                 Answer = answer,
                 AttackSince = Attacks.TryGetValue(enemy.Pointer, out var attack) ? attack.Item2 : -1f,

@@ -149,7 +149,7 @@ public partial class FightDriver : MonoBehaviour
                 if (
                     f.MoodAt >= 0f
                     && mood == f.MoodBefore
-                    && atMood - f.MoodAt < 0.5f
+                    && atMood - f.MoodAt < MoodFlickerSeconds
                 )
                 {
                     Plugin.Logger.LogWarning(

@@ -135,7 +135,7 @@ public partial class FightDriver : MonoBehaviour
         if (animator == null) return;
         int layer = -1;
         AnimatorStateInfo state = default;
-        float windowSeconds = float.MaxValue;
+        float intoSeconds = float.MaxValue;
         for (int i = 0; i < animator.layerCount; i++)
         {
             // The base layer is always considered whatever its weight; other layers need at least
@@ -148,8 +148,8 @@ public partial class FightDriver : MonoBehaviour
             // play counts, and the smallest elapsed time wins. For example, with the attack begun
             // 1.2 s ago, a state at 0.8 of 2 s (1.6 s in) is skipped, and one at 0.25 of 2 s (0.5
             // s in) is taken.
-            if (s.normalizedTime < 0f || s.normalizedTime >= 1f || into > attackSeconds || into >= windowSeconds) continue;
-            windowSeconds = into;
+            if (s.normalizedTime < 0f || s.normalizedTime >= 1f || into > attackSeconds || into >= intoSeconds) continue;
+            intoSeconds = into;
             layer = i;
             state = s;
         }
@@ -167,11 +167,11 @@ public partial class FightDriver : MonoBehaviour
         {
             // A second sighting of the same window is what trusts it, so say it once rather than per blow.
             if (sightings == 1) ModLog.Trace(
-                $"{ActionLog.Who(enemy)}'s {group}: blow {windowSeconds:0.00} s into {SwingClip(animator, layer)} (layer {layer}, {state.normalizedTime:0.00} of {state.length:0.00} s): trusted once another blow falls there too");
+                $"{ActionLog.Who(enemy)}'s {group}: blow {intoSeconds:0.00} s into {SwingClip(animator, layer)} (layer {layer}, {state.normalizedTime:0.00} of {state.length:0.00} s): trusted once another blow falls there too");
             return;
         }
         // KnownSwings.Add limits this message to once per enemy kind and attack group.
-        if (KnownSwings.Add((enemy.TypeId, group)) && ModLog.Full) ModLog.Trace($"{ActionLog.Who(enemy)}'s {group}: its blow comes {windowSeconds:0.00} s into its swing ({SwingClip(animator, layer)}, layer {layer}, {state.normalizedTime:0.00} of {state.length:0.00} s): Kelvin's defences against it now wait for that swing");
+        if (KnownSwings.Add((enemy.TypeId, group)) && ModLog.Full) ModLog.Trace($"{ActionLog.Who(enemy)}'s {group}: its blow comes {intoSeconds:0.00} s into its swing ({SwingClip(animator, layer)}, layer {layer}, {state.normalizedTime:0.00} of {state.length:0.00} s): Kelvin's defences against it now wait for that swing");
     }
 
     private static string SwingClip(Animator anim, int layer) => StrongestClip(anim.GetCurrentAnimatorClipInfo(layer));
@@ -389,9 +389,9 @@ public partial class FightDriver : MonoBehaviour
     {
         try
         {
-            VailActor.ActiveStimuliInfo mine = enemy._activeStimuli;
-            if (mine == null) return Aim.Unknown;
-            MonoBehaviourStimuli stimuli = mine.MonoStimuli;
+            VailActor.ActiveStimuliInfo active = enemy._activeStimuli;
+            if (active == null) return Aim.Unknown;
+            MonoBehaviourStimuli stimuli = active.MonoStimuli;
             if (stimuli != null)
             {
                 MonoBehaviourStimuli actor = kelvin._actorStimuli;
@@ -401,7 +401,7 @@ public partial class FightDriver : MonoBehaviour
                 // A known owner settles it; any owner other than Kelvin counts as aimed elsewhere.
                 if (parent != null) return parent.Pointer == kelvin.Pointer ? Aim.Him : Aim.Away;
             }
-            Transform point = mine.Transform;
+            Transform point = active.Transform;
             // A transform that is neither Kelvin nor a child of his proves nothing, so it stays
             // Unknown rather than Away.
             return point != null && (point == kelvin.transform || point.IsChildOf(kelvin.transform))
