@@ -85,8 +85,8 @@ namespace KelvinFights
             top = float.MinValue;
 
             var parts = PartsOf(enemy);
-            var knee = UnityEngine.Vector3.zero;
-            var feet = UnityEngine.Vector3.zero;
+            var hips = UnityEngine.Vector3.zero;
+            var knees = UnityEngine.Vector3.zero;
             int lower = 0;
             bool any = false;
 
@@ -97,12 +97,12 @@ namespace KelvinFights
                     continue;
 
                 var position = part.position;
-                // Index 2 is taken as the knee here. Indices from 3 on are averaged as the feet.
+                // Index 2 is the hips. Indices from 3 on, the knees, are averaged.
                 if (i == 2)
-                    knee = position;
+                    hips = position;
                 if (i >= 3)
                 {
-                    feet += position;
+                    knees += position;
                     lower++;
                 }
 
@@ -113,13 +113,13 @@ namespace KelvinFights
             if (!any)
                 return false;
 
-            // The feet reach on past the lower bones: extend the span along the leg's direction.
-            if (lower > 0 && knee != UnityEngine.Vector3.zero)
+            // The feet reach on past the knees: extend the span along the leg's direction.
+            if (lower > 0 && hips != UnityEngine.Vector3.zero)
             {
-                feet /= lower;
-                var leg = feet - knee;
+                knees /= lower;
+                var leg = knees - hips;
                 if (leg.sqrMagnitude > 0.0001f)
-                    Add(feet + leg.normalized * Plugin.LeapFeetPastKneesMeters.Value, from, heading, ref near, ref far, ref top);
+                    Add(knees + leg.normalized * Plugin.LeapFeetPastKneesMeters.Value, from, heading, ref near, ref far, ref top);
             }
 
             // Along 1.0..2.0 with 0.2 thickness gives near 0.8 and far 2.2.
@@ -268,22 +268,22 @@ namespace KelvinFights
                 if (parts[i] != null && (near == null || (parts[i].position - from).sqrMagnitude < (near.position - from).sqrMagnitude))
                     near = parts[i];
 
-            var end = near.position;
-            var knee = parts[2].position;
-            var hip = parts[1].position;
-            var shoulder = parts[0].position;
+            var knee = near.position;
+            var hips = parts[2].position;
+            var chest = parts[1].position;
+            var head = parts[0].position;
 
-            // Piecewise along the lowest part, knee, hip and shoulder points in order of height.
+            // Piecewise along the nearest knee, hips, chest and head points in order of height.
             // Above or below the chain the point keeps that end's x and z.
-            if (height <= end.y)
-                return new(end.x, height, end.z);
-            else if (height <= knee.y)
-                return Along(end, knee, height);
-            else if (height <= hip.y)
-                return Along(knee, hip, height);
-            else if (height <= shoulder.y)
-                return Along(hip, shoulder, height);
-            else return new UnityEngine.Vector3(shoulder.x, height, shoulder.z);
+            if (height <= knee.y)
+                return new(knee.x, height, knee.z);
+            else if (height <= hips.y)
+                return Along(knee, hips, height);
+            else if (height <= chest.y)
+                return Along(hips, chest, height);
+            else if (height <= head.y)
+                return Along(chest, head, height);
+            else return new UnityEngine.Vector3(head.x, height, head.z);
         }
 
         /// <summary>
