@@ -230,14 +230,14 @@ namespace KelvinFights
         }
 
         // Holds the hips up at the height the move's capture has them, when the writers left them
-        // lower than BodyRules.HipsFloor allows, and puts each leg whose hip stands high enough
-        // back onto its foot. No-op without a move playing or with a leg bone missing.
+        // lower than BodyRules.HipsFloor allows, and puts back in its place each foot that stood at
+        // its standing height or higher. No-op without a move playing or with a leg bone missing.
         private static void HoldHips(Track t, Transform[] bones, float fadeDrop)
         {
             VailActor kelvin = t.Kelvin;
             // Zero or less means no capture height to hold to.
-            float clip = MovePlayer.ClipHips(kelvin);
-            if (clip <= 0f || !MovePlayer.IsPlaying(kelvin, false))
+            float capture = MovePlayer.ClipHips(kelvin);
+            if (capture <= 0f || !MovePlayer.IsPlaying(kelvin, false))
             {
                 return;
             }
@@ -267,7 +267,7 @@ namespace KelvinFights
             }
 
             float shownDrop = BodyPose.HipsDrop(kelvin);
-            float target = BodyRules.HipsFloor(clip, shownDrop, fadeDrop, tol);
+            float target = BodyRules.HipsFloor(capture, shownDrop, fadeDrop, tol);
             if (above >= target)
             {
                 return;
@@ -277,27 +277,27 @@ namespace KelvinFights
             // 0.15 m.
             float raise = target - above;
             float standFoot = CannibalSteps.StandFoot(kelvin);
-            Transform hipL = bones[leg[2]];
-            Transform hipR = bones[leg[5]];
-            Vector3 upperL = hipL.position;
-            Vector3 upperR = hipR.position;
-            Quaternion hipLRot = hipL.rotation;
-            Quaternion hipRRot = hipR.rotation;
+            Transform footL = bones[leg[2]];
+            Transform footR = bones[leg[5]];
+            Vector3 footAtL = footL.position;
+            Vector3 footAtR = footR.position;
+            Quaternion footLRot = footL.rotation;
+            Quaternion footRRot = footR.rotation;
             // A world-space raise carries every bone under the hips with it.
             bones[0].position += Vector3.up * raise;
-            // A NaN stance height puts neither leg back. With a stance of 0.90 and tol 0.05, a hip
+            // A NaN stance height puts neither leg back. With a stance of 0.90 and tol 0.05, a foot
             // at 0.86 is refit and one at 0.84 is not.
-            if (!float.IsNaN(standFoot) && upperL.y - rootY >= standFoot - tol)
+            if (!float.IsNaN(standFoot) && footAtL.y - rootY >= standFoot - tol)
             {
-                StrikeAim.TwoBone(bones[leg[0]], bones[leg[1]], hipL, upperL, 1f);
-                // The hip keeps the world rotation it had before the raise.
-                hipL.rotation = hipLRot;
+                StrikeAim.TwoBone(bones[leg[0]], bones[leg[1]], footL, footAtL, 1f);
+                // The foot keeps the world rotation it had before the raise.
+                footL.rotation = footLRot;
             }
 
-            if (!float.IsNaN(standFoot) && upperR.y - rootY >= standFoot - tol)
+            if (!float.IsNaN(standFoot) && footAtR.y - rootY >= standFoot - tol)
             {
-                StrikeAim.TwoBone(bones[leg[3]], bones[leg[4]], hipR, upperR, 1f);
-                hipR.rotation = hipRRot;
+                StrikeAim.TwoBone(bones[leg[3]], bones[leg[4]], footR, footAtR, 1f);
+                footR.rotation = footRRot;
             }
 
             // Logged once per move, when the hold is 10 cm or more, with the stage that lowered
@@ -320,7 +320,7 @@ namespace KelvinFights
             Plugin.Logger.LogWarning(
                 ActionLog.Who(kelvin) +
                 $": hips held at the capture's height, {raise:0.00} m put back during '{step}' " +
-                $"(capture {clip:0.00} m, declared {shownDrop:0.00} m attack height and bounce, " +
+                $"(capture {capture:0.00} m, declared {shownDrop:0.00} m attack height and bounce, " +
                 $"{fadeDrop:0.00} m fade; lowered most by " +
                 (dropper >= 0 ? $"{StageNames[dropper]}, {-lowest:0.00} m)" : "a writer before the probe's first stage)"));
         }
