@@ -433,9 +433,9 @@ namespace KelvinFights
             // example, a quarter of the fade left gives 1 − 0.104 ≈ 0.90. It is 0 with no move
             // playing.
             float progress = t.Total > 0f ? Mathf.Clamp01(t.Left / t.Total) : 0f;
-            float p6 = progress * progress * progress;
+            float p3 = progress * progress * progress;
             pose.Own = MovePlayer.IsPlaying(t.Kelvin, false)
-                ? 1f - p6 * (progress * (progress * 6f - 15f) + 10f)
+                ? 1f - p3 * (progress * (progress * 6f - 15f) + 10f)
                 : 0f;
             // The ground under each foot, for the shown pose's grounding; none when it is off.
             if (Plugin.FootGround.Value)
@@ -658,19 +658,19 @@ namespace KelvinFights
                     }
 
                     // True only if the probes recorded stages this frame.
-                    bool poseShown = t.StageFrame == Time.frameCount;
-                    if (poseShown)
+                    bool probedThisFrame = t.StageFrame == Time.frameCount;
+                    if (probedThisFrame)
                     {
                         // The probe's last stage: the body as the fade leaves it.
                         Record(t, StageFade, t.StageFrame);
                     }
 
-                    float clip = MovePlayer.ClipHips(t.Kelvin);
+                    float capture = MovePlayer.ClipHips(t.Kelvin);
                     // The height and foot are read after the fade, before the hold, the feet and
                     // the shown pose change them.
-                    float below = bones[0].position.y - rootY;
+                    float writersHips = bones[0].position.y - rootY;
                     float lowFoot = ShownMeter.LowerFoot(bones) - rootY;
-                    int dropper = poseShown && clip > 0f ? LoweredMost(t, clip) : -1;
+                    int dropper = probedThisFrame && capture > 0f ? LoweredMost(t, capture) : -1;
 
                     // The hips held at the capture's height, the feet kept off the floor, then planted.
                     HoldHips(t, bones, hipsDrop);
@@ -686,7 +686,7 @@ namespace KelvinFights
                     PutBack(t, bones);
 
                     // What is applied, measured and recorded after the body is finished.
-                    ShownMeter.Frame(t.Kelvin, bones, clip, below, poseShown ? dropper : -1, lowFoot);
+                    ShownMeter.Frame(t.Kelvin, bones, capture, writersHips, probedThisFrame ? dropper : -1, lowFoot);
                     // Recorded after every writer, so the file matches what is drawn.
                     PoseRecorder.Frame(t.Kelvin, bones);
 
