@@ -69,7 +69,7 @@ internal static class LiveBody
     private static readonly List<nint> Gone = new();
 
     /// <summary>The arm clock's steps through this frame (`LiveLayers.Clock.Advance`).</summary>
-    private static readonly float[] Starts = new float[8];
+    private static readonly float[] Starts = new float[LiveLayers.MostTicks];
 
     /// <summary>
     /// -2 means the bones have not been looked up yet, and Apply calls FindBones while it still
@@ -78,7 +78,7 @@ internal static class LiveBody
     private static int _spine = -2;
 
     /// <summary>Layers turned off by a missing bone or a setting that makes no sense.</summary>
-    private static readonly bool[] Missing = new bool[15];
+    private static readonly bool[] Missing = new bool[LiveLayers.Count];
 
     /// <summary>Every level at normal.</summary>
     private static byte[] NormalLevels()
@@ -86,10 +86,10 @@ internal static class LiveBody
         // 15 is the layer count, and it must match Names, Missing, the bound in LevelOf, the
         // length test in SetLevels and the loop in ReadLevels. Level 2 is normal on the scale 0
         // off, 1 soft, 2 normal, 3 strong.
-        byte[] levels = new byte[15];
+        byte[] levels = new byte[LiveLayers.Count];
         for (int i = 0; i < levels.Length; i++)
         {
-            levels[i] = 2;
+            levels[i] = LiveLevels.Normal;
         }
 
         return levels;
@@ -117,7 +117,7 @@ internal static class LiveBody
     /// bones all sound.
     /// </summary>
     private static bool On(Live l, LiveLayer layer, BepInEx.Configuration.ConfigEntry<bool> toggle)
-        => toggle.Value && l.Levels[(int)layer] != 0 && !Missing[(int)layer];
+        => toggle.Value && l.Levels[(int)layer] != LiveLevels.Off && !Missing[(int)layer];
 
     /// <summary>How hard one layer reads on him, his level for it times what the setting scales it
     /// by.</summary>
@@ -230,7 +230,7 @@ internal static class LiveBody
         {
             // The IsNaN test is needed because NaN fails both `< 0` and `> 1`, so without it a NaN
             // would pass. A unit value must lie in 0..1 and any other in 0 or more: LeanInertia
-            // 1.2 turns Lean off, and so does BobMaxMeters -0.1.
+            // 1.2 turns Lean off, and BobMaxMeters -0.1 turns Bob off.
             if (float.IsNaN(value) || value < 0 || (unit && value > 1))
             {
                 Missing[i] = true;
@@ -414,12 +414,12 @@ internal static class LiveBody
     {
         // TryGetValue, not Get: asking for the drop never creates state.
         if (kelvin == null || !Of.TryGetValue(kelvin.Pointer, out Live l) || !On(l, LiveLayer.Bob, Plugin.LiveBob)
-            || !OwnSteps.Gait(kelvin, out double time, out float meters, out float per, out float speed))
+            || !OwnSteps.Gait(kelvin, out double gait, out float speed, out float stride, out float moving))
         {
             return 0f;
         }
 
-        float drop = LiveLayers.BobDrop(time, meters, per, speed, BobLaw(Strength(l, LiveLayer.Bob, Plugin.LiveBobIntensity.Value)));
+        float drop = LiveLayers.BobDrop(gait, speed, stride, moving, BobLaw(Strength(l, LiveLayer.Bob, Plugin.LiveBobIntensity.Value)));
         if (drop > l.MostBob)
         {
             l.MostBob = drop;
@@ -460,10 +460,10 @@ internal static class LiveBody
     /// <summary>One of his living-body levels; normal for an unknown layer.</summary>
     internal static int LevelOf(VailActor kelvin, int layer)
     {
-        if (kelvin == null || layer < 0 || layer >= 15)
+        if (kelvin == null || layer < 0 || layer >= LiveLayers.Count)
         {
             // Normal (2) for a null Kelvin or a layer outside 0..14.
-            return 2;
+            return LiveLevels.Normal;
         }
 
         Live l = Get(kelvin);
@@ -480,7 +480,7 @@ internal static class LiveBody
     /// </summary>
     internal static void SetLevels(VailActor kelvin, byte[]? levels)
     {
-        if (kelvin == null || levels == null || levels.Length != 15)
+        if (kelvin == null || levels == null || levels.Length != LiveLayers.Count)
         {
             return;
         }
@@ -504,7 +504,7 @@ internal static class LiveBody
             return;
         }
 
-        for (int i = 0; i < 15; i++)
+        for (int i = 0; i < LiveLayers.Count; i++)
         {
             l.Levels[i] = (byte)KelvinSettings.LevelOf(l.Kelvin, i);
         }
