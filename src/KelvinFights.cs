@@ -257,20 +257,20 @@ namespace KelvinFights
 
 			Vector3 root = kelvin.transform.position;
 			// the move he was handed over this tick is not a step
-			Vector3 moved = f.Handed;
+			Vector3 handed = f.Handed;
 			f.Handed = Vector3.zero;
 			// Only his own movement counts as a step: with 0.3 m of root movement and 0.2 m handed
 			// over, the step is 0.1 m.
-			Vector3 step = f.HasRoot ? root - f.LastRoot - moved : Vector3.zero;
+			Vector3 step = f.HasRoot ? root - f.LastRoot - handed : Vector3.zero;
 			step.y = 0;
 			f.LastRoot = root;
 			f.HasRoot = true;
 
 			// A jump longer than the teleport distance is not walked, so it must not spike his
 			// velocity or drag his anchors.
-			bool respawned = step.magnitude > Plugin.StepTeleportMeters.Value;
+			bool teleported = step.magnitude > Plugin.StepTeleportMeters.Value;
 
-			if (respawned)
+			if (teleported)
 			{
 				step = Vector3.zero;
 				f.Velocity = Vector3.zero;
@@ -288,14 +288,14 @@ namespace KelvinFights
 			bool playing = MovePlayer.IsPlaying(kelvin, false);
 			bool carrying = OwnSteps.Carries(kelvin);
 			bool turning = !playing && OwnSteps.Turning(kelvin);
-			bool action = !playing && !carrying && posing == 0;
+			bool gameOwns = !playing && !carrying && posing == CannibalSteps.NoLegs;
 			// what he is doing now; a change closes the counts of the last
-			string action_ = playing ? MovePlayer.PlayingName(kelvin) : turning ? Turn : carrying || action ? null : Stance;
+			string action = playing ? MovePlayer.PlayingName(kelvin) : turning ? Turn : carrying || gameOwns ? null : Stance;
 
-			if (action_ != f.Action)
+			if (action != f.Action)
 			{
 				Close(f);
-				f.Action = action_;
+				f.Action = action;
 			}
 
 			// both feet, where he is standing on them, and where the ground is under each of them
@@ -303,22 +303,22 @@ namespace KelvinFights
 			Transform rFoot = bones[leg[5]];
 			Vector3 lNow = lFoot.position;
 			Vector3 rNow = rFoot.position;
-			float lLow = lNow.y - root.y;
-			float rLow = rNow.y - root.y;
+			float lHeight = lNow.y - root.y;
+			float rHeight = rNow.y - root.y;
 			float footY = Plugin.FootLockHeightMeters.Value;
 			float standFoot = CannibalSteps.StandFoot(kelvin);
 
-			if (lLow < f.Low[ 0 ]) f.Low[ 0 ] = lLow;
-			if (rLow < f.Low[ 1 ]) f.Low[ 1 ] = rLow;
+			if (lHeight < f.Low[ 0 ]) f.Low[ 0 ] = lHeight;
+			if (rHeight < f.Low[ 1 ]) f.Low[ 1 ] = rHeight;
 
-			bool lDown = FootAnchors.Down(lLow, f.Low[ 0 ], standFoot, footY);
-			bool rDown = FootAnchors.Down(rLow, f.Low[ 1 ], standFoot, footY);
+			bool lDown = FootAnchors.Down(lHeight, f.Low[ 0 ], standFoot, footY);
+			bool rDown = FootAnchors.Down(rHeight, f.Low[ 1 ], standFoot, footY);
 
-			bool slide = Plugin.NoSlide.Value && !action && !MovePlayer.FeetFree(kelvin) && !Plugin.IsGuest;
+			bool slide = Plugin.NoSlide.Value && !gameOwns && !MovePlayer.FeetFree(kelvin) && !Plugin.IsGuest;
 
 			// Needs last tick's foot samples, so the first slide tick after a gap only records
 			// them.
-			if (slide && f.HasFeet && !respawned)
+			if (slide && f.HasFeet && !teleported)
 			{
 				Vector3 clawed = Lock(f, lNow, rNow, root, lDown, rDown, dt);
 
@@ -350,14 +350,14 @@ namespace KelvinFights
 			f.FootLow[ 0 ] = lDown;
 			f.FootLow[ 1 ] = rDown;
 
-			bool free = BodyRules.FeetFree(action, carrying, turning, MovePlayer.FeetFree(kelvin), !playing && posing == 2);
+			bool free = BodyRules.FeetFree(gameOwns, carrying, turning, MovePlayer.FeetFree(kelvin), !playing && posing == CannibalSteps.OwnFeet);
 			bool anchors = Plugin.FootAnchors.Value && !free;
 			AnchorLaw law = Law();
 			bool written = false;
 
 			if (anchors)
 			{
-				f.Anchors.Step(lNow.x, lNow.z, lDown, rNow.x, rNow.z, rDown, f.Velocity.x, f.Velocity.z, dt, law, playing || posing != 3);
+				f.Anchors.Step(lNow.x, lNow.z, lDown, rNow.x, rNow.z, rDown, f.Velocity.x, f.Velocity.z, dt, law, playing || posing != CannibalSteps.StepClip);
 				f.Applied = written = true;
 			}
 			else if (f.Applied)
@@ -387,8 +387,8 @@ namespace KelvinFights
 			// same.
 			bool footWork = !free | turning;
 			// Measured where the foot ends up, after the legs are rewritten if they were.
-			Count(f, 0, written ? lFoot.position : lNow, footWork && !respawned && lDown && (!anchors || f.Anchors.Mode(0) == FootMode.Planted));
-			Count(f, 1, written ? rFoot.position : rNow, footWork && !respawned && rDown && (!anchors || f.Anchors.Mode(1) == FootMode.Planted));
+			Count(f, 0, written ? lFoot.position : lNow, footWork && !teleported && lDown && (!anchors || f.Anchors.Mode(0) == FootMode.Planted));
+			Count(f, 1, written ? rFoot.position : rNow, footWork && !teleported && rDown && (!anchors || f.Anchors.Mode(1) == FootMode.Planted));
 
 			f.Body += step.magnitude;
 			f.Steps += f.Anchors.Steps;
