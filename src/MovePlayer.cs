@@ -60,18 +60,18 @@ namespace KelvinFights {
             if (Guards.Count > 0) ApplyGuards(Time.deltaTime);
             PoseMoves();
             FightDriver.HoldApart(null);
-            PoseSmoother.Probe(0);
+            PoseSmoother.Probe(PoseSmoother.StageMove);
             BodyPose.ApplyRest(Time.deltaTime);
-            PoseSmoother.Probe(1);
+            PoseSmoother.Probe(PoseSmoother.StageRest);
             LiveBody.Apply(Time.deltaTime);
-            PoseSmoother.Probe(2);
+            PoseSmoother.Probe(PoseSmoother.StageLive);
             ParryPose.Apply();
-            PoseSmoother.Probe(3);
+            PoseSmoother.Probe(PoseSmoother.StageParry);
             ShoveTilt.Apply();
-            PoseSmoother.Probe(4);
+            PoseSmoother.Probe(PoseSmoother.StageShove);
             WeaponSlot.ShowModels();
             GripAll(Time.deltaTime);
-            PoseSmoother.Probe(5);
+            PoseSmoother.Probe(PoseSmoother.StageGrip);
             PoseSmoother.Apply(Time.deltaTime);
         }
 
@@ -1070,7 +1070,7 @@ namespace KelvinFights {
 
         internal static float KeyTier(VailActor kelvin) =>
             KeyTiers.Snap(!Plugin.LiveKeyPoses.Value ? 0f : Plugin.LiveKeyPosesIntensity.Value *
-                LiveLevels.Share(LiveBody.LevelOf(kelvin, 14), Plugin.LiveNotepadSoftShare.Value, Plugin.LiveNotepadStrongShare.Value),
+                LiveLevels.Share(LiveBody.LevelOf(kelvin, (int)LiveLayer.KeyPoses), Plugin.LiveNotepadSoftShare.Value, Plugin.LiveNotepadStrongShare.Value),
                 Plugin.Shapes?.Tiers);
 
         static float KeyStrength(Playing p) =>
