@@ -254,7 +254,7 @@ namespace KelvinFights {
             if (p.Remote && !p.HasTravelFrom) { p.TravelFrom = now - metres; p.HasTravelFrom = true; }
             RootTravel.Frame(p.Remote, metres.x, metres.z, p.RootDone.x, p.RootDone.z,
                 p.TravelFrom.x, p.TravelFrom.z, now.x, now.z, w, Plugin.GuestBodyFromRootMeters.Value,
-                out var px, out var pz, out var ox, out var oz, out var gap2);
+                out var px, out var pz, out var ox, out var oz, out var bodyGap);
             var push = new Vector3(px, 0f, pz);
             if (push.sqrMagnitude > 1e-8f) {
                 // On the host a refused or blocked step cuts the move, and PoseMoves removes it
@@ -287,9 +287,9 @@ namespace KelvinFights {
             if (!p.Remote) {
                 var planted = p.Hips.position - p.Kelvin.transform.position;
                 planted.y = 0f;
-                gap2 = planted.magnitude;
+                bodyGap = planted.magnitude;
             }
-            if (gap2 > p.MaxGap) p.MaxGap = gap2;
+            if (bodyGap > p.MaxGap) p.MaxGap = bodyGap;
         }
 
         static void ApplyCannibal(Playing p, float t, float w) {
@@ -335,9 +335,9 @@ namespace KelvinFights {
         }
 
         static float StandingHips(Playing p) {
-            var clip = CannibalSteps.StandLocalY(p.Kelvin);
+            var standY = CannibalSteps.StandLocalY(p.Kelvin);
             // Falls back to the current local hips height when no standing height was sampled.
-            return clip > 0f ? clip : p.Hips.localPosition.y;
+            return standY > 0f ? standY : p.Hips.localPosition.y;
         }
 
         static void WritePose(Playing p, float hips, float w) {
@@ -565,12 +565,12 @@ namespace KelvinFights {
                 : null;
             if (names == null) return (null, null, null);
             var root = Bone(names[0]);
-            var tip = Bone(names[1]);
-            var toe = names.Length > 2 ? Bone(names[2]) : -1;
+            var mid = Bone(names[1]);
+            var end = names.Length > 2 ? Bone(names[2]) : -1;
             // A chain needs both its root and its middle bone on the rig; the end bone is
             // optional.
-            if (root < 0 || tip < 0) return (null, null, null);
-            return (p.Bones[root], p.Bones[tip], toe >= 0 ? p.Bones[toe] : null);
+            if (root < 0 || mid < 0) return (null, null, null);
+            return (p.Bones[root], p.Bones[mid], end >= 0 ? p.Bones[end] : null);
         }
 
         private static bool _mirrorTried;
@@ -714,14 +714,14 @@ namespace KelvinFights {
                 if (kelvin == null || kelvin._animator == null) continue;
                 string clip = WeaponSlot.GripClip(kelvin);
                 Grips.TryGetValue(kelvin.Pointer, out var state);
-                bool busy = false, pose = false;
-                // pose means any move is playing for him. busy means a player clip is playing, and
+                bool busy = false, playing = false;
+                // playing means any move is playing for him. busy means a player clip is playing, and
                 // that clip poses his fingers itself.
-                foreach (var p in Now) if (p.Kelvin != null && p.Kelvin.Pointer == kelvin.Pointer) { pose = true; if (p.Clip != null) { busy = true; break; } }
+                foreach (var p in Now) if (p.Kelvin != null && p.Kelvin.Pointer == kelvin.Pointer) { playing = true; if (p.Clip != null) { busy = true; break; } }
                 // With no weapon, a fist clip closes his hands whenever he strikes, is engaged, or
                 // a guest view shows him fighting.
                 bool scuffle = clip == null
-                    && Plugin.FistClip.Value.Length > 0 && (pose || FightDriver.Engaged(kelvin) || GuestView.Fights(kelvin));
+                    && Plugin.FistClip.Value.Length > 0 && (playing || FightDriver.Engaged(kelvin) || GuestView.Fights(kelvin));
                 if (scuffle) clip = Plugin.FistClip.Value;
                 // No clip means no grip; his grip state is dropped so a later grip is built fresh.
                 if (clip == null) { if (state != null) Grips.Remove(kelvin.Pointer); continue; }
@@ -731,7 +731,7 @@ namespace KelvinFights {
                     // once and stored.
                     if (state == null || state.Clip != clip) {
                         var grip = GameClip(clip);
-                        if (grip == null) { if (scuffle && pose) BelneTro.SotfCommon.ModLog.Once("no fist " + clip, $"FistClip '{clip}' not found among the loaded clips: his hands stay open while he strikes bare-handed (logged once)", BepInEx.Logging.LogLevel.Warning); continue; }
+                        if (grip == null) { if (scuffle && playing) BelneTro.SotfCommon.ModLog.Once("no fist " + clip, $"FistClip '{clip}' not found among the loaded clips: his hands stay open while he strikes bare-handed (logged once)", BepInEx.Logging.LogLevel.Warning); continue; }
                         var fingers = new List<int>();
                         // Fists pose the fingers of both hands. A weapon grip poses only the right
                         // hand's.
@@ -773,11 +773,11 @@ namespace KelvinFights {
                     // Holding the weapon like the player needs a weapon, the setting on, no move
                     // playing and being engaged. He must also be no faster than the guard-drop
                     // speed, unless that speed is 0 or less, and have no raised guard.
-                    bool hold = !scuffle && Plugin.ArmedHoldLikePlayer.Value && !pose && FightDriver.Engaged(kelvin)
+                    bool hold = !scuffle && Plugin.ArmedHoldLikePlayer.Value && !playing && FightDriver.Engaged(kelvin)
                         && (drop <= 0f || speed <= drop) && !Guarded(kelvin);
                     // Any move drops the arm hold at once. Otherwise it eases toward the hold at
                     // 1/blend per second.
-                    state.ArmWeight = pose ? 0f : blend <= 0f ? (hold ? 1f : 0f)
+                    state.ArmWeight = playing ? 0f : blend <= 0f ? (hold ? 1f : 0f)
                         : Mathf.MoveTowards(state.ArmWeight, hold ? 1f : 0f, dt / blend);
                     if (ModLog.Changed(kelvin.GetInstanceID(), "armed hold", hold ? 1 : 0) && ModLog.Full)
                         ModLog.Trace($"{ActionLog.Who(kelvin)} {(hold ? "holds his weapon like the player" : "lets his arms follow his steps")} ({state.Arms.Length} arm bones from {clip}, {speed:0.0} m/s)");
@@ -1606,12 +1606,12 @@ namespace KelvinFights {
             while (p.MeasuredHit < p.Hits.Count && p.Hits[p.MeasuredHit] <= t) {
                 var blow = ++p.MeasuredHit;
                 if (!Curved(p) || p.Target == null || p.Target.IsDead()) continue;
-                var (root, tip, end) = Chain(p, t);
+                var (root, mid, end) = Chain(p, t);
                 if (root == null) continue;
-                var limb = end ?? tip;
+                var limb = end ?? mid;
                 var aim = AimPoint(p, limb.position);
                 var off = Vector3.Distance(limb.position, aim);
-                var length = Vector3.Distance(root.position, tip.position) + (end != null ? Vector3.Distance(tip.position, end.position) : 0f);
+                var length = Vector3.Distance(root.position, mid.position) + (end != null ? Vector3.Distance(mid.position, end.position) : 0f);
                 var reach = Vector3.Distance(root.position, aim);
                 // In reach when the aim is within the limb's length, root to end, plus
                 // ContactMaxMeters.
@@ -1771,8 +1771,8 @@ namespace KelvinFights {
 
         static void PlaceHitbox(Playing p, float t) {
             if (p.Target == null) return;
-            var (_, tip, end) = Chain(p, t);
-            var limb = end ?? tip;
+            var (_, mid, end) = Chain(p, t);
+            var limb = end ?? mid;
             var chest = limb == null ? Bone(ChestBone) : -1;
             // The hitbox starts at the end of the striking limb, else the chest bone, else
             // HitHeightMeters above his feet.
