@@ -170,8 +170,8 @@ namespace KelvinFights
             }
 
             string driver = MovePlayer.NowName(kelvin)
-                ?? (On.TryGetValue(kelvin.Pointer, out Stepping byName) && byName.Now != null
-                    ? "step " + byName.Now.Name
+                ?? (On.TryGetValue(kelvin.Pointer, out Stepping stepping) && stepping.Now != null
+                    ? "step " + stepping.Now.Name
                     : "none");
             // Logs again only when the driving move or step changes. The same driver stays quiet.
             if (SinkWritten.TryGetValue(kelvin.Pointer, out string written) && written == driver)
@@ -195,7 +195,7 @@ namespace KelvinFights
             }
 
             // Only works while his steps are blended in or a move plays.
-            if (!(On.TryGetValue(kelvin.Pointer, out Stepping playing) && playing.Weight > 0f)
+            if (!(On.TryGetValue(kelvin.Pointer, out Stepping stepping) && stepping.Weight > 0f)
                 && !MovePlayer.IsPlaying(kelvin, false))
             {
                 return;
@@ -237,7 +237,7 @@ namespace KelvinFights
                     DropWarned.Add(kelvin.Pointer);
                     Plugin.Logger.LogWarning(
                         $"{ActionLog.Who(kelvin)}: feet kept on the ground, hips lowered {drop:0.00} m (striking {MovePlayer.IsPlaying(kelvin, false)}, " +
-                        $"step '{playing?.Now?.Name ?? "none"}', standing hips {stand.LocalY:0.00}, lower foot {foot:0.00} m against {stand.Foot:0.00} standing)");
+                        $"step '{stepping?.Now?.Name ?? "none"}', standing hips {stand.LocalY:0.00}, lower foot {foot:0.00} m against {stand.Foot:0.00} standing)");
                 }
 
                 return;
@@ -245,16 +245,16 @@ namespace KelvinFights
 
             // The lift is logged once per fight; Apply clears LiftWarned when he is not active.
             bones[0].position += Vector3.up * raise;
-            if (playing != null && !playing.LiftWarned && raise > 0.1f)
+            if (stepping != null && !stepping.LiftWarned && raise > 0.1f)
             {
-                playing.LiftWarned = true;
+                stepping.LiftWarned = true;
                 Vector3 underFoot = bones[leg[2]].position.y < bones[leg[5]].position.y
                     ? bones[leg[2]].position
                     : bones[leg[5]].position;
                 float under = FightDriver.GroundUnder(underFoot, kelvin) - root;
                 Plugin.Logger.LogWarning(
                     $"{ActionLog.Who(kelvin)}: feet kept above the ground, hips lifted {raise:0.00} m (striking {MovePlayer.IsPlaying(kelvin, false)}, " +
-                    $"move '{MovePlayer.NowName(kelvin) ?? "none"}', last step '{playing.Now?.Name ?? "none"}', standing hips {stand.LocalY:0.00}, " +
+                    $"move '{MovePlayer.NowName(kelvin) ?? "none"}', last step '{stepping.Now?.Name ?? "none"}', standing hips {stand.LocalY:0.00}, " +
                     $"lower foot {foot:0.00} m against {stand.Foot:0.00} standing, ground under it {under:0.00} m from his root; " +
                     $"hips {MovePlayer.ClipHips(kelvin):0.00} m up as the clip wrote them, " +
                     $"{BodyPose.HipsDrop(kelvin):0.00} m held down by his crouch spring)");

@@ -453,8 +453,8 @@ internal static class OwnSteps
             c.Dir = c.Wish / c.Wish.magnitude;
             // The angle from his facing to where he is asked to go picks forward, back or a side.
             // Without a facing it counts as 0 degrees.
-            float ask = facing.sqrMagnitude > 1e-6f ? Vector3.SignedAngle(facing, c.Wish, Vector3.up) : 0f;
-            c.Way = StepEngine.WayOf(ask);
+            float askAngle = facing.sqrMagnitude > 1e-6f ? Vector3.SignedAngle(facing, c.Wish, Vector3.up) : 0f;
+            c.Way = StepEngine.WayOf(askAngle);
         }
 
         c.Asked = Math.Max(c.Asked, asked);
@@ -535,12 +535,12 @@ internal static class OwnSteps
                 Array.Clear(c.Weights, 0, c.Weights.Length);
             }
 
-            float started = SprintEnds(c, asked, still);
+            float shotWeight = SprintEnds(c, asked, still);
             for (int i = 0; i < c.Forward.Length; i++)
             {
                 // The sprint shot takes its weight from the forward loops. A shot at 0.6 leaves
                 // them 0.4 of their blend.
-                c.Forward[i].Target = c.Weights[i] * (1f - started);
+                c.Forward[i].Target = c.Weights[i] * (1f - shotWeight);
             }
 
             Loop side = WayLoop(c);
@@ -559,13 +559,13 @@ internal static class OwnSteps
                 c.Right.Target = ReferenceEquals(side, c.Right) ? Math.Min(1f, c.Speed / c.Right.Speed) : 0f;
             }
 
-            int now = StepEngine.Dominant(c.Weights);
+            int dominant = StepEngine.Dominant(c.Weights);
             if (side != null)
             {
                 // Side loops are coded as 10 + role to keep them apart from the forward indices,
                 // of which there are at most three. LoopLetter and the record decode them the same
                 // way.
-                now = 10 + (int)side.Role;
+                dominant = 10 + (int)side.Role;
             }
 
             if (c.Moving)
@@ -573,15 +573,15 @@ internal static class OwnSteps
                 c.Swings.See(c.Speed, SpeedDipMetersPerSecond);
             }
 
-            if (c.Moving && now >= 0)
+            if (c.Moving && dominant >= 0)
             {
                 int before = c.Dominants.Changes;
-                c.Dominants.See(now, c.Speed, SpeedDipMetersPerSecond);
+                c.Dominants.See(dominant, c.Speed, SpeedDipMetersPerSecond);
                 // A letter is added when the dominant loop changes, and once for the first loop of
                 // a move.
                 if (c.Dominants.Changes != before || c.Sequence.Length == 0)
                 {
-                    c.Sequence += (c.Sequence.Length > 0 ? ">" : "") + LoopLetter(c, now);
+                    c.Sequence += (c.Sequence.Length > 0 ? ">" : "") + LoopLetter(c, dominant);
                 }
             }
         }
@@ -1430,7 +1430,7 @@ internal static class OwnSteps
     private static void End(Carry c, string why)
     {
         // Taken before EndTurn and Done clear the flags it reads.
-        bool handed = c.Moving || c.HasTurn;
+        bool carried = c.Moving || c.HasTurn;
         EndTurn(c);
         if (c.Moving)
         {
@@ -1462,7 +1462,7 @@ internal static class OwnSteps
         }
         c.Starting = c.Stopping = false;
 
-        if (handed)
+        if (carried)
         {
             PoseSmoother.Mark(c.Kelvin);
         }
