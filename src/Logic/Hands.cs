@@ -18,9 +18,9 @@ namespace KelvinFights.Logic
         public int Give(long kelvin, int item)
         {
             // Give returns what was held before this call, or Nothing.
-            int out_ = Held(kelvin);
+            int previous = Held(kelvin);
             _held[kelvin] = item;
-            return out_;
+            return previous;
         }
 
         // Only the item this mod put there is ever put away: anything else arriving in their

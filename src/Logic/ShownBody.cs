@@ -115,16 +115,16 @@ public sealed class ShownBody
         Standing stand, bool air, ShownLaw law)
     {
         if (dt <= 0) return;
-        // low and high are the left and right feet's clearance above standing, each the lower of
-        // ankle and toe.
-        float low = Math.Min(lAnkleY - rootY - stand.Ankle, lToeY - rootY - stand.Toe);
-        float high = Math.Min(rAnkleY - rootY - stand.Ankle, rToeY - rootY - stand.Toe);
-        float self = Math.Min(low, high);
+        // leftLow and rightLow are the left and right feet's clearance above standing, each the
+        // lower of ankle and toe.
+        float leftLow = Math.Min(lAnkleY - rootY - stand.Ankle, lToeY - rootY - stand.Toe);
+        float rightLow = Math.Min(rAnkleY - rootY - stand.Ankle, rToeY - rootY - stand.Toe);
+        float lowest = Math.Min(leftLow, rightLow);
         bool upright = hipsY - rootY > law.UprightMeters;
         bool running = Len(_vx, _vz) > law.RunMps;
         // The hips drop by the feet's clearance only while upright, not running, not in the air
         // and with both feet above AirMeters. Otherwise the target is zero.
-        float target = upright && !running && !air && self > law.AirMeters ? self : 0f;
+        float target = upright && !running && !air && lowest > law.AirMeters ? lowest : 0f;
         if (Own > 0 && Own < 1) target = Math.Min(target, _drop);
         float originalY = hipsY, originalX = hipsX, originalZ = hipsZ;
         bool desync = _has && Len3(hipsX - _tx, hipsY - _drop - _ty, hipsZ - _tz) > law.BodyMaxLag;
@@ -140,7 +140,7 @@ public sealed class ShownBody
             Reset();
             _has = true;
             _drop = Floored(target);
-            ty = hipsY - _drop + Ground(0, rootY, low, high, law);
+            ty = hipsY - _drop + Ground(0, rootY, leftLow, rightLow, law);
             _sx = _tx = hipsX;
             _sy = _ty = ty;
             _sz = _tz = hipsZ;
@@ -150,7 +150,7 @@ public sealed class ShownBody
         {
             // The drop moves at most DropMps per second: 1.5 at 60 frames is 0.025 m a frame.
             _drop = Floored(Toward(_drop, target, law.DropMps * dt));
-            ty = hipsY - _drop + Ground(dt, rootY, low, high, law);
+            ty = hipsY - _drop + Ground(dt, rootY, leftLow, rightLow, law);
         }
 
         Body(dt, hipsX, ty, hipsZ, law);
@@ -166,8 +166,8 @@ public sealed class ShownBody
         BodyZ = _sz - originalZ;
         Drop = _drop;
         // Ankles and clearance take the body offset so planted feet move with the shown hips.
-        Feet(0, dt, lAnkleX + BodyX, lAnkleY + BodyY, lAnkleZ + BodyZ, low + BodyY, lAnkleY, lToeY, law);
-        Feet(1, dt, rAnkleX + BodyX, rAnkleY + BodyY, rAnkleZ + BodyZ, high + BodyY, rAnkleY, rToeY, law);
+        Feet(0, dt, lAnkleX + BodyX, lAnkleY + BodyY, lAnkleZ + BodyZ, leftLow + BodyY, lAnkleY, lToeY, law);
+        Feet(1, dt, rAnkleX + BodyX, rAnkleY + BodyY, rAnkleZ + BodyZ, rightLow + BodyY, rAnkleY, rToeY, law);
     }
 
     /// <summary>Eases each side's ground toward the reported height, weighted by how near its foot is to contact, and returns the

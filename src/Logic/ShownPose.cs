@@ -32,7 +32,7 @@ namespace KelvinFights.Logic
         private readonly ShownTurn _turn = new ShownTurn();
         private readonly float[] _accel;
         private readonly bool[] _legBone;
-        private readonly float[] _pose, _q;
+        private readonly float[] _pose, _scratch;
         private readonly ShownTurn.Seg[] _segs;
         private readonly ShownTurn.Seg[] _sides = { new ShownTurn.Seg(), new ShownTurn.Seg() };
         private readonly ShownTurn.Seg[] _thighs = { new ShownTurn.Seg(), new ShownTurn.Seg() };
@@ -109,7 +109,7 @@ namespace KelvinFights.Logic
             }
 
             _pose = new float[3 * _n];
-            _q = new float[3 * _n];
+            _scratch = new float[3 * _n];
             _order = new int[_n];
             var done = new bool[_n];
             int m = 0;
@@ -208,16 +208,16 @@ namespace KelvinFights.Logic
             if (!Ready || dt <= 0f) return;
             Array.Copy(p, _pose, 3 * _n);
 
-            // Parents come first, so p[q] is already final. Each bone keeps its own length and
+            // Parents come first, so p[parent] is already final. Each bone keeps its own length and
             // only its direction may lag.
             for (int k = 0; k < _n; k++)
             {
-                int i = _order[k], q = _parent[i];
-                if (q < 0) continue;
-                float x = _pose[3 * i] - _pose[3 * q], y = _pose[3 * i + 1] - _pose[3 * q + 1], z = _pose[3 * i + 2] - _pose[3 * q + 2];
+                int i = _order[k], parent = _parent[i];
+                if (parent < 0) continue;
+                float x = _pose[3 * i] - _pose[3 * parent], y = _pose[3 * i + 1] - _pose[3 * parent + 1], z = _pose[3 * i + 2] - _pose[3 * parent + 2];
                 float len = Len(x, y, z);
                 // A bone of zero length is put on its parent and has no direction to lag.
-                if (len < 1e-6f) { p[3 * i] = p[3 * q]; p[3 * i + 1] = p[3 * q + 1]; p[3 * i + 2] = p[3 * q + 2]; continue; }
+                if (len < 1e-6f) { p[3 * i] = p[3 * parent]; p[3 * i + 1] = p[3 * parent + 1]; p[3 * i + 2] = p[3 * parent + 2]; continue; }
                 // While Own is above 0, leg bones take the writer's direction outright. At Own 1
                 // or more, so do all other bones when Arms is on. Their lag is dropped so they
                 // snap when it resumes.
@@ -241,23 +241,23 @@ namespace KelvinFights.Logic
                     }
                 }
                 else { x /= len; y /= len; z /= len; }
-                p[3 * i] = p[3 * q] + x * len;
-                p[3 * i + 1] = p[3 * q + 1] + y * len;
-                p[3 * i + 2] = p[3 * q + 2] + z * len;
+                p[3 * i] = p[3 * parent] + x * len;
+                p[3 * i + 1] = p[3 * parent + 1] + y * len;
+                p[3 * i + 2] = p[3 * parent + 2] + z * len;
             }
 
             // Work in a scratch copy, rotating and moving bones there; the
             // writer's own pose is untouched.
-            Array.Copy(_pose, _q, 3 * _n);
-            // Turn each bone so its main child points as in p, then move the others to p. _q
+            Array.Copy(_pose, _scratch, 3 * _n);
+            // Turn each bone so its main child points as in p, then move the others to p. _scratch
             // follows where the bones land after the ops so far, so each op is measured from the
             // result of the previous ones.
             for (int k = 0; k < _n; k++)
             {
                 int i = _order[k], m = _main[i];
                 if (m >= 0)
-                    Turn(i, _q[3 * m] - _q[3 * i], _q[3 * m + 1] - _q[3 * i + 1], _q[3 * m + 2] - _q[3 * i + 2],
-                        p[3 * m] - p[3 * i], p[3 * m + 1] - p[3 * i + 1], p[3 * m + 2] - p[3 * i + 2], _q);
+                    Turn(i, _scratch[3 * m] - _scratch[3 * i], _scratch[3 * m + 1] - _scratch[3 * i + 1], _scratch[3 * m + 2] - _scratch[3 * i + 2],
+                        p[3 * m] - p[3 * i], p[3 * m + 1] - p[3 * i + 1], p[3 * m + 2] - p[3 * i + 2], _scratch);
                 foreach (var o in _others[i])
                     Move(o, p[3 * o], p[3 * o + 1], p[3 * o + 2]);
             }
@@ -425,15 +425,15 @@ namespace KelvinFights.Logic
 
         private void Move(int e, float x, float y, float z)
         {
-            float dx = x - _q[3 * e], dy = y - _q[3 * e + 1], dz = z - _q[3 * e + 2];
+            float dx = x - _scratch[3 * e], dy = y - _scratch[3 * e + 1], dz = z - _scratch[3 * e + 2];
             // Shifts under 1e-6 m are not recorded.
             if (dx * dx + dy * dy + dz * dz < 1e-12f) return;
             int k = Ops++;
             OpBone[k] = e; OpMove[k] = true;
             OpRot[4 * k] = x; OpRot[4 * k + 1] = y; OpRot[4 * k + 2] = z; OpRot[4 * k + 3] = 0;
-            _q[3 * e] = x; _q[3 * e + 1] = y; _q[3 * e + 2] = z;
-            // Descendants in _q shift with the bone, so later ops see where they now lie.
-            foreach (var d in _below[e]) { _q[3 * d] += dx; _q[3 * d + 1] += dy; _q[3 * d + 2] += dz; }
+            _scratch[3 * e] = x; _scratch[3 * e + 1] = y; _scratch[3 * e + 2] = z;
+            // Descendants in _scratch shift with the bone, so later ops see where they now lie.
+            foreach (var d in _below[e]) { _scratch[3 * d] += dx; _scratch[3 * d + 1] += dy; _scratch[3 * d + 2] += dz; }
         }
 
         private void Put(int b, float x, float y, float z, float w, float[] p)

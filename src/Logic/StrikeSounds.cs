@@ -33,11 +33,11 @@ public static class StrikeSounds
     /// through <paramref name="bone"/>.</summary>
     public static void AddCues(List<Cue> into, float start, float[] impacts, IReadOnlyList<Sound> kit, float lead, int bone)
     {
-        foreach (float gesture in impacts)
+        foreach (float impact in impacts)
         {
             // The lead is clamped so no cue falls before the swing starts. Example: start 2,
             // contact 0.3, lead 0.5 gives 2.0.
-            float t = start + Math.Max(0f, gesture - lead);
+            float t = start + Math.Max(0f, impact - lead);
 
             // Each contact gets one cue per kit sound. Cues are appended in contact order and are
             // not sorted by time.
