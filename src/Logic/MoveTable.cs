@@ -191,8 +191,8 @@ namespace KelvinFights.Logic
                 // character and a known key. The first other word starts the name. A known key
                 // with a bad value rejects the line.
                 int col = 10; bool bad = false;
-                while (col < c.Length && c[col].IndexOf('=') > 0 && Option(c[col], row, out bool known))
-                { if (!known) { bad = true; break; } col++; }
+                while (col < c.Length && c[col].IndexOf('=') > 0 && Option(c[col], row, out bool valid))
+                { if (!valid) { bad = true; break; } col++; }
                 // end= is allowed only on a clip row that is not a defence, and it must come after
                 // every impact. Impacts at 0.3 and 0.6 with end=0.5 reject the line.
                 if (!bad && row.EndShare < 1 &&
@@ -217,16 +217,16 @@ namespace KelvinFights.Logic
             return table;
         }
 
-        /// <summary>One <c>key=value</c> option of a row. Known is false for a value that does not parse.</summary>
-        private static bool Option(string word, Strike strike, out bool known)
+        /// <summary>One <c>key=value</c> option of a row. Valid is false for a value that does not parse.</summary>
+        private static bool Option(string word, Strike strike, out bool valid)
         {
-            // The return says whether the key is known. known is false only for a known key whose
+            // The return says whether the key is known. valid is false only for a known key whose
             // value does not parse.
-            known = true;
+            valid = true;
             if (word.StartsWith(ClassKey, StringComparison.OrdinalIgnoreCase))
             {
                 if (!StrikeShapes.ClassOf(word[ClassKey.Length..], out var cls))
-                { known = false; return true; }
+                { valid = false; return true; }
                 strike.Class = cls; strike.OwnClass = strike.Shaped = true;
                 return true;
             }
@@ -235,7 +235,7 @@ namespace KelvinFights.Logic
                 string[] p = word[ImpactKey.Length..].Split(',');
                 // Takes two invariant-culture numbers, as in impact=0.6,1.1.
                 if (p.Length != 2 || !Number(p[0], out float x) || !Number(p[1], out float z))
-                { known = false; return true; }
+                { valid = false; return true; }
                 strike.ImpactX = x; strike.ImpactZ = z;
                 strike.OwnImpact = strike.Shaped = true;
                 return true;
@@ -244,7 +244,7 @@ namespace KelvinFights.Logic
             {
                 // Only yes or no is accepted, in any case.
                 string v = word[MirrorKey.Length..].ToLowerInvariant();
-                if (v != Yes && v != No) { known = false; return true; }
+                if (v != Yes && v != No) { valid = false; return true; }
                 strike.Mirror = v == Yes; strike.OwnMirror = strike.Shaped = true;
                 return true;
             }
@@ -252,14 +252,14 @@ namespace KelvinFights.Logic
             {
                 // The end share must lie in (0, 1].
                 if (!Number(word[EndKey.Length..], out float end) || end <= 0 || end > 1)
-                { known = false; return true; }
+                { valid = false; return true; }
                 strike.EndShare = end; return true;
             }
             if (word.StartsWith(StartKey, StringComparison.OrdinalIgnoreCase))
             {
                 // The start share must lie in [0, 1).
                 if (!Number(word[StartKey.Length..], out float start) || start < 0 || start >= 1)
-                { known = false; return true; }
+                { valid = false; return true; }
                 strike.StartShare = start; return true;
             }
             // An unknown key ends the options, and this word becomes the start of the name.
@@ -392,17 +392,17 @@ namespace KelvinFights.Logic
                 limb = move[(hash + 1)..]; move = move[..hash];
                 if (limb.Length == 0) return false;
             }
-            string[] rows = move[prefix.Length..].Split('|');
-            names = new string[rows.Length]; shares = new float[rows.Length][];
-            for (int i = 0; i < rows.Length; i++)
+            string[] entries = move[prefix.Length..].Split('|');
+            names = new string[entries.Length]; shares = new float[entries.Length][];
+            for (int i = 0; i < entries.Length; i++)
             {
-                int at = rows[i].LastIndexOf('@');
+                int at = entries[i].LastIndexOf('@');
                 if (at <= 0) return false;          // a clip carries its shares
-                string[] part = rows[i][(at + 1)..].Split(',');
+                string[] part = entries[i][(at + 1)..].Split(',');
                 shares[i] = new float[part.Length];
                 for (int j = 0; j < part.Length; j++)
                     if (!Number(part[j], out shares[i][j]) || shares[i][j] is < 0 or > 1) return false;
-                names[i] = rows[i][..at];
+                names[i] = entries[i][..at];
             }
             clip = string.Join("|", names);
             return true;
