@@ -121,7 +121,7 @@ namespace KelvinFights.Logic
                     if (words.Length != 4 || !Id(words[3], out target)) return null;
                     return new FightMessage { Kind = FightMessageKind.Impact, Kelvin = kelvin, Target = target };
                 case BodyWord:
-                    if (words.Length != 5 || !Share(words[3], out var guard) || !Share(words[4], out var crouch)) return null;
+                    if (words.Length != 5 || !Finite(words[3], out var guard) || !Finite(words[4], out var crouch)) return null;
                     return new FightMessage { Kind = FightMessageKind.Body, Kelvin = kelvin, GuardWeight = guard, CrouchShare = crouch };
                 case LiveWord:
                     if (words.Length != 5 || !Id(words[3], out target)) return null;
@@ -130,22 +130,22 @@ namespace KelvinFights.Logic
                     if (words.Length != 3) return null;
                     return new FightMessage { Kind = FightMessageKind.Jolt, Kelvin = kelvin };
                 case ReactWord:
-                    if (words.Length != 7 || !Share(words[3], out dx) || !Share(words[4], out dz)
+                    if (words.Length != 7 || !Finite(words[3], out dx) || !Finite(words[4], out dz)
                         || !Flag(words[5], out var low) || !Flag(words[6], out var reel)) return null;
                     return new FightMessage { Kind = FightMessageKind.React, Kelvin = kelvin, DirX = dx, DirZ = dz, Low = low, Reel = reel };
                 case OwnWord:
                 {
                     // A negative speed is refused. The direction is taken as sent and is not
                     // normalised here.
-                    if (words.Length != 7 || !Share(words[3], out var head) || head < 0f || !Share(words[4], out dx)
-                        || !Share(words[5], out dz)) return null;
+                    if (words.Length != 7 || !Finite(words[3], out var speed) || speed < 0f || !Finite(words[4], out dx)
+                        || !Finite(words[5], out dz)) return null;
                     var turn = StepRole.None;
                     // Enum.TryParse also takes numeric text such as "7", so IsDefined refuses
                     // numbers with no member. None is refused because it only travels as "-".
                     if (words[6] != NoGuard && (!Enum.TryParse<StepRole>(words[6], ignoreCase: false, out turn)
                         || turn == StepRole.None || !Enum.IsDefined(typeof(StepRole), turn))) return null;
                     return new FightMessage { Kind = FightMessageKind.Own, Kelvin = kelvin,
-                        Speed = head, DirX = dx, DirZ = dz, Turn = turn };
+                        Speed = speed, DirX = dx, DirZ = dz, Turn = turn };
                 }
                 case HelloWord:
                     if (words.Length != 3) return null;
@@ -155,7 +155,7 @@ namespace KelvinFights.Logic
         }
         // Settled framing round-trips at three places. A non-number or an infinite value is
         // refused at the wire; NaN handed to a prefab would ruin it.
-        static bool Share(string s, out float v)
+        static bool Finite(string s, out float v)
             => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v) && !float.IsNaN(v) && !float.IsInfinity(v);
         /// <summary>
         /// Only "1" or "0" parse; any other word returns false, with on left false.

@@ -71,12 +71,12 @@ namespace KelvinFights.Logic
 
         // What one punch leaves of a body worth what has been taken off it: the next blow comes
         // from a full one, and a body driven to its feet is never left below its recovery share.
-        public static float HealthAfter(float now, float mult, float full, float floor, bool down)
-            => Math.Min(full, down ? now : Math.Max(now / mult, Math.Min(full, floor)));
+        public static float HealthAfter(float health, float mult, float full, float floor, bool down)
+            => Math.Min(full, down ? health : Math.Max(health / mult, Math.Min(full, floor)));
         /// <summary>
-        /// Undoes the multiplier, capped at full: now 50, mult 2 gives 25; now 200, mult 2, full 80
+        /// Undoes the multiplier, capped at full: health 50, mult 2 gives 25; health 200, mult 2, full 80
         /// gives 80.
         /// </summary>
-        public static float SavedHealth(float now, float mult, float full) => Math.Min(full, now / mult);
+        public static float SavedHealth(float health, float mult, float full) => Math.Min(full, health / mult);
     }
 }

@@ -31,14 +31,14 @@ namespace KelvinFights.Logic
             {
                 var words = raw.Split(' ');
                 // Only three-word lines can hold a key=value.
-                var split = words.Length == 3 ? words[2].IndexOf('=') : -1;
+                var eq = words.Length == 3 ? words[2].IndexOf('=') : -1;
                 if (words.Length == 3 && int.TryParse(words[1], out var kelvin))
                 {
                     // "g 3 neck=1" stores key "neck" with value "1"; the value may itself contain
                     // '='. A word starting with '=' is a bad line. A word with no '=' is a style.
                     // A later duplicate overwrites an earlier one.
-                    if (split > 0) _values[(words[0], kelvin, words[2].Substring(0, split))] = words[2].Substring(split + 1);
-                    else if (split < 0) _styles[(words[0], kelvin)] = words[2];
+                    if (eq > 0) _values[(words[0], kelvin, words[2].Substring(0, eq))] = words[2].Substring(eq + 1);
+                    else if (eq < 0) _styles[(words[0], kelvin)] = words[2];
                     else BadLines.Add(raw);
                 }
                 else BadLines.Add(raw);

@@ -59,16 +59,16 @@ public static class LiveLayers
 
     static void Clamp(ref float x, ref float z, float max)
     {
-        float speed = (float)Math.Sqrt(x * x + z * z);
+        float length = (float)Math.Sqrt(x * x + z * z);
         // A cap of 0 or less zeroes the vector, so a negative cap switches the layer off.
         if (max <= 0f)
         {
             x = z = 0f;
         }
-        else if (speed > max)
+        else if (length > max)
         {
-            x *= max / speed;
-            z *= max / speed;
+            x *= max / length;
+            z *= max / length;
         }
     }
 

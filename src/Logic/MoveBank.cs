@@ -25,7 +25,7 @@ public sealed class MoveBank
         "capoeira=mixamo_m121200901_4_kick_left_foot+mixamo_c9cba193_4_kick_right_foot";
 
     // The earlier default of the setting.
-    public const string DemosBeforeLot3 =
+    public const string EarlierDemos =
         "brawler=cmu_13_17_215_punch_right_hand+cmu_13_18_1375_punch_left_hand; " +
         "boxing=cmu_14_02_1967_punch_left_hand+cmu_14_02_4437_punch_right_hand; " +
         "karate=cmu_135_09_1281_punch_right_hand+cmu_135_04_764_kick_right_foot; " +

@@ -40,12 +40,12 @@ public static class StyleRange
     {
         if (typical <= 0f) return 0f; // no typical stand-off to draw around
 
-        float nearTop = typical * nearShare;
-        // A far share below the near share collapses the range, so every roll gives nearTop.
+        float nearEnd = typical * nearShare;
+        // A far share below the near share collapses the range, so every roll gives nearEnd.
         // Example: typical 2, near 0.8, far 1.2, roll 0.5 give 2.0.
-        float farTop = typical * Math.Max(nearShare, farShare);
+        float farEnd = typical * Math.Max(nearShare, farShare);
 
-        return nearTop + roll * (farTop - nearTop);
+        return nearEnd + roll * (farEnd - nearEnd);
     }
 
     /// <summary>The per-creature stance value: comma-separated <c>style=near/far</c> shares; unreadable entries go to

@@ -51,7 +51,7 @@ public class DataTests
         using (var stream = Plugin.GetManifestResourceStream("KelvinFights.kelvin-moves.bin"))
             bank = MoveBank.Read(stream);
         Assert.Equal("Hips", bank.BonePaths[0]);
-        foreach (var demos in new[] { MoveBank.DefaultDemos, MoveBank.DemosBeforeLot3 })
+        foreach (var demos in new[] { MoveBank.DefaultDemos, MoveBank.EarlierDemos })
             foreach (var pair in MoveBank.ParseDemos(demos))
                 foreach (string id in pair.Value)
                     Assert.True(bank.Moves.ContainsKey(id), $"demo move {id} ({pair.Key}) is not in the bank");
