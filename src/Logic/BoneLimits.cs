@@ -31,7 +31,7 @@ public sealed class BoneLimits
             get
             {
                 // A zero quaternion divides into NaN.
-                var m = (float)Math.Sqrt((double)(X * X + Y * Y + Z * Z + W * W));
+                var m = (float)Math.Sqrt(X * X + Y * Y + Z * Z + W * W);
                 return new Q(X / m, Y / m, Z / m, W / m);
             }
         }
@@ -129,7 +129,7 @@ public sealed class BoneLimits
         // The axis must be unit length for this projection to split swing from twist.
         var dot = q.X * ax + q.Y * ay + q.Z * az;
         var p = new Q(ax * dot, ay * dot, az * dot, q.W);
-        var len = (float)Math.Sqrt((double)(p.X * p.X + p.Y * p.Y + p.Z * p.Z + p.W * p.W));
+        var len = (float)Math.Sqrt(p.X * p.X + p.Y * p.Y + p.Z * p.Z + p.W * p.W);
         // Near a half-turn bend the twist is undefined, so identity is used.
         p = len < 1e-6f ? new Q(0f, 0f, 0f, 1f) : new Q(p.X / len, p.Y / len, p.Z / len, p.W / len);
 
@@ -150,10 +150,10 @@ public sealed class BoneLimits
         var twist = new Q(ax * s, ay * s, az * s, (float)Math.Cos(clampedTwist / 2.0));
 
         // Clamp the remaining bend angle to bendMax.
-        var bendAngle = 2.0 * Math.Acos((double)Math.Min(1f, bend.W));
+        var bendAngle = 2.0 * Math.Acos(Math.Min(1f, bend.W));
         if (bendAngle > bendMax)
         {
-            var m = (float)Math.Sqrt((double)(bend.X * bend.X + bend.Y * bend.Y + bend.Z * bend.Z));
+            var m = (float)Math.Sqrt(bend.X * bend.X + bend.Y * bend.Y + bend.Z * bend.Z);
             // Scaling keeps the bend axis and sets the angle to bendMax. With no axis, only w is
             // set.
             var s2 = m < 1e-9f ? 0f : (float)Math.Sin(bendMax / 2.0) / m;

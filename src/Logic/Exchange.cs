@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace KelvinFights.Logic
 {
-    // RuleCore/Exchange.cs
     // One blow and its answer: how much a style leans toward dodging, which answer
     // is chosen, how it comes out, which limb catches it and what it costs.
     public static class Exchange

@@ -2,8 +2,6 @@ using System;
 
 namespace KelvinFights.Logic
 {
-    // RuleCore/FeetFloor.cs
-    //
     // The floor under a body's feet, kept by hand rather than by the rig: how much
     // to raise it by, the highest height kept, and how far to lower it.
     public static class FeetFloor

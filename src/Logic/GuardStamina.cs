@@ -2,8 +2,6 @@ using System;
 
 namespace KelvinFights.Logic
 {
-    // RuleCore/GuardStamina.cs
-    //
     // The brawler's own stamina bar: one blow is weighed as a share of the whole,
     // and a bar that is already broken takes no more.
     public sealed class GuardStamina
