@@ -32,7 +32,7 @@ namespace KelvinFights.Logic
             return Mood.Planted;
         }
 
-        // "Dirty=Heavy/0.25/0.3/no,Charge=Light/0.6/0/yes,Planted=Light/1/0/yes"
+        // "charge=moving/0.3/1/yes, planted=stationary/0/0/no, dirty=close/0.3/0/yes": mood=class/guard/crouch/defend
         public static Dictionary<Mood, MoodStyle> Parse(string text, List<string> bad)
         {
             // Null or empty text gives an empty map.
